@@ -1,0 +1,10 @@
+using Nl.Lanmero.Cid.Client.Sdk;
+
+namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers.CopyCard
+{
+    /// <summary>
+    /// The error arguments describe the failed workflow step.
+    /// </summary>
+    public delegate void ContinueCopyFailedEventHandler(
+        object sender, BlueXWorkflowErrorEventArgs args);
+}

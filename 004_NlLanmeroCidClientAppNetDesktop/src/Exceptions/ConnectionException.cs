@@ -1,0 +1,17 @@
+using System;
+
+namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Exceptions
+{
+    /// <summary>
+    /// Represents the exception in case the connection with the Ui fails.
+    /// </summary>
+    class ConnectionException : Exception
+    {
+        /// <summary>
+        /// Carries no message or inner exception.
+        /// </summary>
+        public ConnectionException()
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
+{
+    using System;
+
+    /// <summary>
+    /// Carries no data beyond the sender.
+    /// </summary>
+    internal delegate void AuthenticationStatusFailedEventHandler(object sender,
+        EventArgs args);
+}

@@ -1,0 +1,7 @@
+namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
+{
+    /// <summary>
+    /// Carries no data beyond the sender.
+    /// </summary>
+    internal delegate void FinishedEventHandler(object sender);
+}

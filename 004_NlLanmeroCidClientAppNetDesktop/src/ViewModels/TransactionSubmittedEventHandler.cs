@@ -1,0 +1,9 @@
+namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
+{
+    using System;
+
+    /// <summary>
+    /// Carries no data beyond the sender.
+    /// </summary>
+    internal delegate void TransactionSubmittedEventHandler(object sender, EventArgs eventArgs);
+}
