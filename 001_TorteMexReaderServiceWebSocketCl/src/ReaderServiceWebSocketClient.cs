@@ -39,16 +39,16 @@ namespace TorteMex.ReaderServiceWebSocketClient
             }
 
             //
-            // Send {RdrConnect} message
+            // Send {Init} message
             //
 
             var info = Guid.NewGuid();
             // A fresh GUID serves as the transaction info, so the reply can be tied to this
             // registration request.
-            await client.SendAsync(new RdrConnectMessage(info.ToString(), readerName, secret), cancellationToken);
+            await client.SendAsync(new InitMessage(info.ToString(), readerName, secret), cancellationToken);
 
             //
-            // Receive {RdrConnectReply}/{RdrErrorReply} message
+            // Receive {Success}/{Failure} message
             //
 
             var reply = await client.ReceiveAsync(cancellationToken);
@@ -73,18 +73,18 @@ namespace TorteMex.ReaderServiceWebSocketClient
                 return null;
             }
 
-            // The type is checked only after the correlation check, so even an RdrErrorReply must
+            // The type is checked only after the correlation check, so even a Failure must
             // carry the matching GUID to be reported.
             switch (reply.Type)
             {
-                case MessageType.RdrConnectReply:
+                case MessageType.Success:
                     _logger.LogInformation("Connect successful");
                     break;
-                case MessageType.RdrErrorReply:
-                    _logger.LogWarning("Server send error: \"{ErrorMessage}\"", ((RdrErrorReplyMessage)reply).Error);
+                case MessageType.Failure:
+                    _logger.LogWarning("Server send error: \"{ErrorMessage}\"", ((FailureMessage)reply).Reason);
                     return null;
                 default:
-                    _logger.LogWarning("Expected {Connect} or {Error} Message, received {Type}", "RdrConnectReply", "RdrErrorReply",
+                    _logger.LogWarning("Expected {Connect} or {Error} Message, received {Type}", "success", "failure",
                         reply.Type);
                     return null;
             }

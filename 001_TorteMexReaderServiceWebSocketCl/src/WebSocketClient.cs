@@ -282,9 +282,9 @@ namespace TorteMex.ReaderServiceWebSocketClient
                 return false;
             }
 
-            if (reply.Type != MessageType.RdrDisconnectReply)
+            if (reply.Type != MessageType.Success)
             {
-                _logger.LogWarning("Expected {ReporterDisconnect} Message, received {Type}", "reporterDisconnect", MessageTypeHelper.ToString(reply.Type));
+                _logger.LogWarning("Expected {Success} Message, received {Type}", "success", MessageTypeHelper.ToString(reply.Type));
                 return false;
             }
 

@@ -65,7 +65,7 @@ namespace TorteMex.ReaderServiceWebSocketClient
         #region ReaderServiceWebSocket impl
 
         /// <summary>
-        /// Runs until the server sends Error or RdrDisconnectReply, and then always returns true.
+        /// Runs until the server sends ServerError or Success, and then always returns true.
         /// Cancellation and socket exceptions surface as exceptions, not as false.
         /// </summary>
         public async Task<bool> ListenAsync(CancellationToken cancellationToken)
@@ -95,26 +95,26 @@ namespace TorteMex.ReaderServiceWebSocketClient
                 bool breakFromLoop = false;
                 switch (message.Type)
                 {
-                    // These types flow from client to server, so receiving one is unexpected but
-                    // not fatal.
-                    case MessageType.RdrConnectReply:
-                    case MessageType.RdrErrorReply:
-                    case MessageType.CmdResponse:
+                    // These types flow from client to server (Failure only answers the init), so
+                    // receiving one is unexpected but not fatal.
+                    case MessageType.Init:
+                    case MessageType.Failure:
+                    case MessageType.CommandResponse:
                     case MessageType.ReporterDisconnect:
                         _logger.LogWarning("Received message type normally only send by client: {MessageType}, ignoring and continuing listening", message.Type);
                         break;
 
-                    case MessageType.Error:
+                    case MessageType.ServerError:
                         _logger.LogError("Received server error message, stopping listening");
                         breakFromLoop = true;
                         break;
 
-                    case MessageType.RdrDisconnectReply:
+                    case MessageType.Success:
                         _logger.LogInformation("Received {Success} message, stopping listening", "success");
                         breakFromLoop = true;
                         break;
 
-                    case MessageType.CmdRequest:
+                    case MessageType.CommandRequest:
                         // Commands are awaited one at a time, so the server gets responses in
                         // request order and the card never sees overlapping operations. The
                         // returned bool is discarded, so a rejected command sends no response at
