@@ -85,7 +85,7 @@ public class Bootstrapper : BootstrapperBase, IBootstrapper, IDisposable
         _logger.LogInformation("Logging initialized");
 
         // Stays None until StartSessionMode or StartCopyCardMode runs.
-        _applicationMode = Bootstrapping.ApplicationMode.None;
+        _applicationMode = Model.ApplicationMode.None;
 
         #region Workflow
         /*
@@ -249,7 +249,7 @@ public class Bootstrapper : BootstrapperBase, IBootstrapper, IDisposable
     {
         // SDK settings: debug-level file logging into the same AppData folder with the service
         // prefix, CSP enabled, and both certificate and signature validation switched on.
-        var configuration = new Configuration(
+        var configuration = new Sdk.Desktop.Configuration(
             WarningSdkLogLevel.Debug, WarningSdkLogTarget.File, ApplicationDataFolderPath, ServiceLogPrefix, null)
         {
             EnableCsp = true,
@@ -286,7 +286,8 @@ public class Bootstrapper : BootstrapperBase, IBootstrapper, IDisposable
         _ = builder.RegisterInstance(_transactionManager);
         _ = builder.RegisterInstance(_desktopDiagnoseInformation);
         _ = builder.RegisterInstance(_applicationArgumentsHandler);
-        _ = builder.RegisterInstance(_winscardProvider);
+        // Autofac refuses a null instance, so without a provider nothing is registered.
+        if (_winscardProvider != null) _ = builder.RegisterInstance(_winscardProvider);
         _ = builder.RegisterInstance(_loggerFactory).As<ILoggerFactory>();
 
         // SingleInstance means one object per built container. Rebuilding the container in
@@ -314,15 +315,16 @@ public class Bootstrapper : BootstrapperBase, IBootstrapper, IDisposable
 
         // Resolving here creates the application controller right after the container is built,
         // not on first use.
+        // IApplicationController is already registered as a single instance above; a registration
+        // made after Build would not reach the container.
         _applicationController = ServiceLocator.Current.GetInstance<IApplicationController>();
-        _ = builder.RegisterInstance(_applicationController).As<IApplicationController>();
     }
 
     public void StartSessionMode()
     {
         // The mode is set before the view is shown, so ApplicationMode() already reports Session
         // while the view loads.
-        _applicationMode = Bootstrapping.ApplicationMode.Session;
+        _applicationMode = Model.ApplicationMode.Session;
         _ = DisplayRootViewForAsync<MainViewModel>();
     }
 
@@ -333,7 +335,7 @@ public class Bootstrapper : BootstrapperBase, IBootstrapper, IDisposable
             // Leaving session mode: unauthenticate while the old SDK instance is still alive, then
             // dispose it, then rebuild. Every singleton in the old container is bound to the
             // disposed SDK objects.
-            if (_applicationMode == Bootstrapping.ApplicationMode.Session)
+            if (_applicationMode == Model.ApplicationMode.Session)
             {
                 ServiceLocator.Current.GetInstance<IAuthenticationController>().Unauthenticate();
                 ((IDisposable)InstanceManager.Instance()).Dispose();
@@ -341,7 +343,7 @@ public class Bootstrapper : BootstrapperBase, IBootstrapper, IDisposable
             }
 
             // Set after any rebuild, so a failed rebuild leaves the mode at Session.
-            _applicationMode = Bootstrapping.ApplicationMode.CopyCard;
+            _applicationMode = Model.ApplicationMode.CopyCard;
             _ = DisplayRootViewForAsync<CopyCardBaseViewModel>();
         }
         catch (Exception e)

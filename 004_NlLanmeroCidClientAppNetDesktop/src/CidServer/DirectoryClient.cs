@@ -12,8 +12,6 @@ using Nl.Lanmero.Cid.Client.App.Net.Desktop.Configuration;
 using Nl.Lanmero.Cid.Client.App.Net.Desktop.Exceptions;
 using Nl.Lanmero.Cid.Client.App.Net.Desktop.Model;
 using Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels;
-using Nl.Lanmero.Cid.Client.App.Net.Desktop.Web;
-using Nl.Lanmero.Cid.Client.App.Net.Desktop.Web.Model;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Provider;
 
 namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.CidServer

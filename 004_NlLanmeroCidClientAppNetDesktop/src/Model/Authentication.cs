@@ -148,10 +148,10 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Model
                 {
                     switch (FailedReason.Value)
                     {
-                        case AuthenticationFailedReason.Incorrect when TriesLeft is 1:
+                        case AuthenticationFailedReason.IncorrectPin when TriesLeft is 1:
                             return StringResources.msg_incorrect_pin_entry_1_remaining;
 
-                        case AuthenticationFailedReason.Incorrect when TriesLeft is 2:
+                        case AuthenticationFailedReason.IncorrectPin when TriesLeft is 2:
                             return StringResources.msg_incorrect_pin_entry_2_remaining;
 
                         case AuthenticationFailedReason.Locked:

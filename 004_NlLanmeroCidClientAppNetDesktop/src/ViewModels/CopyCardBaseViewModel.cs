@@ -25,7 +25,6 @@ using Nl.Lanmero.Cid.Client.App.Net.Desktop.Views;
 using Nl.Lanmero.Cid.Client.Sdk;
 using Nl.Lanmero.Cid.Client.Sdk.Options;
 using CommonServiceLocator;
-using Nl.Lanmero.Cid.BlueX.Model.v1.ApiExceptions.Codes;
 
 namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
 {
@@ -196,7 +195,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
     {
       // A fresh login clears the birthdate view, so a birthdate entered for an earlier card holder
       // is not reused.
-      if (args.PropertyName == "Status" && this._authentication.Status == Model.Authentication.Statuses.Login)
+      if (args.PropertyName == "Status" && this._authentication.Status == Model.AuthenticationStatus.Authenticated)
         this._provideBirthdateViewModel.Reset();
     }
 
@@ -806,7 +805,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         Task.Factory.StartNew((Action) (() =>
         {
           System.Threading.Thread.Sleep(100);
-          Environment.Exit(0);
+          System.Environment.Exit(0);
         }));
       }
     }

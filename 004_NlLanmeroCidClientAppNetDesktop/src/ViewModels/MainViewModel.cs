@@ -412,7 +412,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         {
             // A finished session leaves the screen as is; any other change re-evaluates which
             // screen to show.
-            if (_currentSession.Status == SessionStatus.Finished)
+            if (_currentSession.Status == SessionStatus.Closed)
             {
                 return;
             }
@@ -491,7 +491,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
 
                 {
                     System.Threading.Thread.Sleep(100);
-                    Environment.Exit(0);
+                    System.Environment.Exit(0);
                 });
             }
         }

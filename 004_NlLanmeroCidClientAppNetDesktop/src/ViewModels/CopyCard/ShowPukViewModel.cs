@@ -1,6 +1,5 @@
 using System;
 using Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers.CopyCard;
-using Nl.Lanmero.Cid.Client.App.Net.Desktop.HelperClasses;
 using Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties;
 using Nl.Lanmero.Cid.Client.App.Net.Desktop.Routed;
 using Caliburn.Micro;
