@@ -8,5 +8,6 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
         public const string Hash1 = "hash-1";
         public const string Token1 = "token-1";
         public const string Token2 = "token-2";
+        public const string Token3 = "token-3";
     }
 }
