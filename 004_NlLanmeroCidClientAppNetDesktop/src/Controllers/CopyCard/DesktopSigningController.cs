@@ -73,8 +73,8 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers.CopyCard
             string hash = Convert.ToBase64String(SHA256.Create().ComputeHash(data));
             var signDataRequest = new SignDataRequest(Guid.NewGuid(), hash);
             var signDataRequestBag = new SignDataRequestBag { HashAlgorithm = "sha-256" };
-            // The filter limits signing to certificates with the digital signature key usage.
-            signDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter = CertificateKeyUsageFilter.DigitalSignature;
+            // The filter picks the non-repudiation key, whose certificate the proof carries in x5c.
+            signDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter = CertificateKeyUsageFilter.NonRepudiation;
             signDataRequestBag.Add(signDataRequest);
 
             // The null-forgiving operator assumes Authenticated was seen first; otherwise this
