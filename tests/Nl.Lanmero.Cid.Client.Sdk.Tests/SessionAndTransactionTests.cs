@@ -105,5 +105,19 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Tests
             signedXml.LoadXml((XmlElement)token.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0]);
             Assert.True(signedXml.CheckSignature(_card, true));
         }
+
+        [Fact]
+        public void Sign_on_an_unknown_session_is_cancelled_as_session_closed()
+        {
+            TransactionCancelledEventArgs cancelled = null;
+            var done = new ManualResetEventSlim();
+            _transactionManager.TransactionActionCancelled += (sender, args) => { cancelled = args; done.Set(); };
+
+            var transactionId = _transactionManager.Sign(Guid.NewGuid(), new SignDataRequestBag());
+
+            Assert.True(done.Wait(10000));
+            Assert.Equal(transactionId, cancelled.TransactionId);
+            Assert.Equal(TransactionCancelledReason.SessionClosed, cancelled.Reason);
+        }
     }
 }
