@@ -93,5 +93,57 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties
 
         public static string msg_tls_error => ResourceManager.GetString("msg_tls_error", Culture);
 
+        public static string btn_accept => ResourceManager.GetString("btn_accept", Culture);
+
+        public static string btn_back => ResourceManager.GetString("btn_back", Culture);
+
+        public static string btn_cancel => ResourceManager.GetString("btn_cancel", Culture);
+
+        public static string btn_change => ResourceManager.GetString("btn_change", Culture);
+
+        public static string btn_close => ResourceManager.GetString("btn_close", Culture);
+
+        public static string btn_confirm => ResourceManager.GetString("btn_confirm", Culture);
+
+        public static string btn_finish => ResourceManager.GetString("btn_finish", Culture);
+
+        public static string btn_login => ResourceManager.GetString("btn_login", Culture);
+
+        public static string btn_next => ResourceManager.GetString("btn_next", Culture);
+
+        public static string btn_reject => ResourceManager.GetString("btn_reject", Culture);
+
+        public static string btn_save => ResourceManager.GetString("btn_save", Culture);
+
+        public static string btn_sign => ResourceManager.GetString("btn_sign", Culture);
+
+        public static string btn_update => ResourceManager.GetString("btn_update", Culture);
+
+        public static string lbl_confirm_birthdate => ResourceManager.GetString("lbl_confirm_birthdate", Culture);
+
+        public static string lbl_confirm_new_pin => ResourceManager.GetString("lbl_confirm_new_pin", Culture);
+
+        public static string lbl_confirm_puk => ResourceManager.GetString("lbl_confirm_puk", Culture);
+
+        public static string lbl_enter_pin => ResourceManager.GetString("lbl_enter_pin", Culture);
+
+        public static string lbl_finished => ResourceManager.GetString("lbl_finished", Culture);
+
+        public static string lbl_insert_new_card => ResourceManager.GetString("lbl_insert_new_card", Culture);
+
+        public static string lbl_missing_organization => ResourceManager.GetString("lbl_missing_organization", Culture);
+
+        public static string lbl_new_pin => ResourceManager.GetString("lbl_new_pin", Culture);
+
+        public static string lbl_non_repudiation_pincode => ResourceManager.GetString("lbl_non_repudiation_pincode", Culture);
+
+        public static string lbl_provide_birthdate => ResourceManager.GetString("lbl_provide_birthdate", Culture);
+
+        public static string lbl_puk => ResourceManager.GetString("lbl_puk", Culture);
+
+        public static string lbl_show_puk => ResourceManager.GetString("lbl_show_puk", Culture);
+
+        public static string lbl_username => ResourceManager.GetString("lbl_username", Culture);
+
     }
 }

@@ -62,6 +62,14 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Views
             (sender as PasswordBox)?.SelectAll();
         }
         
+        private void PasswordOnPasswordChanged(object sender, RoutedEventArgs e)
+        {
+            // PasswordBox.SecurePassword cannot be data-bound, so each change hands a copy of the
+            // PIN to the view model.
+            if (_nonRepudiationViewModel != null)
+                _nonRepudiationViewModel.Password = Password.SecurePassword;
+        }
+
         private void PasswordOnPreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
             PasswordBox passwordBox = sender as PasswordBox;

@@ -1,0 +1,10 @@
+namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Views.CopyCard
+{
+    public partial class InsertCyroRoCardView
+    {
+        public InsertCyroRoCardView()
+        {
+            this.InitializeComponent();
+        }
+    }
+}

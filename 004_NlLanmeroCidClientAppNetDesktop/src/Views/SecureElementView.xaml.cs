@@ -1,0 +1,10 @@
+namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Views
+{
+    public partial class SecureElementView
+    {
+        public SecureElementView()
+        {
+            this.InitializeComponent();
+        }
+    }
+}
