@@ -88,28 +88,42 @@ printf '%s\n%s\n' "$current" "$block" > "$hosts_file.standin"
 cat "$hosts_file.standin" > "$hosts_file"
 rm -f "$hosts_file.standin"
 
-# 4. Build and start.
-stop_server
+# 4. Build, then (re)start: a server this script started (pid file) is stopped first; one that
+#    answers without a live pid file was started elsewhere and is left running.
 mkdir -p "$run_dir"
-dotnet build "$server/Server.csproj" -c Release -o "$run_dir/app" --nologo -v q >"$run_dir/build.log" 2>&1 \
+rm -rf "$run_dir/app.new"
+dotnet build "$server/Server.csproj" -c Release -o "$run_dir/app.new" --nologo -v q >"$run_dir/build.log" 2>&1 \
     || { cat "$run_dir/build.log"; echo "stand-in server build failed" >&2; exit 1; }
+answers() {
+    curl -sf --max-time 2 "https://localhost/system-rest/v1/info/app-version?s=CyroRoDesktop&p=Windows" >/dev/null 2>&1
+}
+if [ -f "$pid_file" ] && kill -0 "$(cat "$pid_file")" 2>/dev/null; then
+    stop_server
+elif answers; then
+    echo "a stand-in server already answers on https://127.0.0.1:443 (not started from $pid_file); left running"
+    exit 0
+fi
+rm -rf "$run_dir/app"
+mv "$run_dir/app.new" "$run_dir/app"
+cd "$run_dir"
 StandIn__CertFile="$cert_dir/server.crt" StandIn__KeyFile="$cert_dir/server.key" \
     nohup dotnet "$run_dir/app/StandInServer.dll" >"$log_file" 2>&1 < /dev/null &
-echo $! > "$pid_file"
+pid=$!
 
 for _ in $(seq 1 120); do
-    if curl -sf --max-time 2 "https://localhost/system-rest/v1/info/app-version?s=CyroRoDesktop&p=Windows" >/dev/null 2>&1; then
-        echo "stand-in servers answer on https://127.0.0.1:443 (pid $(cat "$pid_file"), log $log_file)"
-        echo "hosts: $hosts"
-        echo "stop with: $here/start-servers.sh --stop"
-        exit 0
-    fi
-    if ! kill -0 "$(cat "$pid_file")" 2>/dev/null; then
+    if ! kill -0 "$pid" 2>/dev/null; then
         cat "$log_file" >&2
         echo "stand-in server exited" >&2
         exit 1
     fi
+    if grep -q "Now listening on" "$log_file" && answers; then
+        echo "$pid" > "$pid_file"
+        echo "stand-in servers answer on https://127.0.0.1:443 (pid $pid, log $log_file)"
+        echo "hosts: $hosts"
+        echo "stop with: $here/start-servers.sh --stop"
+        exit 0
+    fi
     sleep 0.5
 done
-echo "stand-in server did not answer in 60 s; log: $log_file" >&2
+echo "stand-in server (pid $pid) did not answer in 60 s; log: $log_file" >&2
 exit 1
