@@ -6,8 +6,8 @@
 #      (default /var/lib/cid-stand-in, outside git);
 #   2. the CA trusted by the system (update-ca-certificates) and by Mono (cert-sync);
 #   3. the hosts mapped to 127.0.0.1 in /etc/hosts (one marked block, rewritten each time);
-#   4. the server built and started in the background (a running one is stopped first); the
-#      script waits until it answers.
+#   4. the server built and started in the background (one this script started is restarted;
+#      one that already answers without its pid file is left running); waits until it answers.
 # Stop it with:  stubs/start-servers.sh --stop
 # Settings passed on to the server (see stubs/Server/src/Program.cs), e.g.
 #   AppVersion__Version=9.9.9 stubs/start-servers.sh
