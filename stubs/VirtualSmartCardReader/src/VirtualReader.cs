@@ -35,6 +35,7 @@ namespace VirtualSmartCardReader
         public const string CardFileExtension = ".card";
 
         private readonly object _lock = new object();
+        private readonly object _refreshLock = new object();
         private readonly SemaphoreSlim _transaction = new SemaphoreSlim(1, 1);
         private readonly Timer _timer;
         private readonly List<ApduRecord> _exchanges = new List<ApduRecord>();
@@ -59,7 +60,7 @@ namespace VirtualSmartCardReader
             Folder = folder ?? DefaultFolder;
             Directory.CreateDirectory(Folder);
             Refresh();
-            _timer = new Timer(_ => Refresh(), null, pollMilliseconds, pollMilliseconds);
+            _timer = new Timer(_ => Tick(), null, pollMilliseconds, pollMilliseconds);
         }
 
         public string Name => "Virtual Smart Card Reader 0";
@@ -76,13 +77,45 @@ namespace VirtualSmartCardReader
         /// <summary>Looks at the folder now; the timer calls this too. Raises CardRemoved/CardInserted on change.</summary>
         public void Refresh()
         {
+            // One look at a time, events included, so a removal is never reported before the
+            // insertion it follows.
+            lock (_refreshLock)
+                RefreshOnce();
+        }
+
+        /// <summary>A timer tick skips its look while another one runs.</summary>
+        private void Tick()
+        {
+            if (!Monitor.TryEnter(_refreshLock))
+                return;
+            try
+            {
+                RefreshOnce();
+            }
+            finally
+            {
+                Monitor.Exit(_refreshLock);
+            }
+        }
+
+        private void RefreshOnce()
+        {
             bool removed = false, inserted = false;
             lock (_lock)
             {
                 if (_disposed)
                     return;
                 string path = null, id = null;
-                var files = Directory.GetFiles(Folder).Where(f => f.EndsWith(CardFileExtension, StringComparison.OrdinalIgnoreCase)).OrderBy(f => f, StringComparer.Ordinal);
+                string[] files;
+                try
+                {
+                    files = Directory.GetFiles(Folder).Where(f => f.EndsWith(CardFileExtension, StringComparison.OrdinalIgnoreCase)).OrderBy(f => f, StringComparer.Ordinal).ToArray();
+                }
+                catch (IOException)
+                {
+                    // The folder itself is gone: no card.
+                    files = new string[0];
+                }
                 foreach (var file in files)
                 {
                     try
