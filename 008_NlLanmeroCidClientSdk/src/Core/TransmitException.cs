@@ -7,10 +7,6 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
     /// </summary>
     public class TransmitException : Exception
     {
-        public TransmitException(string message) : base(message)
-        {
-        }
-
         public TransmitException(string message, Exception innerException) : base(message, innerException)
         {
         }

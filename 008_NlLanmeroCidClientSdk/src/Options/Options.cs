@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace Nl.Lanmero.Cid.Client.Sdk.Options
 {
     /// <summary>
@@ -22,13 +20,11 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Options
     }
 
     /// <summary>
-    /// Chooses the card certificate by key usage. DigitalSigning is the gateway's spelling of
-    /// DigitalSignature.
+    /// Chooses the card certificate by key usage.
     /// </summary>
     public enum CertificateKeyUsageFilter
     {
         DigitalSignature = 0,
-        DigitalSigning = DigitalSignature,
         NonRepudiation = 1,
         DataEncipherment = 2
     }
@@ -46,8 +42,6 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Options
     public class SignatureOptions
     {
         public CertificateFilter CertificateFilter { get; } = new CertificateFilter();
-
-        public Dictionary<string, string> PropertyBag { get; } = new Dictionary<string, string>();
     }
 
     public class CertificateFilter
