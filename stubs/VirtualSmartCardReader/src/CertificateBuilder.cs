@@ -20,7 +20,6 @@ namespace VirtualSmartCardReader
         NonRepudiation = 1 << 1,
         KeyEncipherment = 1 << 2,
         DataEncipherment = 1 << 3,
-        KeyAgreement = 1 << 4,
         KeyCertSign = 1 << 5,
         CrlSign = 1 << 6,
     }

@@ -38,7 +38,6 @@ namespace VirtualSmartCardReader
         private readonly object _refreshLock = new object();
         private readonly SemaphoreSlim _transaction = new SemaphoreSlim(1, 1);
         private readonly Timer _timer;
-        private readonly List<ApduRecord> _exchanges = new List<ApduRecord>();
         private string _cardPath;
         private string _cardId;
         private bool _pinVerified;
@@ -70,9 +69,6 @@ namespace VirtualSmartCardReader
         public event EventHandler CardRemoved;
 
         public bool IsCardPresent { get { lock (_lock) return _cardPath != null; } }
-
-        /// <summary>The raw APDU exchanges since this reader started.</summary>
-        public IReadOnlyList<ApduRecord> Exchanges { get { lock (_lock) return _exchanges.ToList(); } }
 
         /// <summary>Looks at the folder now; the timer calls this too. Raises CardRemoved/CardInserted on change.</summary>
         public void Refresh()
@@ -272,7 +268,7 @@ namespace VirtualSmartCardReader
 
         /// <summary>
         /// Sends a raw command APDU and returns the response APDU (data + SW1 SW2). Every exchange is
-        /// recorded, in <see cref="Exchanges"/> and in the card file. Answers: SELECT 9000; VERIFY
+        /// recorded in the card file. Answers: SELECT 9000; VERIFY
         /// (INS 20, PIN in ASCII, FF padding ignored) 9000 / 63Cn / 6983, without data the tries
         /// left; CHANGE REFERENCE DATA (INS 24; P1 01: new PIN, P1 00: old PIN then new PIN) sets
         /// the PIN; GET CHALLENGE (INS 84) random bytes; SET STATUS 80 F0 80 0F marks the card
@@ -282,7 +278,6 @@ namespace VirtualSmartCardReader
         {
             var response = Answer(card, command ?? new byte[0]);
             var record = new ApduRecord { Command = Hex(command), Response = Hex(response) };
-            _exchanges.Add(record);
             card.Apdus.Add(record);
             return Tuple.Create(response, true);
         });
@@ -301,6 +296,9 @@ namespace VirtualSmartCardReader
                     var status = Verify(card, PinText(data));
                     return status.Verified ? Sw(0x9000) : status.TriesLeft == 0 ? Sw(0x6983) : Sw(0x63C0 | status.TriesLeft);
                 case 0x24:
+                    // A new value alone (P1 01) only while the card is blank or its PIN is verified.
+                    if (p1 == 0x01 && card.IsPersonalized && !_pinVerified)
+                        return Sw(0x6982);
                     var text = PinText(data);
                     if (p1 == 0x00)
                     {
