@@ -222,7 +222,7 @@ namespace Stubs.Server
                 var identity = Identity(context);
                 if (identity == null)
                     return Error(ErrorCodes.NoClientCertificate, 401);
-                var body = await ReadBody(context);
+                var body = await SignerService.ReadBody(context);
                 // A new user needs a birth date; the profile must be CopyUziPassToPass (2).
                 if (!TryDate(body?["birthDate"], out var birthDate) || Int(body?["registrationProfile"]) != 2)
                     return Error(ErrorCodes.InvalidRequest, 400);
@@ -242,7 +242,7 @@ namespace Stubs.Server
                 var identity = Identity(context);
                 if (identity == null)
                     return Error(ErrorCodes.NoClientCertificate, 401);
-                var body = await ReadBody(context);
+                var body = await SignerService.ReadBody(context);
                 if (!Guid.TryParse(SignerService.Text(body?["userId"]), out var userId) || Int(body?["profile"]) != 5)
                     return Error(ErrorCodes.InvalidRequest, 400);
                 lock (store.Lock)
@@ -263,7 +263,7 @@ namespace Stubs.Server
                 var identity = Identity(context);
                 if (identity == null)
                     return Error(ErrorCodes.NoClientCertificate, 401);
-                var body = await ReadBody(context);
+                var body = await SignerService.ReadBody(context);
                 lock (store.Lock)
                 {
                     var nonce = SignerService.Text(body?["nonce"]);
@@ -278,7 +278,7 @@ namespace Stubs.Server
 
             group.MapPost("/devices/preregistrations", async (HttpContext context) =>
             {
-                var body = await ReadBody(context);
+                var body = await SignerService.ReadBody(context);
                 var uzi = SignerService.Text(body?["uziNumber"]);
                 if (string.IsNullOrEmpty(uzi) || !TryDate(body?["birthDate"], out var birthDate))
                     return Error(ErrorCodes.InvalidRequest, 400);
@@ -316,18 +316,6 @@ namespace Stubs.Server
         }
 
         private static IResult Json(int statusCode, object value) => Results.Json(value, JsonOptions, statusCode: statusCode);
-
-        private static async Task<JsonNode> ReadBody(HttpContext context)
-        {
-            try
-            {
-                return await JsonNode.ParseAsync(context.Request.Body);
-            }
-            catch (JsonException)
-            {
-                return null;
-            }
-        }
 
         private static int? Int(JsonNode node)
         {

@@ -463,7 +463,7 @@ namespace Stubs.Server
 
         internal static string Text(JsonNode node) => node is JsonValue value && value.TryGetValue<string>(out var text) ? text : null;
 
-        private static async Task<JsonNode> ReadBody(HttpContext context)
+        internal static async Task<JsonNode> ReadBody(HttpContext context)
         {
             try
             {

@@ -12,7 +12,6 @@ namespace Stubs.Server
     {
         public string Uzi { get; set; }
         public string Ura { get; set; }
-        public string RoleCode { get; set; }
         public string FirstName { get; set; }
         public string LastName { get; set; }
         public string CommonName { get; set; }
@@ -62,7 +61,7 @@ namespace Stubs.Server
                 if (uziParts.Length != 7)
                     continue;
 
-                identity = new UziIdentity { Uzi = uziParts[2], Ura = uziParts[4], RoleCode = uziParts[5] };
+                identity = new UziIdentity { Uzi = uziParts[2], Ura = uziParts[4] };
             }
 
             if (identity == null)

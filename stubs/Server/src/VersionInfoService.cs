@@ -48,15 +48,7 @@ namespace Stubs.Server
 
             app.MapPut("/system-rest/v1/info/app-version", async (HttpContext context) =>
             {
-                JsonNode body;
-                try
-                {
-                    body = await JsonNode.ParseAsync(context.Request.Body);
-                }
-                catch (System.Text.Json.JsonException)
-                {
-                    body = null;
-                }
+                var body = await SignerService.ReadBody(context);
                 var version = SignerService.Text(body?["version"]);
                 var link = SignerService.Text(body?["link"]);
                 if (!VersionInfoStore.IsVersion(version))
