@@ -256,7 +256,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.CidServer
             }
             catch (HttpRequestException ex)
             {
-                _logger.LogError("Failed to register certificate with uzi: ${message}", ex.Message);
+                _logger.LogError("Failed to complete device preregistration: ${message}", ex.Message);
                 throw new ConnectionException();
             }
         }
@@ -335,7 +335,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.CidServer
             }
             catch (HttpRequestException ex)
             {
-                _logger.LogError("Failed to retrieve current user: ${message}", ex.Message);
+                _logger.LogError("Failed to retrieve current user registrations: ${message}", ex.Message);
                 throw new ConnectionException();
             }
         }

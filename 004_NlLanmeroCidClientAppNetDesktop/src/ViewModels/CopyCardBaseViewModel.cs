@@ -614,7 +614,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
     {
       Microsoft.Extensions.Logging.LoggerExtensions.LogError((ILogger) this._logger, "OnContinueCopyFailed: ErrorCode: [[{ArgsError}]], Error: {Error}", new object[2]
       {
-        (object) args.Error,
+        (object) args.Code,
         (object) args.Error
       });
       this.HideBusyIndicator();
@@ -743,7 +743,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
     {
       Microsoft.Extensions.Logging.LoggerExtensions.LogError((ILogger) this._logger, "OnStartPersonalisationFailed: ErrorCode: [[{ArgsError}]], Error: {Error}", new object[2]
       {
-        (object) args.Error,
+        (object) args.Code,
         (object) args.Error
       });
       this._postIssuanceController.EndTransactionAsync();

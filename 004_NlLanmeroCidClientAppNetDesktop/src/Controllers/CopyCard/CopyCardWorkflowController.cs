@@ -107,12 +107,12 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers.CopyCard
             }
             catch(HttpRequestException ex)
             {
-                _logger.LogError("Failed to start copy | {Exception}: {Message}", ex, ex.Message);
+                _logger.LogError("Failed to continue copy | {Exception}: {Message}", ex, ex.Message);
                 throw new ConnectionException();
             }
             catch(ArgumentException ex)
             {
-                _logger.LogError("Failed to start copy | {Exception}: {Message}", ex, ex.Message);
+                _logger.LogError("Failed to continue copy | {Exception}: {Message}", ex, ex.Message);
                 throw new BlueXWorkflowException();
             }
         }
@@ -140,12 +140,12 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers.CopyCard
             }
             catch(HttpRequestException ex)
             {
-                _logger.LogError("Failed to start copy | {Exception}: {Message}", ex, ex.Message);
+                _logger.LogError("Failed to generate | {Exception}: {Message}", ex, ex.Message);
                 throw new ConnectionException();
             }
             catch(ArgumentException ex)
             {
-                _logger.LogError("Failed to start copy | {Exception}: {Message}", ex, ex.Message);
+                _logger.LogError("Failed to generate | {Exception}: {Message}", ex, ex.Message);
                 throw new BlueXWorkflowException();
             }
         }
@@ -172,12 +172,12 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers.CopyCard
             }
             catch(HttpRequestException ex)
             {
-                _logger.LogError("Failed to start copy | {Exception}: {Message}", ex, ex.Message);
+                _logger.LogError("Failed to start personalisation | {Exception}: {Message}", ex, ex.Message);
                 throw new ConnectionException();
             }
             catch(ArgumentException ex)
             {
-                _logger.LogError("Failed to start copy | {Exception}: {Message}", ex, ex.Message);
+                _logger.LogError("Failed to start personalisation | {Exception}: {Message}", ex, ex.Message);
                 throw new BlueXWorkflowException();
             }
         }
