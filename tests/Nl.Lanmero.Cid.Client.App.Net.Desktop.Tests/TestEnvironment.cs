@@ -23,8 +23,22 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Tests
             // keeps App.config in force, as on Windows.
             System.Web.Util.HttpEncoder.Current = new System.Web.Util.HttpEncoder();
             Directory.CreateDirectory(Home);
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) => DeleteHome();
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => DeleteHome();
             System.Environment.SetEnvironmentVariable("HOME", Home);
             System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+        }
+
+        private static void DeleteHome()
+        {
+            try
+            {
+                Directory.Delete(Home, true);
+            }
+            catch (IOException)
+            {
+                // Already gone, or a file still open: the temporary folder is left behind.
+            }
         }
 
         public static string AppDataFolder => Path.Combine(
