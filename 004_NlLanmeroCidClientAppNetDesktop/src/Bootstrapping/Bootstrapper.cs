@@ -286,8 +286,7 @@ public class Bootstrapper : BootstrapperBase, IBootstrapper, IDisposable
         _ = builder.RegisterInstance(_transactionManager);
         _ = builder.RegisterInstance(_desktopDiagnoseInformation);
         _ = builder.RegisterInstance(_applicationArgumentsHandler);
-        // Autofac refuses a null instance, so without a provider nothing is registered.
-        if (_winscardProvider != null) _ = builder.RegisterInstance(_winscardProvider);
+        _ = builder.RegisterInstance(_winscardProvider);
         _ = builder.RegisterInstance(_loggerFactory).As<ILoggerFactory>();
 
         // SingleInstance means one object per built container. Rebuilding the container in
