@@ -32,10 +32,10 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.CopyCard.Tests
         private readonly IInstanceManager _sdk;
         private readonly IContainer _container;
 
-        public CopyCardApp(string environmentCode = "NL2")
+        public CopyCardApp()
         {
             Directory.CreateDirectory(Folder);
-            Model.CopyCardData.EnvironmentCode = environmentCode;
+            Model.CopyCardData.EnvironmentCode = "NL2";
             var loggerFactory = Logging.GetLoggerFactory(Path.Combine(Folder, "Application.log"));
 
             var configuration = new SdkConfiguration(Sdk.LogLevel.Debug, Sdk.LogTarget.File, Folder, "sdk_", Folder)
@@ -166,6 +166,14 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.CopyCard.Tests
         {
             _container.Dispose();
             _sdk.Dispose();
+            try
+            {
+                Directory.Delete(Folder, true);
+            }
+            catch (IOException)
+            {
+                // A log file still open; the temp folder is cleaned later.
+            }
         }
     }
 }
