@@ -56,8 +56,8 @@
 //                        "certificateSubject":"<subject of the certificate it verified with>"|null,
 //                        "error":"<why not verified>"|null}]}
 //        Each signature is checked (RSA PKCS#1 v1.5 over the hash, or ECDSA) against the signer's
-//        certificates; it must verify with one whose key usage has DigitalSignature, or
-//        NonRepudiation for a non-repudiation request.
+//        certificates; it must verify with one whose key usage has the usage the request asked
+//        for: DigitalSignature, or DataEncipherment for a non-repudiation request.
 //   POST {url}/v1/webapp/sessions/{sessionId}/close
 //        -> {"sessionId","status"}: Open -> Closed (TransactionCancelled for unsigned transactions,
 //           then SessionClosed); Pending/Retrieved -> OpenCancelled (SessionOpenCancelled)
@@ -396,7 +396,7 @@ namespace Stubs.Server
             }
 
             var hashName = transaction.HashAlgorithm == "sha-1" ? HashAlgorithmName.SHA1 : HashAlgorithmName.SHA256;
-            var requiredUsage = transaction.NonRepudiation ? X509KeyUsageFlags.NonRepudiation : X509KeyUsageFlags.DigitalSignature;
+            var requiredUsage = transaction.NonRepudiation ? X509KeyUsageFlags.DataEncipherment : X509KeyUsageFlags.DigitalSignature;
             transaction.Results.Clear();
             foreach (var request in transaction.Requests)
             {
