@@ -135,7 +135,7 @@ public class Bootstrapper : BootstrapperBase, IBootstrapper, IDisposable
     /// </summary>
     private void OnApplicationArgumentsReceived(object sender, ArgumentsReceivedEventArguments arguments)
     {
-        _logger.LogInformation(arguments.Args.ToString());
+        _logger.LogInformation(string.Join(" ", arguments.Args));
 
         var arguments2 = arguments.Args;
 

@@ -37,8 +37,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Model
             set
             {
                 _nonceInformation = value;
-                // Raises the change for the name "_nonceInformation", not the property name.
-                NotifyOfPropertyChange(() => _nonceInformation);
+                NotifyOfPropertyChange(() => NonceInformation);
                 // A null nonce keeps the previous ApplicationName instead of clearing it.
                 if (value != null)
                     ApplicationName = value.ApplicationName;

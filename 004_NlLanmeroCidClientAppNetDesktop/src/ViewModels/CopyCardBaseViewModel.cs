@@ -507,7 +507,9 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
             this._proof = new ProofOfOwnership(base64EncodedCertificate, args.IssuedAt, args.UniqueId, ura, uzi, roleCode);
             byte[] inputBytes = this._proof.GetSigningInputBytes();
             // The signing handlers are attached before SignData is called, so a result that
-            // arrives straight away is not lost. They are attached each time a proof is started.
+            // arrives straight away is not lost. An earlier proof's attachment is removed first.
+            this._desktopSigningController.DataSigned -= new DataSigned(this.OnDataSigned);
+            this._desktopSigningController.DataSigningFailed -= new DataSigningFailed(this.OnDataSigningFailed);
             this._desktopSigningController.DataSigned += new DataSigned(this.OnDataSigned);
             this._desktopSigningController.DataSigningFailed += new DataSigningFailed(this.OnDataSigningFailed);
             // SignData returns the transaction id that OnDataSigned later compares against. Until

@@ -384,8 +384,8 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
             if (sessionToAccept != null)
             {
                 _currentSession = sessionToAccept;
-                // Each activation adds a handler to the session; activating the same session again
-                // adds another, so its property changes then trigger ActivateItem several times.
+                // Removed first, so activating the same session again does not add a second handler.
+                _currentSession.PropertyChanged -= _currentSession_PropertyChanged;
                 _currentSession.PropertyChanged += _currentSession_PropertyChanged;
 
                 // A new session screen is created on every call, unlike the other screens.
