@@ -22,7 +22,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
         internal DiagnoseProvider(Configuration configuration, Dictionary<string, Environment> environments, ResponseServices responseServices, ILogger logger)
         {
             _configuration = configuration;
-            _environments = environments ?? new Dictionary<string, Environment>();
+            _environments = environments;
             _responseServices = responseServices;
             _logger = logger;
         }
@@ -39,7 +39,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
                     { "ApplicationName", _configuration.ApplicationName },
                     { "ServerUri", _configuration.ServerUri },
                     { "Environment", EnvironmentOf(_configuration.ServerUri) },
-                    { "ClientCertificate", _configuration.ClientCertificate?.Subject },
+                    { "ClientCertificate", _configuration.ClientCertificate.Subject },
                 };
                 try
                 {
@@ -77,7 +77,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
         private string EnvironmentOf(string url)
         {
             return _environments.Values.FirstOrDefault(environment =>
-                string.Equals(environment.Url?.TrimEnd('/'), url?.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))?.Code;
+                string.Equals(environment.Url.TrimEnd('/'), url.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))?.Code;
         }
     }
 }

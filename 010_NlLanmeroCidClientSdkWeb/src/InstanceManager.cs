@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using Nl.Lanmero.Cid.Client.Sdk.Core;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Logging;
 
@@ -53,12 +52,11 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
     internal sealed class ClientInstance : IInstanceManager, IClientInstanceManager
     {
         private readonly ResponseServices _responseServices;
-        private bool _disposed;
 
         internal ClientInstance(Configuration configuration, Dictionary<string, Environment> environments, string name)
         {
             Name = name;
-            var logger = new FileLogger(configuration.LogLevel, LogTarget.File, configuration.LogPath ?? Path.GetTempPath(), configuration.LogFilePrefix ?? string.Empty);
+            var logger = new FileLogger(configuration.LogLevel, LogTarget.File, configuration.LogPath, configuration.LogFilePrefix);
             var invocationService = new InvocationService(logger);
             _responseServices = new ResponseServices(configuration, environments, logger);
             SessionClient = new SessionClient(_responseServices, invocationService, logger);
@@ -85,9 +83,6 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
         /// </summary>
         public void Dispose()
         {
-            if (_disposed)
-                return;
-            _disposed = true;
             InstanceManager.Remove(this);
             _responseServices.Dispose();
         }

@@ -21,12 +21,11 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
         private readonly ILogger _logger;
         private readonly Dictionary<string, ResponseServiceProxy> _proxies = new Dictionary<string, ResponseServiceProxy>(StringComparer.OrdinalIgnoreCase);
         private readonly ConcurrentDictionary<Guid, ResponseServiceProxy> _sessions = new ConcurrentDictionary<Guid, ResponseServiceProxy>();
-        private bool _disposed;
 
         internal ResponseServices(Configuration configuration, Dictionary<string, Environment> environments, ILogger logger)
         {
             _configuration = configuration;
-            _environments = environments ?? new Dictionary<string, Environment>();
+            _environments = environments;
             _logger = logger;
         }
 
@@ -41,7 +40,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
         /// </summary>
         internal ResponseServiceProxy ForEnvironment(string environmentCode)
         {
-            if (environmentCode == null || !_environments.TryGetValue(environmentCode, out var environment))
+            if (!_environments.TryGetValue(environmentCode, out var environment))
                 throw new InvocationException($"Unknown environment '{environmentCode}'.");
             if (environment.Protocol != Protocol.Rest)
                 throw new InvocationException($"Environment '{environmentCode}' uses protocol {environment.Protocol}; this client speaks {Protocol.Rest}.");
@@ -52,8 +51,6 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
         {
             lock (_proxies)
             {
-                if (_disposed)
-                    throw new ObjectDisposedException(nameof(ResponseServices));
                 if (!_proxies.TryGetValue(url, out var proxy))
                 {
                     proxy = new ResponseServiceProxy(url, TlsClientCertificate(), _logger, _configuration.ApplicationName);
@@ -84,21 +81,20 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
         private X509Certificate2 TlsClientCertificate()
         {
             var certificate = _configuration.ClientCertificate;
-            if (_configuration.EnableCsp && certificate != null)
+            if (_configuration.EnableCsp)
             {
                 var bound = CspBinding.Certificate;
                 if (bound != null && bound.Thumbprint == certificate.Thumbprint)
                     return bound;
                 _logger.LogError($"No card key bound for client certificate {certificate.Subject}.");
             }
-            return certificate != null && certificate.HasPrivateKey ? certificate : null;
+            return certificate.HasPrivateKey ? certificate : null;
         }
 
         public void Dispose()
         {
             lock (_proxies)
             {
-                _disposed = true;
                 foreach (var proxy in _proxies.Values)
                     proxy.Dispose();
             }

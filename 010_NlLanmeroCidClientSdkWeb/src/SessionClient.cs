@@ -59,8 +59,8 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
                 return;
             }
 
-            var certificates = secureElement?.Certificates.Select(certificate => new Core.Types.Certificate(certificate.RawValue, certificate.KeyUsage)).ToList();
-            var proxySecureElement = new Core.Types.SecureElement(secureElement?.MetaData, certificates, null);
+            var certificates = secureElement.Certificates.Select(certificate => new Core.Types.Certificate(certificate.RawValue, certificate.KeyUsage)).ToList();
+            var proxySecureElement = new Core.Types.SecureElement(secureElement.MetaData, certificates, null);
             var invocationId = Guid.NewGuid();
             _invocationService.Execute(new ClientCommand(Guid.Empty, invocationId, command =>
                 proxy.RetrieveNonceInformation(command.InvocationId, nonce, proxySecureElement)), proxy);

@@ -21,7 +21,6 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers
         private readonly Mutex _mutex;
         private readonly object _lock = new object();
         private NamedPipeServerStream _server;
-        private Thread _listener;
         private bool _disposed;
 
         public event ArgumentsReceivedEventHandler ArgumentsReceived;
@@ -63,16 +62,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers
 
         public void ListenForArgumentsFromSuccessiveInstances()
         {
-            lock (_lock)
-            {
-                if (_listener != null || _disposed)
-                {
-                    return;
-                }
-
-                _listener = new Thread(Listen) { IsBackground = true, Name = "ProcessController" };
-                _listener.Start();
-            }
+            new Thread(Listen) { IsBackground = true, Name = "ProcessController" }.Start();
         }
 
         private void Listen()

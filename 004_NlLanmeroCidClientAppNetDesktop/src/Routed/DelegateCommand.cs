@@ -21,7 +21,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Routed
 
         public DelegateCommand(Action<T> execute, Predicate<T> canExecute)
         {
-            _execute = execute ?? throw new ArgumentNullException(nameof(execute));
+            _execute = execute;
             _canExecute = canExecute;
         }
 

@@ -55,8 +55,6 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web.Rest
         }
         #endregion Constructors
 
-        public string RestUrl => _restUrl;
-
         public event NonceInformationRetrievedEventHandler NonceInformationRetrieved;
 
         public event TransactionSubmittedEventHandler TransactionSubmitted;
@@ -77,9 +75,9 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web.Rest
         {
             var body = new
             {
-                certificates = secureElement?.Certificates.Select(certificate => certificate.RawValue).ToArray() ?? new string[0]
+                certificates = secureElement.Certificates.Select(certificate => certificate.RawValue).ToArray()
             };
-            var response = Post($"{_restUrl}/v1/nonces/{Uri.EscapeDataString(nonce ?? string.Empty)}", body, out var responseContent);
+            var response = Post($"{_restUrl}/v1/nonces/{Uri.EscapeDataString(nonce)}", body, out var responseContent);
             if (!response.IsSuccessStatusCode)
             {
                 _logger.LogError($"RetrieveNonceInformation ({invocationId}|{nonce}) Response: {response.StatusCode}, ResponseContent: {responseContent}");
@@ -141,7 +139,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web.Rest
             var transactionResponse = JsonSerializer.Deserialize<TransactionResponse>(responseContent, _jsonSerializerOptions);
             if (transactionResponse.Status == "InvalidSignature")
             {
-                var errors = (transactionResponse.Results ?? new List<SignResultResponse>()).Where(result => !result.Verified).Select(result => result.SignDataRequestId + ": " + result.Error);
+                var errors = transactionResponse.Results.Where(result => !result.Verified).Select(result => result.SignDataRequestId + ": " + result.Error);
                 _logger.LogError($"SubmitSignedBag ({sessionId}|{transactionId}) InvalidSignature: {string.Join("; ", errors)}");
                 TransactionCancelled?.Invoke(this, new Types.TransactionCancelledEventArgs(sessionId, invocationId, transactionId, Types.TransactionCancelledReason.SignatureInvalid));
             }
@@ -308,8 +306,6 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web.Rest
 
         public void Dispose()
         {
-            if (_disposed.IsCancellationRequested)
-                return;
             _disposed.Cancel();
             _restClient.Dispose();
         }

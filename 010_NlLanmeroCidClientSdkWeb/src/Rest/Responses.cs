@@ -17,7 +17,6 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web.Rest
 
     internal class TransactionResponse
     {
-        public Guid TransactionId { get; set; }
         public string Status { get; set; }
         public List<SignResultResponse> Results { get; set; }
     }
@@ -31,8 +30,6 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web.Rest
 
     internal class StatusResponse
     {
-        public string Status { get; set; }
-        public string Host { get; set; }
         public DateTime Instant { get; set; }
         public string ClientCertificate { get; set; }
     }
@@ -44,7 +41,6 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web.Rest
     {
         public long Sequence { get; set; }
         public string Type { get; set; }
-        public DateTime Instant { get; set; }
         public JsonElement Data { get; set; }
     }
 

@@ -2,7 +2,6 @@
 // Caliburn.Micro.Platform, not served by the registry). Only the members the app's Bootstrapper
 // uses: the constructor, Initialize, OnStartup and DisplayRootViewForAsync<T>.
 using System;
-using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
 
@@ -14,7 +13,6 @@ namespace Caliburn.Micro
     public abstract class BootstrapperBase
     {
         private readonly bool _useApplication;
-        private bool _isInitialized;
 
         /// <param name="useApplication">True hooks Application.Current's Startup event, which calls OnStartup.</param>
         protected BootstrapperBase(bool useApplication = true)
@@ -24,19 +22,13 @@ namespace Caliburn.Micro
 
         /// <summary>
         /// Sets the WPF platform provider (UI-thread dispatch, view closing) and hooks the application
-        /// start. Runs once.
+        /// start.
         /// </summary>
         public void Initialize()
         {
-            if (_isInitialized)
-            {
-                return;
-            }
-
-            _isInitialized = true;
             PlatformProvider.Current = new XamlPlatformProvider();
 
-            if (_useApplication && Application.Current != null)
+            if (_useApplication)
             {
                 Application.Current.Startup += (sender, e) => OnStartup(sender, e);
             }
@@ -49,15 +41,9 @@ namespace Caliburn.Micro
         /// <summary>
         /// Creates the view model, finds its view and shows it in a window.
         /// </summary>
-        protected Task DisplayRootViewForAsync<TViewModel>(IDictionary<string, object> settings = null)
+        protected Task DisplayRootViewForAsync<TViewModel>()
         {
-            return DisplayRootViewForAsync(typeof(TViewModel), settings);
-        }
-
-        protected Task DisplayRootViewForAsync(Type viewModelType, IDictionary<string, object> settings = null)
-        {
-            var viewModel = Activator.CreateInstance(viewModelType);
-            return new WindowManager().ShowWindowAsync(viewModel, null, settings);
+            return new WindowManager().ShowWindowAsync(Activator.CreateInstance(typeof(TViewModel)));
         }
     }
 }

@@ -17,18 +17,13 @@ namespace Caliburn.Micro
         /// <summary>
         /// Creates the view for a model by name, or a text saying that none was found.
         /// </summary>
-        public static UIElement LocateForModel(object model, object context = null)
+        public static UIElement LocateForModel(object model)
         {
             var modelType = model.GetType();
             var viewTypeName = modelType.FullName.Replace(".ViewModels.", ".Views.");
             if (viewTypeName.EndsWith("ViewModel"))
             {
                 viewTypeName = viewTypeName.Substring(0, viewTypeName.Length - "Model".Length);
-            }
-
-            if (context != null)
-            {
-                viewTypeName = viewTypeName.Substring(0, viewTypeName.Length - "View".Length) + "." + context;
             }
 
             var viewType = modelType.Assembly.GetTypes().FirstOrDefault(type => type.FullName == viewTypeName);
@@ -43,14 +38,14 @@ namespace Caliburn.Micro
         /// <summary>
         /// Makes the model the view's DataContext and tells a view-aware model about its view.
         /// </summary>
-        public static void Bind(object model, DependencyObject view, object context = null)
+        public static void Bind(object model, DependencyObject view)
         {
             if (view is FrameworkElement element)
             {
                 element.DataContext = model;
             }
 
-            (model as IViewAware)?.AttachView(view, context);
+            (model as IViewAware)?.AttachView(view);
         }
     }
 

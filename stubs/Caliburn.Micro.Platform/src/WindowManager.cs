@@ -16,21 +16,21 @@ namespace Caliburn.Micro
         /// </summary>
         public virtual async Task<bool?> ShowDialogAsync(object rootModel, object context = null, IDictionary<string, object> settings = null)
         {
-            var window = await CreateWindowAsync(rootModel, true, context, settings);
+            var window = await CreateWindowAsync(rootModel, true, settings);
             return window.ShowDialog();
         }
 
-        public virtual async Task ShowWindowAsync(object rootModel, object context = null, IDictionary<string, object> settings = null)
+        public virtual async Task ShowWindowAsync(object rootModel)
         {
-            var window = await CreateWindowAsync(rootModel, false, context, settings);
+            var window = await CreateWindowAsync(rootModel, false, null);
             window.Show();
         }
 
-        protected virtual async Task<Window> CreateWindowAsync(object rootModel, bool isDialog, object context, IDictionary<string, object> settings)
+        protected virtual async Task<Window> CreateWindowAsync(object rootModel, bool isDialog, IDictionary<string, object> settings)
         {
-            var view = ViewLocator.LocateForModel(rootModel, context);
+            var view = ViewLocator.LocateForModel(rootModel);
             var window = view as Window ?? new Window { Content = view, SizeToContent = SizeToContent.WidthAndHeight };
-            ViewLocator.Bind(rootModel, window, context);
+            ViewLocator.Bind(rootModel, window);
 
             if (rootModel is IHaveDisplayName && BindingOperations.GetBindingBase(window, Window.TitleProperty) == null)
             {
