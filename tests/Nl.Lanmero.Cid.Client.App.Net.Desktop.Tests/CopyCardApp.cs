@@ -1,71 +1,36 @@
 using System;
-using System.IO;
 using System.Net.Http;
 using System.Reflection;
 using System.Security;
 using System.Threading.Tasks;
 using Autofac;
-using Autofac.Extras.CommonServiceLocator;
 using CommonServiceLocator;
-using Microsoft.Extensions.Logging;
-using Nl.Lanmero.Cid.Client.App.Net.Desktop.Bootstrapping;
 using Nl.Lanmero.Cid.Client.App.Net.Desktop.CidServer;
 using Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers;
 using Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers.CopyCard;
 using Nl.Lanmero.Cid.Client.App.Net.Desktop.Model;
-using Nl.Lanmero.Cid.Client.Sdk;
-using Nl.Lanmero.Cid.Client.Sdk.Desktop;
 using VirtualSmartCardReader;
-using SdkConfiguration = Nl.Lanmero.Cid.Client.Sdk.Desktop.Configuration;
 
-namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.CopyCard.Tests
+namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Tests
 {
     /// <summary>
-    /// The app in copy-card mode: the SDK instance and the container joined as
-    /// Bootstrapping/Bootstrapper.BuildContainer joins them, on a reader folder of its own and with
-    /// the test CA trusted instead of the production roots.
+    /// The app in copy-card mode: DesktopApp with an empty reader and the copy-card controllers and
+    /// clients registered as Bootstrapping/Bootstrapper.BuildContainer registers them.
     /// </summary>
     internal sealed class CopyCardApp : IDisposable
     {
-        public readonly string Folder = Path.Combine(Path.GetTempPath(), "copycard-tests", Guid.NewGuid().ToString("N"));
-        public readonly IModelContainer Model = new ModelContainer();
-        private readonly IInstanceManager _sdk;
-        private readonly IContainer _container;
-
-        public CopyCardApp()
+        private readonly DesktopApp _app = new DesktopApp(false, builder =>
         {
-            Directory.CreateDirectory(Folder);
-            Model.CopyCardData.EnvironmentCode = "NL2";
-            var loggerFactory = Logging.GetLoggerFactory(Path.Combine(Folder, "Application.log"));
-
-            var configuration = new SdkConfiguration(Sdk.LogLevel.Debug, Sdk.LogTarget.File, Folder, "sdk_", Folder)
-            {
-                EnableCsp = true,
-                SignatureValidationOptions = { ValidateCertificates = true, ValidateSignatures = true }
-            };
-            configuration.TrustedCertificates.Add(TestCards.GetCertificateAuthority());
-            InstanceManager.Initialize(configuration, null);
-            _sdk = InstanceManager.Instance();
-
-            var builder = new ContainerBuilder();
-            builder.RegisterInstance(Model);
-            builder.RegisterInstance(_sdk.SecureElementStore);
-            builder.RegisterInstance(_sdk.SessionManager);
-            builder.RegisterInstance(_sdk.TransactionManager);
-            builder.RegisterInstance(_sdk.DiagnoseProvider);
-            builder.RegisterInstance(((IInternalInstanceManager)_sdk).WinscardProvider);
-            builder.RegisterInstance(loggerFactory).As<ILoggerFactory>();
-            builder.RegisterType<SecureElementController>().As<ISecureElementController>().SingleInstance();
-            builder.RegisterType<AuthenticationController>().As<IAuthenticationController>().SingleInstance();
-            builder.RegisterType<DiagnoseController>().As<IDiagnoseController>().SingleInstance();
             builder.RegisterType<VersionInfoController>().As<IVersionInfoController>().SingleInstance();
             builder.RegisterType<CopyCardWorkflowController>().As<ICopyCardWorkflowController>().SingleInstance();
             builder.RegisterType<PostIssuanceController>().As<IPostIssuanceController>().SingleInstance();
             builder.RegisterType<DesktopSigningController>().SingleInstance();
             builder.RegisterType<DirectoryClient>().SingleInstance();
-            _container = builder.Build();
-            var locator = new AutofacServiceLocator(_container);
-            ServiceLocator.SetLocatorProvider(() => locator);
+        });
+
+        public CopyCardApp()
+        {
+            Model.CopyCardData.EnvironmentCode = "NL2";
 
             // Created up front, as CopyCardBaseViewModel's constructor and its PIN view do.
             Get<ISecureElementController>();
@@ -85,6 +50,10 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.CopyCard.Tests
             Workflow.StartPersonalisationFailed += (sender, args) => Outcome = args;
         }
 
+        public IModelContainer Model => _app.Model;
+
+        private string Folder => _app.ReaderFolder;
+
         /// <summary>The event the last workflow step raised.</summary>
         public EventArgs Outcome { get; private set; }
 
@@ -97,10 +66,10 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.CopyCard.Tests
         public T Get<T>() => ServiceLocator.Current.GetInstance<T>();
 
         /// <summary>Inserts a new UZI card with a UZI number of its own, as the one test card of this run.</summary>
-        public string InsertUziCard(out string uziNumber, string pin = "1234")
+        public string InsertUziCard()
         {
-            uziNumber = new Random().Next(100000000, 999999999).ToString();
-            return TestCards.Insert(TestCards.CreateUziCard(pin, uziNumber), Folder, "uzi");
+            var uziNumber = new Random().Next(100000000, 999999999).ToString();
+            return TestCards.Insert(TestCards.CreateUziCard(uziNumber: uziNumber), Folder, "uzi");
         }
 
         /// <summary>Inserts a new blank card and waits until the app has seen it.</summary>
@@ -116,13 +85,13 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.CopyCard.Tests
         /// <summary>
         /// The PIN login of EnterPinViewModel: the directory client is ready once it returns.
         /// </summary>
-        public async Task LoginAsync(string pin = "1234")
+        public async Task LoginAsync()
         {
             var ready = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             DirectoryClient.DirectoryClientReady += sender => ready.TrySetResult(true);
             Authentication.AuthenticationFailed += (sender, args) => ready.TrySetResult(false);
             var secure = new SecureString();
-            foreach (var c in pin)
+            foreach (var c in "1234")
                 secure.AppendChar(c);
             Authentication.Authenticate(secure);
             if (!await Within(ready.Task))
@@ -162,18 +131,6 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.CopyCard.Tests
             await task;
         }
 
-        public void Dispose()
-        {
-            _container.Dispose();
-            _sdk.Dispose();
-            try
-            {
-                Directory.Delete(Folder, true);
-            }
-            catch (IOException)
-            {
-                // A log file still open; the temp folder is cleaned later.
-            }
-        }
+        public void Dispose() => _app.Dispose();
     }
 }

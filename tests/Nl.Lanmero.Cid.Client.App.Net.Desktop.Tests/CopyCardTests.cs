@@ -11,14 +11,12 @@ using Nl.Lanmero.Cid.Client.Sdk.Options;
 using VirtualSmartCardReader;
 using Xunit;
 
-// One SDK instance and one service locator at a time, as in the app.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
-namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.CopyCard.Tests
+namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Tests
 {
     /// <summary>
-    /// Needs the stand-in servers: run stubs/start-servers.sh first.
+    /// Copy-card mode and the version check. Needs the stand-in servers: run stubs/start-servers.sh first.
     /// </summary>
+    [Collection("App")]
     public class CopyCardTests
     {
         private static readonly DateTime BirthDate = new DateTime(1980, 3, 7);
@@ -28,7 +26,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.CopyCard.Tests
         {
             using (var app = new CopyCardApp())
             {
-                app.InsertUziCard(out _);
+                app.InsertUziCard();
                 await app.LoginAsync();
 
                 // No user yet: CopyCardBaseViewModel asks for the birth date and registers with it.
@@ -54,7 +52,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.CopyCard.Tests
         {
             using (var app = new CopyCardApp())
             {
-                var uziCard = app.InsertUziCard(out _);
+                var uziCard = app.InsertUziCard();
                 await app.LoginAsync();
                 var user = await app.DirectoryClient.RegisterUserWithUzi(BirthDate);
 

@@ -44,12 +44,14 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Tests
         public static string AppDataFolder => Path.Combine(
             System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "ZORG-ID");
 
-        public static void UseContainer(Action<ContainerBuilder> register)
+        public static IContainer UseContainer(Action<ContainerBuilder> register)
         {
             var builder = new ContainerBuilder();
             register(builder);
-            var locator = new AutofacServiceLocator(builder.Build());
+            var container = builder.Build();
+            var locator = new AutofacServiceLocator(container);
             ServiceLocator.SetLocatorProvider(() => locator);
+            return container;
         }
     }
 

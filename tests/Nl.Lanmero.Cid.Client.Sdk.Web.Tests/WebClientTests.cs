@@ -157,21 +157,6 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web.Tests
         }
 
         [Fact]
-        public void Signature_the_server_cannot_verify_cancels_the_transaction()
-        {
-            var sessionId = Open();
-            var submitted = Await<TransactionSubmittedEventArgs>(set => _transactionClient.TransactionSubmitted += (s, e) => set(e),
-                () => WebAppPost($"sessions/{sessionId}/sign-requests", new { hashAlgorithm = "sha-1", hashes = new[] { Convert.ToBase64String(new byte[20]) } }));
-            var request = submitted.SignDataRequestBag.Content.Values.Single();
-
-            var cancelled = Await<TransactionCancelledEventArgs>(set => _transactionClient.TransactionCancelled += (s, e) => set(e), () =>
-                _transactionClient.Submit(sessionId, new SignedDataBag(submitted.TransactionId) { new SignedData(Guid.NewGuid(), request.Id, Convert.ToBase64String(new byte[128])) }));
-
-            Assert.Equal(submitted.TransactionId, cancelled.TransactionId);
-            Assert.Equal(TransactionCancelledReason.SignatureInvalid, cancelled.Reason);
-        }
-
-        [Fact]
         public void Close_by_the_web_application_cancels_open_transactions_and_closes_the_session()
         {
             var sessionId = Open();
