@@ -41,24 +41,16 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
                     { "Environment", EnvironmentOf(_configuration.ServerUri) },
                     { "ClientCertificate", _configuration.ClientCertificate.Subject },
                 };
-                try
+                var status = _responseServices.ForUrl(_configuration.ServerUri).RetrieveStatus(StatusTimeout, out var error);
+                information["ServerReachable"] = status != null;
+                if (status != null)
                 {
-                    var status = _responseServices.ForUrl(_configuration.ServerUri).RetrieveStatus(StatusTimeout, out var error);
-                    information["ServerReachable"] = status != null;
-                    if (status != null)
-                    {
-                        information["ServerInstant"] = status.Instant;
-                        information["ServerClientCertificate"] = status.ClientCertificate;
-                    }
-                    else
-                    {
-                        information["Error"] = error;
-                    }
+                    information["ServerInstant"] = status.Instant;
+                    information["ServerClientCertificate"] = status.ClientCertificate;
                 }
-                catch (Exception ex)
+                else
                 {
-                    information["ServerReachable"] = false;
-                    information["Error"] = ex.Message;
+                    information["Error"] = error;
                 }
                 try
                 {
