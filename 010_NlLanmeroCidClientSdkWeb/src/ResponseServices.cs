@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using Nl.Lanmero.Cid.Client.Sdk.Core;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Logging;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Provider;
 using Nl.Lanmero.Cid.Client.Sdk.Options;
 using Nl.Lanmero.Cid.Client.Sdk.Web.Rest;
+using Nl.Lanmero.Cid.Sdk.Web.Gateway;
 
 namespace Nl.Lanmero.Cid.Client.Sdk.Web
 {
@@ -19,8 +21,8 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
         private readonly Configuration _configuration;
         private readonly Dictionary<string, Environment> _environments;
         private readonly ILogger _logger;
-        private readonly Dictionary<string, ResponseServiceProxy> _proxies = new Dictionary<string, ResponseServiceProxy>(StringComparer.OrdinalIgnoreCase);
-        private readonly ConcurrentDictionary<Guid, ResponseServiceProxy> _sessions = new ConcurrentDictionary<Guid, ResponseServiceProxy>();
+        private readonly Dictionary<string, IServerConnection> _proxies = new Dictionary<string, IServerConnection>(StringComparer.OrdinalIgnoreCase);
+        private readonly ConcurrentDictionary<Guid, IServerConnection> _sessions = new ConcurrentDictionary<Guid, IServerConnection>();
 
         internal ResponseServices(Configuration configuration, Dictionary<string, Environment> environments, ILogger logger)
         {
@@ -32,28 +34,34 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
         /// <summary>
         /// Raised for each new connection, before it is used.
         /// </summary>
-        internal event Action<ResponseServiceProxy> Created;
+        internal event Action<IServerConnection> Created;
 
         /// <summary>
-        /// The connection to the environment of this code. Only REST environments are served by
-        /// this client.
+        /// The connection to the environment of this code.
         /// </summary>
-        internal ResponseServiceProxy ForEnvironment(string environmentCode)
+        internal IServerConnection ForEnvironment(string environmentCode)
         {
             if (!_environments.TryGetValue(environmentCode, out var environment))
                 throw new InvocationException($"Unknown environment '{environmentCode}'.");
-            if (environment.Protocol != Protocol.Rest)
-                throw new InvocationException($"Environment '{environmentCode}' uses protocol {environment.Protocol}; this client speaks {Protocol.Rest}.");
             return ForUrl(environment.Url);
         }
 
-        internal ResponseServiceProxy ForUrl(string url)
+        /// <summary>
+        /// The URL of a Protocol.Web environment is reached through the SignalR gateway, any other
+        /// over REST.
+        /// </summary>
+        internal IServerConnection ForUrl(string url)
         {
             lock (_proxies)
             {
                 if (!_proxies.TryGetValue(url, out var proxy))
                 {
-                    proxy = new ResponseServiceProxy(url, TlsClientCertificate(), _logger, _configuration.ApplicationName);
+                    var certificate = TlsClientCertificate();
+                    if (_environments.Values.Any(environment => environment.Protocol == Protocol.Web &&
+                        string.Equals(environment.Url.TrimEnd('/'), url.TrimEnd('/'), StringComparison.OrdinalIgnoreCase)))
+                        proxy = new GatewayServiceProxy(url, () => new WebRequestMessageHandler(certificate), _logger);
+                    else
+                        proxy = new ResponseServiceProxy(url, certificate, _logger, _configuration.ApplicationName);
                     // Registered first, so the session is known before anyone hears of it.
                     proxy.NonceInformationRetrieved += (sender, eventArgs) => _sessions[eventArgs.NonceInformation.SessionId] = proxy;
                     Created?.Invoke(proxy);
@@ -66,7 +74,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
         /// <summary>
         /// The connection a session was retrieved on.
         /// </summary>
-        internal ResponseServiceProxy ForSession(Guid sessionId)
+        internal IServerConnection ForSession(Guid sessionId)
         {
             if (!_sessions.TryGetValue(sessionId, out var proxy))
                 throw new InvocationException($"Unknown session {sessionId}.");

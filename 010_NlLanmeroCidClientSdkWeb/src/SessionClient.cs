@@ -3,7 +3,6 @@ using System.Linq;
 using Nl.Lanmero.Cid.Client.Sdk.Core;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Conversion;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Logging;
-using Nl.Lanmero.Cid.Client.Sdk.Web.Rest;
 
 namespace Nl.Lanmero.Cid.Client.Sdk.Web
 {
@@ -26,7 +25,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
             _responseServices.Created += InitializeEvents;
         }
 
-        private void InitializeEvents(ResponseServiceProxy proxy)
+        private void InitializeEvents(IServerConnection proxy)
         {
             proxy.NonceInformationRetrieved += (sender, eventArgs) =>
                 Raise(nameof(NonceInformationRetrieved), () => NonceInformationRetrieved?.Invoke(this, eventArgs));
@@ -48,7 +47,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
         /// </summary>
         public void RetrieveNonceInformation(string nonce, string environmentCode, SecureElement secureElement)
         {
-            ResponseServiceProxy proxy;
+            IServerConnection proxy;
             try
             {
                 proxy = _responseServices.ForEnvironment(environmentCode);

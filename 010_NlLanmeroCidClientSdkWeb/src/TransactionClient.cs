@@ -2,7 +2,6 @@ using System;
 using Nl.Lanmero.Cid.Client.Sdk.Core;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Conversion;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Logging;
-using Nl.Lanmero.Cid.Client.Sdk.Web.Rest;
 
 namespace Nl.Lanmero.Cid.Client.Sdk.Web
 {
@@ -24,7 +23,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
             _responseServices.Created += InitializeEvents;
         }
 
-        private void InitializeEvents(ResponseServiceProxy proxy)
+        private void InitializeEvents(IServerConnection proxy)
         {
             proxy.TransactionSubmitted += (sender, eventArgs) => Raise(TransactionSubmitted, eventArgs);
             proxy.TransactionCancelled += (sender, eventArgs) =>

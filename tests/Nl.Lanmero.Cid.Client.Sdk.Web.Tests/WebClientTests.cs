@@ -67,6 +67,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web.Tests
         internal static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
         private const string ServerUri = "https://localhost/signer-rest";
         private const string Url = "https://signer-three.example/signer-rest";
+        private const string GatewayUrl = "https://signer-one.example/application";
 
         private readonly LoggedInCard _card;
         private readonly IInstanceManager _instance;
@@ -77,20 +78,13 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web.Tests
         public WebClientTests(LoggedInCard card)
         {
             _card = card;
-            var certificate = new X509Certificate2(Convert.FromBase64String(card.SecureElement.AuthenticationCertificate.RawValue));
-            var configuration = new Configuration(ServerUri, certificate, "Nl.Lanmero.Cid.Client.App.Net.Desktop")
-            {
-                LogLevel = LogLevel.Debug,
-                LogPath = card.Folder,
-                LogFilePrefix = "ZORG-ID_SDK_Client_",
-                EnableCsp = true
-            };
             var environments = new Dictionary<string, Environment>
             {
                 { "ZD0", new Environment { Code = "ZD0", Protocol = Protocol.Rest, Url = ServerUri } },
                 { "ZD5", new Environment { Code = "ZD5", Protocol = Protocol.Rest, Url = Url } },
+                { "ZD1", new Environment { Code = "ZD1", Protocol = Protocol.Web, Url = GatewayUrl } },
             };
-            InstanceManager.InitializeClient(configuration, environments, "DefaultInstance");
+            InstanceManager.InitializeClient(NewConfiguration(ServerUri), environments, "DefaultInstance");
             _instance = InstanceManager.Instance("DefaultInstance");
             _sessionClient = ((IClientInstanceManager)_instance).SessionClient;
             _transactionClient = ((IClientInstanceManager)_instance).TransactionClient;
@@ -134,26 +128,30 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web.Tests
         public void Sign_request_is_signed_on_the_card_and_verified_by_the_server()
         {
             var sessionId = Open();
-            var hash = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("te ondertekenen"));
-            var transactionManager = _card.DesktopInstance.TransactionManager;
-            // As SessionController: sign with the card session, return under the server's ids.
-            TransactionSubmittedEventArgs submitted = null;
-            _transactionClient.TransactionSubmitted += (s, e) =>
-            {
-                submitted = e;
-                transactionManager.Sign(_card.SessionId, e.SignDataRequestBag);
-            };
-            transactionManager.TransactionActionFinished += (s, e) =>
-                _transactionClient.Submit(sessionId, new SignedDataBag(e.SignedDataBag.Values.ToDictionary(signedData => signedData.Id), submitted.TransactionId));
 
-            var transactionId = (Guid)WebAppPost($"sessions/{sessionId}/sign-requests", new { hashAlgorithm = "sha-256", hashes = new[] { Convert.ToBase64String(hash) } })["transactionId"];
-            var transaction = Poll("transactions/" + transactionId, t => (string)t["status"] != "Submitted");
+            var transaction = SignOnTheCard(sessionId, out var submitted);
 
             Assert.Equal(sessionId, submitted.SessionId);
             Assert.Equal(CertificateKeyUsageFilter.DigitalSignature, submitted.SignDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter);
             Assert.Equal("Verified", (string)transaction["status"]);
             Assert.Equal(new X509Certificate2(Convert.FromBase64String(_card.SecureElement.AuthenticationCertificate.RawValue)).Subject,
                 (string)transaction["results"][0]["certificateSubject"]);
+        }
+
+        [Fact]
+        public void Session_on_a_web_environment_goes_through_the_gateway_from_login_request_to_verified_signature()
+        {
+            var request = WebAppPost("login-requests", new { applicationName = "Huisartsenpost Web", trusted = true });
+
+            var information = Retrieve((string)request["nonce"], "ZD1");
+            Assert.Equal((Guid)request["sessionId"], information.SessionId);
+            Assert.Equal("Huisartsenpost Web", information.ApplicationName);
+            _sessionClient.Accept(information.SessionId);
+            Poll("sessions/" + information.SessionId, s => (string)s["status"] == "Open");
+            var transaction = SignOnTheCard(information.SessionId, out var submitted);
+
+            Assert.Equal(information.SessionId, submitted.SessionId);
+            Assert.Equal("Verified", (string)transaction["status"]);
         }
 
         [Fact]
@@ -175,11 +173,19 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web.Tests
             Assert.Equal(TransactionCancelledReason.SessionClosed, cancelled.Task.Result.Reason);
         }
 
-        [Fact]
-        public void Diagnose_reports_the_configured_server_reachable_with_the_card_certificate()
+        [Theory]
+        [InlineData(ServerUri, Protocol.Rest)]
+        [InlineData("https://localhost/application", Protocol.Web)]
+        public void Diagnose_reports_the_configured_server_reachable_with_the_card_certificate(string serverUri, Protocol protocol)
         {
-            var information = Await<DiagnoseInformationRetrievedEventArgs>(set => _instance.DiagnoseProvider.DiagnoseInformationRetrieved += (s, e) => set(e),
-                () => _instance.DiagnoseProvider.RequestDiagnoseInformation()).DiagnoseInformation;
+            var environments = new Dictionary<string, Environment> { { "ZD0", new Environment { Code = "ZD0", Protocol = protocol, Url = serverUri } } };
+            InstanceManager.InitializeClient(NewConfiguration(serverUri), environments, "DiagnoseInstance");
+            var instance = InstanceManager.Instance("DiagnoseInstance");
+
+            // Through the gateway the status read starts with a ping echoed by the hub.
+            var information = Await<DiagnoseInformationRetrievedEventArgs>(set => instance.DiagnoseProvider.DiagnoseInformationRetrieved += (s, e) => set(e),
+                () => instance.DiagnoseProvider.RequestDiagnoseInformation()).DiagnoseInformation;
+            instance.Dispose();
 
             Assert.Equal(true, information["ServerReachable"]);
             Assert.Equal("ZD0", information["Environment"]);
@@ -189,12 +195,24 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web.Tests
         }
 
         #region Helpers
+        private Configuration NewConfiguration(string serverUri)
+        {
+            var certificate = new X509Certificate2(Convert.FromBase64String(_card.SecureElement.AuthenticationCertificate.RawValue));
+            return new Configuration(serverUri, certificate, "Nl.Lanmero.Cid.Client.App.Net.Desktop")
+            {
+                LogLevel = LogLevel.Debug,
+                LogPath = _card.Folder,
+                LogFilePrefix = "ZORG-ID_SDK_Client_",
+                EnableCsp = true
+            };
+        }
+
         private string NewLoginRequest() => (string)WebAppPost("login-requests", new { applicationName = "Test", trusted = false })["nonce"];
 
-        private NonceInformation Retrieve(string nonce)
+        private NonceInformation Retrieve(string nonce, string environmentCode = "ZD5")
         {
             return Await<NonceInformationRetrievedEventArgs>(set => _sessionClient.NonceInformationRetrieved += (s, e) => set(e),
-                () => _sessionClient.RetrieveNonceInformation(nonce, "ZD5", _card.SecureElement)).NonceInformation;
+                () => _sessionClient.RetrieveNonceInformation(nonce, environmentCode, _card.SecureElement)).NonceInformation;
         }
 
         private Guid Open()
@@ -203,6 +221,32 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web.Tests
             _sessionClient.Accept(sessionId);
             Poll("sessions/" + sessionId, s => (string)s["status"] == "Open");
             return sessionId;
+        }
+
+        /// <summary>
+        /// As SessionController: the web application asks for a signature, the card session signs
+        /// it and it goes back under the server's ids. Returns the transaction once checked.
+        /// </summary>
+        private JsonNode SignOnTheCard(Guid sessionId, out TransactionSubmittedEventArgs submitted)
+        {
+            var hash = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("te ondertekenen"));
+            var transactionManager = _card.DesktopInstance.TransactionManager;
+            TransactionSubmittedEventArgs submittedBag = null;
+            _transactionClient.TransactionSubmitted += (s, e) =>
+            {
+                submittedBag = e;
+                transactionManager.Sign(_card.SessionId, e.SignDataRequestBag);
+            };
+            EventHandler<TransactionFinishedEventArgs> finished = (s, e) =>
+                _transactionClient.Submit(sessionId, new SignedDataBag(e.SignedDataBag.Values.ToDictionary(signedData => signedData.Id), submittedBag.TransactionId));
+            // The card session outlives this test's client: its handler goes with the test.
+            transactionManager.TransactionActionFinished += finished;
+
+            var transactionId = (Guid)WebAppPost($"sessions/{sessionId}/sign-requests", new { hashAlgorithm = "sha-256", hashes = new[] { Convert.ToBase64String(hash) } })["transactionId"];
+            var transaction = Poll("transactions/" + transactionId, t => (string)t["status"] != "Submitted");
+            transactionManager.TransactionActionFinished -= finished;
+            submitted = submittedBag;
+            return transaction;
         }
 
         /// <summary>Subscribes, acts and waits for the first event.</summary>

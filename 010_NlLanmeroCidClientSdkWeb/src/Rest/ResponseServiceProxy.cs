@@ -22,7 +22,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web.Rest
     /// listened to on its event route (long polling) until it is closed or cancelled; the events
     /// are dispatched as this proxy's events.
     /// </summary>
-    internal class ResponseServiceProxy : IResponseService, IExecutionInfo, IDisposable
+    internal class ResponseServiceProxy : IServerConnection
     {
         /// <summary>
         /// How long the server may hold an event request open.
@@ -146,9 +146,6 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web.Rest
         }
         #endregion
 
-        /// <summary>
-        /// The server's status, as the diagnose provider shows it; null when it cannot be reached.
-        /// </summary>
         public StatusResponse RetrieveStatus(TimeSpan timeout, out string error)
         {
             error = null;

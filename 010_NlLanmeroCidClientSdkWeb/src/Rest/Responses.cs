@@ -28,12 +28,6 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web.Rest
         public string Error { get; set; }
     }
 
-    internal class StatusResponse
-    {
-        public DateTime Instant { get; set; }
-        public string ClientCertificate { get; set; }
-    }
-
     /// <summary>
     /// One event of a session; Data is read into the type that Type names.
     /// </summary>

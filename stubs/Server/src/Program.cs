@@ -1,6 +1,7 @@
 // Stand-in for the servers that the app and the SDK reach over the network: the directory, the
-// copy-card relay, the reader service websocket, the version info service and the signer REST
-// service. One ASP.NET Core program, HTTPS on 127.0.0.1:443 (settings below), state in memory.
+// copy-card relay, the reader service websocket, the version info service, the signer REST
+// service and the web gateway (SignalR 2, GatewayHub.cs). One ASP.NET Core program, HTTPS on
+// 127.0.0.1:443 (settings below), state in memory.
 // stubs/start-servers.sh makes the certificates, maps the host names and starts it.
 //
 // Settings (configuration keys; as environment variables write "__" for ":"):
@@ -73,6 +74,7 @@ namespace Stubs.Server
             ReaderService.Map(app);
             VersionInfoService.Map(app);
             SignerService.Map(app);
+            GatewayHub.Map(app);
 
             app.Run();
         }

@@ -1,6 +1,7 @@
 // Stand-in for the signer REST server of the Protocol.Rest environments
 // (https://signer-*.example/signer-rest, and ServerUri for ZD0): what the desktop app's web SDK
-// client calls as the signer, plus what a web application does (a test or a run plays it).
+// client calls as the signer, plus what a web application does (a test or a run plays it) for
+// the sessions of both protocols (the Protocol.Web signer calls are in GatewayHub.cs).
 // State in memory, shared by every host name. JSON is camelCase (System.Text.Json web defaults;
 // names are read case-insensitively), GUIDs in D format, enum values as their names.
 //
@@ -134,73 +135,15 @@ namespace Stubs.Server
 
         private static void MapSigner(RouteGroupBuilder api, SignerStore store)
         {
-            api.MapGet("/status", (HttpContext context) => Results.Json(new
-            {
-                status = "ok",
-                host = context.Request.Host.Host,
-                instant = DateTime.UtcNow,
-                clientCertificate = context.Connection.ClientCertificate?.Subject
-            }));
+            api.MapGet("/status", (HttpContext context) => Results.Json(Status(context)));
 
             api.MapPost("/nonces/{nonce}", async (HttpContext context, string nonce) =>
-            {
-                var body = await ReadBody(context);
-                var certificates = new List<X509Certificate2>();
-                if (body?["certificates"] is JsonArray array)
-                {
-                    foreach (var item in array)
-                    {
-                        try
-                        {
-                            certificates.Add(X509CertificateLoader.LoadCertificate(Convert.FromBase64String(Text(item) ?? string.Empty)));
-                        }
-                        catch (Exception e) when (e is FormatException || e is CryptographicException)
-                        {
-                            return Error(400, "certificates must be base64 DER certificates: " + e.Message);
-                        }
-                    }
-                }
-                lock (store.Lock)
-                {
-                    if (!store.ByNonce.TryGetValue(nonce, out var session))
-                        return Error(404, "unknown nonce");
-                    if (session.Status != "Pending" && session.Status != "Retrieved")
-                        return Error(409, "session is " + session.Status);
-                    store.AddCertificate(session, context.Connection.ClientCertificate);
-                    certificates.ForEach(c => store.AddCertificate(session, c));
-                    session.Status = "Retrieved";
-                    return Results.Json(new { sessionId = session.Id, applicationName = session.ApplicationName, trusted = session.Trusted });
-                }
-            });
+                Reply(RetrieveNonce(store, nonce, (await ReadBody(context))?["certificates"], context.Connection.ClientCertificate)));
 
             api.MapPost("/sessions/{sessionId:guid}/accept", (HttpContext context, Guid sessionId) =>
-            {
-                lock (store.Lock)
-                {
-                    if (!store.Sessions.TryGetValue(sessionId, out var session))
-                        return Error(404, "unknown session");
-                    if (session.Status != "Retrieved")
-                        return Error(409, "session is " + session.Status);
-                    store.AddCertificate(session, context.Connection.ClientCertificate);
-                    session.Status = "Open";
-                    return Results.Json(new { sessionId, status = session.Status });
-                }
-            });
+                Reply(Accept(store, sessionId, context.Connection.ClientCertificate)));
 
-            api.MapPost("/sessions/{sessionId:guid}/cancel", (Guid sessionId) =>
-            {
-                lock (store.Lock)
-                {
-                    if (!store.Sessions.TryGetValue(sessionId, out var session))
-                        return Error(404, "unknown session");
-                    if (session.Status != "Pending" && session.Status != "Retrieved")
-                        return Error(409, "session is " + session.Status);
-                    session.Status = "OpenCancelled";
-                    store.ByNonce.Remove(session.Nonce);
-                    store.AddEvent(session, "SessionOpenCancelled", new { sessionId, reason = "SignerCancelled" });
-                    return Results.Json(new { sessionId, status = session.Status });
-                }
-            });
+            api.MapPost("/sessions/{sessionId:guid}/cancel", (Guid sessionId) => Reply(Cancel(store, sessionId)));
 
             api.MapGet("/sessions/{sessionId:guid}/events", async (HttpContext context, Guid sessionId) =>
             {
@@ -226,23 +169,100 @@ namespace Stubs.Server
             });
 
             api.MapPost("/sessions/{sessionId:guid}/transactions/{transactionId:guid}", async (HttpContext context, Guid sessionId, Guid transactionId) =>
-            {
-                var body = await ReadBody(context);
-                if (body?["signedData"] is not JsonArray signedData)
-                    return Error(400, "signedData array is required");
-                lock (store.Lock)
-                {
-                    if (!store.Sessions.TryGetValue(sessionId, out var session)
-                        || !store.Transactions.TryGetValue(transactionId, out var transaction) || transaction.SessionId != sessionId)
-                        return Error(404, "unknown session or transaction");
-                    if (session.Status != "Open" || transaction.Status != "Submitted")
-                        return Error(409, $"session is {session.Status}, transaction is {transaction.Status}");
-                    store.AddCertificate(session, context.Connection.ClientCertificate);
-                    Verify(transaction, signedData, session.SignerCertificates);
-                    return Results.Json(View(transaction));
-                }
-            });
+                Reply(Submit(store, sessionId, transactionId, (await ReadBody(context))?["signedData"], context.Connection.ClientCertificate)));
         }
+
+        #region Signer calls
+        // Shared by the REST routes above and the gateway hub (GatewayHub.cs): each gives the
+        // status code and the answer, or the error text.
+
+        internal static object Status(HttpContext context) => new
+        {
+            status = "ok",
+            host = context.Request.Host.Host,
+            instant = DateTime.UtcNow,
+            clientCertificate = context.Connection.ClientCertificate?.Subject
+        };
+
+        internal static (int Status, object Body) RetrieveNonce(SignerStore store, string nonce, JsonNode certificatesNode, X509Certificate2 clientCertificate)
+        {
+            var certificates = new List<X509Certificate2>();
+            if (certificatesNode is JsonArray array)
+            {
+                foreach (var item in array)
+                {
+                    try
+                    {
+                        certificates.Add(X509CertificateLoader.LoadCertificate(Convert.FromBase64String(Text(item) ?? string.Empty)));
+                    }
+                    catch (Exception e) when (e is FormatException || e is CryptographicException)
+                    {
+                        return (400, "certificates must be base64 DER certificates: " + e.Message);
+                    }
+                }
+            }
+            lock (store.Lock)
+            {
+                if (!store.ByNonce.TryGetValue(nonce ?? string.Empty, out var session))
+                    return (404, "unknown nonce");
+                if (session.Status != "Pending" && session.Status != "Retrieved")
+                    return (409, "session is " + session.Status);
+                store.AddCertificate(session, clientCertificate);
+                certificates.ForEach(c => store.AddCertificate(session, c));
+                session.Status = "Retrieved";
+                return (200, new { sessionId = session.Id, applicationName = session.ApplicationName, trusted = session.Trusted });
+            }
+        }
+
+        internal static (int Status, object Body) Accept(SignerStore store, Guid sessionId, X509Certificate2 clientCertificate)
+        {
+            lock (store.Lock)
+            {
+                if (!store.Sessions.TryGetValue(sessionId, out var session))
+                    return (404, "unknown session");
+                if (session.Status != "Retrieved")
+                    return (409, "session is " + session.Status);
+                store.AddCertificate(session, clientCertificate);
+                session.Status = "Open";
+                return (200, new { sessionId, status = session.Status });
+            }
+        }
+
+        internal static (int Status, object Body) Cancel(SignerStore store, Guid sessionId)
+        {
+            lock (store.Lock)
+            {
+                if (!store.Sessions.TryGetValue(sessionId, out var session))
+                    return (404, "unknown session");
+                if (session.Status != "Pending" && session.Status != "Retrieved")
+                    return (409, "session is " + session.Status);
+                session.Status = "OpenCancelled";
+                store.ByNonce.Remove(session.Nonce);
+                store.AddEvent(session, "SessionOpenCancelled", new { sessionId, reason = "SignerCancelled" });
+                return (200, new { sessionId, status = session.Status });
+            }
+        }
+
+        internal static (int Status, object Body) Submit(SignerStore store, Guid sessionId, Guid transactionId, JsonNode signedDataNode, X509Certificate2 clientCertificate)
+        {
+            if (signedDataNode is not JsonArray signedData)
+                return (400, "signedData array is required");
+            lock (store.Lock)
+            {
+                if (!store.Sessions.TryGetValue(sessionId, out var session)
+                    || !store.Transactions.TryGetValue(transactionId, out var transaction) || transaction.SessionId != sessionId)
+                    return (404, "unknown session or transaction");
+                if (session.Status != "Open" || transaction.Status != "Submitted")
+                    return (409, $"session is {session.Status}, transaction is {transaction.Status}");
+                store.AddCertificate(session, clientCertificate);
+                Verify(transaction, signedData, session.SignerCertificates);
+                return (200, View(transaction));
+            }
+        }
+
+        private static IResult Reply((int Status, object Body) answer) =>
+            answer.Status == 200 ? Results.Json(answer.Body) : Error(answer.Status, (string)answer.Body);
+        #endregion
 
         private static void MapWebApplication(RouteGroupBuilder webapp, SignerStore store)
         {
