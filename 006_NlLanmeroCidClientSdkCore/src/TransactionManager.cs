@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Algorithms;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Commands;
@@ -13,21 +16,24 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
     /// <summary>
     /// Signs bags on the proxy of the session. A token profile bag is first hashed by its
     /// assembler and afterwards assembled into signed tokens; the finished event carries the
-    /// warnings of the certificate that signed.
+    /// warnings of the certificate that signed. With signature validation on, a signature that
+    /// does not verify with that certificate cancels the bag as SignatureInvalid.
     /// </summary>
     internal sealed class TransactionManager : ITransactionManager, IExecutionInfo
     {
         private readonly InvocationService _invocationService;
         private readonly ISessionStore _sessionStore;
         private readonly ILogger _logger;
+        private readonly bool _validateSignatures;
         private readonly Dictionary<string, IAssembler> _assemblers;
         private readonly ConcurrentDictionary<Guid, PendingTransaction> _pendingTransactions = new ConcurrentDictionary<Guid, PendingTransaction>();
 
-        internal TransactionManager(InvocationService invocationService, ISessionStore sessionStore, ILogger logger)
+        internal TransactionManager(InvocationService invocationService, ISessionStore sessionStore, ILogger logger, bool validateSignatures)
         {
             _invocationService = invocationService;
             _sessionStore = sessionStore;
             _logger = logger;
+            _validateSignatures = validateSignatures;
 
             var hashAlgorithms = new Dictionary<string, ITokenHashAlgorithm>
             {
@@ -113,6 +119,12 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             if (!_pendingTransactions.TryRemove(command.TransactionId, out var pending))
                 return;
 
+            if (_validateSignatures && !SignaturesVerify(command.SignedDataBag, pending))
+            {
+                RaiseCancelled(command.TransactionId, TransactionCancelledReason.SignatureInvalid);
+                return;
+            }
+
             var signedDataBag = OutputConverter.ToExternalSignedDataBag(command.SignedDataBag);
             if (pending.Assembler != null)
             {
@@ -137,6 +149,19 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             {
                 _logger.LogError(string.Format("TransactionManager.TransactionActionFinished eventhandler exception. {0}|{1}{2}", command.TransactionId, command.SessionId, ex));
             }
+        }
+
+        /// <summary>
+        /// Verifies as the card signs: RSA PKCS#1 v1.5 over each request's hash (for a token, the
+        /// hash Prepare made).
+        /// </summary>
+        private static bool SignaturesVerify(Types.SignedDataBag signedDataBag, PendingTransaction pending)
+        {
+            var bag = pending.SignDataRequestBag;
+            var hashAlgorithm = bag.HashAlgorithm == HashAlgorithNames.Sha1 ? HashAlgorithmName.SHA1 : HashAlgorithmName.SHA256;
+            var key = new X509Certificate2(Convert.FromBase64String(pending.Certificate.RawValue)).GetRSAPublicKey();
+            return signedDataBag.Content.All(signedData => key.VerifyHash(Convert.FromBase64String(bag.Content[signedData.SignDataRequestId].Data),
+                Convert.FromBase64String(signedData.Data), hashAlgorithm, RSASignaturePadding.Pkcs1));
         }
 
         private void _serviceProxy_TransactionCancelled(object sender, Types.TransactionCancelledEventArgs eventArgs)

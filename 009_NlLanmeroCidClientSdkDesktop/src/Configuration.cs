@@ -6,7 +6,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Desktop
 {
     /// <summary>
     /// Settings of a desktop SDK instance: logging, the card reader, the card key for TLS (CSP) and
-    /// how card certificates are validated.
+    /// how card certificates and signatures are validated.
     /// </summary>
     public class Configuration
     {

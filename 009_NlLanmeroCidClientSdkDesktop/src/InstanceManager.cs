@@ -68,7 +68,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Desktop
             var serviceProxyFactory = new CardServiceProxyFactory(_card, logger);
             var serviceProxy = serviceProxyFactory.Construct();
 
-            var transactionManager = new TransactionManager(invocationService, sessionStore, logger);
+            var transactionManager = new TransactionManager(invocationService, sessionStore, logger, configuration.SignatureValidationOptions.ValidateSignatures);
             transactionManager.InitializeEvents(serviceProxy);
             _sessionManager = clientCertificate == null
                 ? new SessionManager(serviceProxy, invocationService, sessionStore, certificateParser, certificateValidator, serviceProxyFactory, transactionManager, logger)

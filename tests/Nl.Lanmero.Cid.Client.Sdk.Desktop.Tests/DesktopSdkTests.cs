@@ -165,6 +165,27 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Desktop.Tests
         }
 
         [Fact]
+        public void A_signature_that_does_not_verify_cancels_the_transaction()
+        {
+            var instance = Start(uziCardInserted: true);
+            // The card signs with its non-repudiation key under the authentication certificate.
+            var card = VirtualCard.Load(_cardPath);
+            card.Keys[0].Pfx = card.Keys[1].Pfx;
+            card.Save(_cardPath);
+            Login(instance.SessionManager, "1234", out var sessionId);
+            var bag = new SignDataRequestBag { HashAlgorithm = "sha-256" };
+            bag.Add(new SignDataRequest(Guid.NewGuid(), Convert.ToBase64String(new byte[32])));
+
+            var cancelled = Await<TransactionCancelledEventArgs>(set =>
+            {
+                instance.TransactionManager.TransactionActionCancelled += (s, e) => set(e);
+                instance.TransactionManager.Sign(sessionId, bag);
+            });
+
+            Assert.Equal(TransactionCancelledReason.SignatureInvalid, cancelled.Reason);
+        }
+
+        [Fact]
         public void Check_pin_verifies_the_right_pin_and_not_a_wrong_one()
         {
             var sessionManager = Start(uziCardInserted: true).SessionManager;

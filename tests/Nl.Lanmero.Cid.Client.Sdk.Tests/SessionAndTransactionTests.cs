@@ -50,7 +50,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Tests
             var invocationService = new InvocationService(logger);
             var sessionStore = new SessionStore();
             var validator = new CertificateValidator(new[] { ca.Certificate }, new ChainCache(), RevocationValidationType.None, true);
-            _transactionManager = new TransactionManager(invocationService, sessionStore, logger);
+            _transactionManager = new TransactionManager(invocationService, sessionStore, logger, true);
             _transactionManager.InitializeEvents(proxy);
             _sessionManager = new SessionManager(proxy, invocationService, sessionStore, new CertificateParser(), validator, null, _transactionManager, logger);
         }

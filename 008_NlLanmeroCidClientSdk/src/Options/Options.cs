@@ -50,7 +50,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Options
     }
 
     /// <summary>
-    /// Whether an instance validates card certificates and token signatures.
+    /// Whether an instance validates card certificates and the signatures the card makes.
     /// </summary>
     public class SignatureValidationOptions
     {
