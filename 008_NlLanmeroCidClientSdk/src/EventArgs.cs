@@ -141,7 +141,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk
         {
             TransactionId = transactionId;
             SignedDataBag = signedDataBag;
-            CertificateWarnings = certificateWarnings ?? new List<CertificateWarning>();
+            CertificateWarnings = certificateWarnings;
         }
 
         public Guid TransactionId { get; }

@@ -12,9 +12,9 @@ namespace Nl.Lanmero.Cid.Client.Sdk
     {
         internal SecureElement(Dictionary<string, string> metaData, List<Certificate> certificates, List<Attribute> attributes)
         {
-            MetaData = metaData ?? new Dictionary<string, string>();
-            Certificates = certificates ?? new List<Certificate>();
-            Attributes = attributes ?? new List<Attribute>();
+            MetaData = metaData;
+            Certificates = certificates;
+            Attributes = attributes;
         }
 
         public Dictionary<string, string> MetaData { get; }
@@ -87,7 +87,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk
         internal Attribute(string type, Dictionary<string, string> values)
         {
             Type = type;
-            Values = values ?? new Dictionary<string, string>();
+            Values = values;
         }
 
         public string Type { get; }

@@ -99,10 +99,6 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Desktop
                     return HashAlgorithmName.SHA1;
                 case "sha256":
                     return HashAlgorithmName.SHA256;
-                case "sha384":
-                    return HashAlgorithmName.SHA384;
-                case "sha512":
-                    return HashAlgorithmName.SHA512;
                 default:
                     throw new NotSupportedException("Hash algorithm not supported: " + hashAlgorithm);
             }

@@ -11,7 +11,7 @@ using Xunit;
 namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Tests
 {
     /// <summary>
-    /// J4: the session-mode login screen signs in with the card PIN through the desktop SDK.
+    /// The session-mode login screen signs in with the card PIN through the desktop SDK.
     /// </summary>
     [Collection("App")]
     public class AuthenticationTests : IDisposable

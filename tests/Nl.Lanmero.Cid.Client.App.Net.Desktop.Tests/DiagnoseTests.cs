@@ -13,7 +13,7 @@ using Xunit;
 namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Tests
 {
     /// <summary>
-    /// J10: diagnose reads the desktop SDK's and the open web client's information and saves it
+    /// Diagnose reads the desktop SDK's and the open web client's information and saves it
     /// with the logs as a zip.
     /// </summary>
     [Collection("App")]

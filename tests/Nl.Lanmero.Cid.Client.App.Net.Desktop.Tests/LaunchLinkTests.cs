@@ -9,7 +9,7 @@ using Xunit;
 namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Tests
 {
     /// <summary>
-    /// J1: the launch link the operating system hands to the app.
+    /// The launch link the operating system hands to the app.
     /// </summary>
     [Collection("App")]
     public class LaunchLinkTests

@@ -7,7 +7,7 @@ using Xunit;
 namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Tests
 {
     /// <summary>
-    /// J2: one instance per settings Id; a later launch hands its command line to the first.
+    /// One instance per settings Id; a later launch hands its command line to the first.
     /// </summary>
     [Collection("App")]
     public class ProcessControllerTests

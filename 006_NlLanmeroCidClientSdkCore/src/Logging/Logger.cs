@@ -54,20 +54,10 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Logging
         {
             var path = Path.Combine(_logFolder, _logFilePrefix + DateTime.Now.ToString("yyyyMMdd") + ".log");
             var line = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1} {2}{3}", DateTime.Now, level, message, System.Environment.NewLine);
-            // A logger must not break the caller; a line that cannot be written is lost.
-            try
+            lock (_lock)
             {
-                lock (_lock)
-                {
-                    Directory.CreateDirectory(_logFolder);
-                    File.AppendAllText(path, line);
-                }
-            }
-            catch (IOException)
-            {
-            }
-            catch (UnauthorizedAccessException)
-            {
+                Directory.CreateDirectory(_logFolder);
+                File.AppendAllText(path, line);
             }
         }
     }

@@ -14,9 +14,9 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Types
     {
         public SecureElement(Dictionary<string, string> metaData, List<Certificate> certificates, List<Attribute> attributes)
         {
-            MetaData = metaData ?? new Dictionary<string, string>();
-            Certificates = certificates ?? new List<Certificate>();
-            Attributes = attributes ?? new List<Attribute>();
+            MetaData = metaData;
+            Certificates = certificates;
+            Attributes = attributes;
         }
 
         public Dictionary<string, string> MetaData { get; }

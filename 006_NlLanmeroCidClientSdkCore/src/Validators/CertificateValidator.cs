@@ -27,7 +27,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Validators
 
         public CertificateValidator(IEnumerable<X509Certificate2> trustedCertificates, IChainCache chainCache, RevocationValidationType revocationValidationType, bool validateCertificates)
         {
-            _trustedCertificates = trustedCertificates?.ToList() ?? new List<X509Certificate2>();
+            _trustedCertificates = trustedCertificates.ToList();
             ChainCache = chainCache;
             _revocationValidationType = revocationValidationType;
             _validateCertificates = validateCertificates;

@@ -55,7 +55,7 @@
 //            "results":[{"signDataRequestId","verified":bool,"signature":"<base64>",
 //                        "certificateSubject":"<subject of the certificate it verified with>"|null,
 //                        "error":"<why not verified>"|null}]}
-//        Each signature is checked (RSA PKCS#1 v1.5 over the hash, or ECDSA) against the signer's
+//        Each signature is checked (RSA PKCS#1 v1.5 over the hash) against the signer's
 //        certificates; it must verify with one whose key usage has the usage the request asked
 //        for: DigitalSignature, or DataEncipherment for a non-repudiation request.
 //   POST {url}/v1/webapp/sessions/{sessionId}/close
@@ -439,10 +439,7 @@ namespace Stubs.Server
             try
             {
                 using var rsa = certificate.GetRSAPublicKey();
-                if (rsa != null)
-                    return rsa.VerifyHash(hash, signature, hashName, RSASignaturePadding.Pkcs1);
-                using var ecdsa = certificate.GetECDsaPublicKey();
-                return ecdsa != null && ecdsa.VerifyHash(hash, signature);
+                return rsa.VerifyHash(hash, signature, hashName, RSASignaturePadding.Pkcs1);
             }
             catch (CryptographicException)
             {

@@ -81,7 +81,7 @@ namespace VirtualSmartCardReader
             return Extension("2.5.29.17", false, writer.Encode());
         }
 
-        public CertificateBuilder Extension(string oid, bool critical, byte[] value)
+        private CertificateBuilder Extension(string oid, bool critical, byte[] value)
         {
             _extensions.Add(Tuple.Create(oid, critical, value));
             return this;

@@ -14,7 +14,7 @@ namespace VirtualSmartCardReader
         public const string UziPas3Atr = "O9wY/4GR/h/DBgorBgEEAekQBQID0Q==";
         /// <summary>ATR of a new blank card (Constants.AtrBase64.CyroRoSmartcard in the app).</summary>
         public const string BlankCardAtr = "O9wY/4GR/h/DBgorBgEEAekQBQYB1w==";
-        public const string DefaultIssuerName = "TEST UZI-register Medewerker op naam CA G3";
+        private const string DefaultIssuerName = "TEST UZI-register Medewerker op naam CA G3";
 
         /// <summary>Subject alternative name otherName type that carries the UZI fields.</summary>
         private const string UziOtherNameOid = "2.5.5.5";

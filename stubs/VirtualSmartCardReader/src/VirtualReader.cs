@@ -54,12 +54,12 @@ namespace VirtualSmartCardReader
             }
         }
 
-        public VirtualReader(string folder = null, int pollMilliseconds = 200)
+        public VirtualReader(string folder = null)
         {
             Folder = folder ?? DefaultFolder;
             Directory.CreateDirectory(Folder);
             Refresh();
-            _timer = new Timer(_ => Tick(), null, pollMilliseconds, pollMilliseconds);
+            _timer = new Timer(_ => Tick(), null, 200, 200);
         }
 
         public string Name => "Virtual Smart Card Reader 0";
@@ -71,7 +71,7 @@ namespace VirtualSmartCardReader
         public bool IsCardPresent { get { lock (_lock) return _cardPath != null; } }
 
         /// <summary>Looks at the folder now; the timer calls this too. Raises CardRemoved/CardInserted on change.</summary>
-        public void Refresh()
+        private void Refresh()
         {
             // One look at a time, events included, so a removal is never reported before the
             // insertion it follows.
