@@ -70,7 +70,7 @@ namespace VirtualSmartCardReader
 
         public bool IsCardPresent { get { lock (_lock) return _cardPath != null; } }
 
-        /// <summary>Looks at the folder now; the timer calls this too. Raises CardRemoved/CardInserted on change.</summary>
+        /// <summary>Looks at the folder now, as each timer tick does. Raises CardRemoved/CardInserted on change.</summary>
         private void Refresh()
         {
             // One look at a time, events included, so a removal is never reported before the
