@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Logging;
 
@@ -15,14 +14,12 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
         private static readonly TimeSpan StatusTimeout = TimeSpan.FromSeconds(5);
 
         private readonly Configuration _configuration;
-        private readonly Dictionary<string, Environment> _environments;
         private readonly ResponseServices _responseServices;
         private readonly ILogger _logger;
 
-        internal DiagnoseProvider(Configuration configuration, Dictionary<string, Environment> environments, ResponseServices responseServices, ILogger logger)
+        internal DiagnoseProvider(Configuration configuration, ResponseServices responseServices, ILogger logger)
         {
             _configuration = configuration;
-            _environments = environments;
             _responseServices = responseServices;
             _logger = logger;
         }
@@ -38,7 +35,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
                     { "SdkVersion", typeof(DiagnoseProvider).Assembly.GetName().Version.ToString() },
                     { "ApplicationName", _configuration.ApplicationName },
                     { "ServerUri", _configuration.ServerUri },
-                    { "Environment", EnvironmentOf(_configuration.ServerUri) },
+                    { "Environment", _responseServices.EnvironmentOf(_configuration.ServerUri)?.Code },
                     { "ClientCertificate", _configuration.ClientCertificate.Subject },
                 };
                 var status = _responseServices.ForUrl(_configuration.ServerUri).RetrieveStatus(StatusTimeout, out var error);
@@ -61,15 +58,6 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
                     _logger.LogError("DiagnoseProvider.DiagnoseInformationRetrieved eventhandler exception.", ex);
                 }
             });
-        }
-
-        /// <summary>
-        /// The code of the environment with this URL, or null.
-        /// </summary>
-        private string EnvironmentOf(string url)
-        {
-            return _environments.Values.FirstOrDefault(environment =>
-                string.Equals(environment.Url.TrimEnd('/'), url.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))?.Code;
         }
     }
 }

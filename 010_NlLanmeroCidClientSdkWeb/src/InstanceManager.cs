@@ -61,7 +61,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
             _responseServices = new ResponseServices(configuration, environments, logger);
             SessionClient = new SessionClient(_responseServices, invocationService, logger);
             TransactionClient = new TransactionClient(_responseServices, invocationService, logger);
-            DiagnoseProvider = new DiagnoseProvider(configuration, environments, _responseServices, logger);
+            DiagnoseProvider = new DiagnoseProvider(configuration, _responseServices, logger);
         }
 
         internal string Name { get; }

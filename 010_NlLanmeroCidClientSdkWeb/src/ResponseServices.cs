@@ -57,8 +57,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
                 if (!_proxies.TryGetValue(url, out var proxy))
                 {
                     var certificate = TlsClientCertificate();
-                    if (_environments.Values.Any(environment => environment.Protocol == Protocol.Web &&
-                        string.Equals(environment.Url.TrimEnd('/'), url.TrimEnd('/'), StringComparison.OrdinalIgnoreCase)))
+                    if (EnvironmentOf(url)?.Protocol == Protocol.Web)
                         proxy = new GatewayServiceProxy(url, () => new WebRequestMessageHandler(certificate), _logger);
                     else
                         proxy = new ResponseServiceProxy(url, certificate, _logger, _configuration.ApplicationName);
@@ -69,6 +68,15 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
                 }
                 return proxy;
             }
+        }
+
+        /// <summary>
+        /// The environment with this URL, or null.
+        /// </summary>
+        internal Environment EnvironmentOf(string url)
+        {
+            return _environments.Values.FirstOrDefault(environment =>
+                string.Equals(environment.Url.TrimEnd('/'), url.TrimEnd('/'), StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
