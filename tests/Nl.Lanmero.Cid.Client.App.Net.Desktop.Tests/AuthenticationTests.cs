@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Security;
 using System.Threading.Tasks;
 using CommonServiceLocator;
@@ -47,9 +48,14 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Tests
         [Fact]
         public void LoginWithTheCardPinAuthenticates()
         {
+            var announced = new ConcurrentQueue<string>();
+            _app.Model.Authentication.PropertyChanged += (sender, args) => announced.Enqueue(args.PropertyName);
+
             var status = Login(new AuthenticateViewModel(), DesktopApp.Pin);
 
             Assert.Equal(AuthenticationStatus.Authenticated, status);
+            // The sign-in guard reads Status, so it is announced with it.
+            Assert.Contains(nameof(Authentication.CanAuthenticate), announced);
             Assert.Equal(AuthenticationStatus.Authenticated, _app.Model.Authentication.Status);
             Assert.NotEqual(Guid.Empty, _app.Model.Authentication.SessionId);
             Assert.Equal("123456789", _app.Model.Authentication.UziCertificate.Uzi);

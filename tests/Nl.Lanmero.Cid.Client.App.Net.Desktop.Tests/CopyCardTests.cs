@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.Linq;
 using System.Diagnostics;
 using System.Net.Http;
 using System.Text;
@@ -7,6 +9,8 @@ using Nl.Lanmero.Cid.Client.App.Net.Desktop.CidServer;
 using Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers;
 using Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers.CopyCard;
 using Nl.Lanmero.Cid.Client.App.Net.Desktop.Tokens;
+using Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels.CopyCard;
+using Caliburn.Micro;
 using Nl.Lanmero.Cid.Client.Sdk.Options;
 using VirtualSmartCardReader;
 using Xunit;
@@ -77,12 +81,34 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Tests
                 Assert.Equal(transactionId, signature.TransactionId);
                 proof.SetSignature(signature.Signature);
 
+                // A controller made after sign-in signs too, and two proofs signed at once each get
+                // their own result.
+                var late = new DesktopSigningController();
+                var results = new ConcurrentQueue<Guid>();
+                var both = new TaskCompletionSource<bool>();
+                late.DataSigned += (sender, args) => { results.Enqueue(args.TransactionId); if (results.Count == 2) both.TrySetResult(true); };
+                var ids = new[] { late.SignData(new byte[] { 1 }), late.SignData(new byte[] { 2 }) };
+                await CopyCardApp.Within(both.Task);
+                await Task.Delay(500);
+                Assert.Equal(ids.OrderBy(id => id), results.OrderBy(id => id));
+
                 await app.Workflow.ContinueCopyAsync(user.Username, started.SessionId, proof.SerializeCompact());
                 Assert.IsType<ContinueCopySucceededEventArgs>(app.Outcome);
 
                 // The UZI card out, the blank card in, a new PIN.
+                // The new-card screen, shown and left once before: the blank card is reported once.
                 TestCards.Remove(uziCard);
+                var newCardScreen = new InsertCyroRoCardViewModel();
+                var supported = 0;
+                newCardScreen.SupportedCardInserted += sender => supported++;
+                await ((IActivate)newCardScreen).ActivateAsync();
+                await ((IDeactivate)newCardScreen).DeactivateAsync(false);
+                await ((IActivate)newCardScreen).ActivateAsync();
+                var retrieved = new TaskCompletionSource<bool>();
+                app.Get<ISecureElementController>().SecureElementRetrieved += (sender, args) => retrieved.TrySetResult(true);
                 var blankCard = await app.InsertBlankCardAsync();
+                await CopyCardApp.Within(retrieved.Task);
+                Assert.Equal(1, supported);
                 await app.Workflow.GenerateAsync(user.Username, started.SessionId, "abc123");
                 var generated = Assert.IsType<GenerateSucceededEventArgs>(app.Outcome);
                 Assert.False(string.IsNullOrEmpty(generated.Puk));

@@ -160,7 +160,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web.Tests
             var sessionId = Open();
             var submitted = Await<TransactionSubmittedEventArgs>(set => _transactionClient.TransactionSubmitted += (s, e) => set(e),
                 () => WebAppPost($"sessions/{sessionId}/sign-requests", new { hashAlgorithm = "sha-256", nonRepudiation = true, hashes = new[] { Convert.ToBase64String(new byte[32]) } }));
-            Assert.Equal(CertificateKeyUsageFilter.DataEncipherment, submitted.SignDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter);
+            Assert.Equal(CertificateKeyUsageFilter.NonRepudiation, submitted.SignDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter);
             var cancelled = new TaskCompletionSource<TransactionCancelledEventArgs>();
             _transactionClient.TransactionCancelled += (s, e) => cancelled.TrySetResult(e);
 

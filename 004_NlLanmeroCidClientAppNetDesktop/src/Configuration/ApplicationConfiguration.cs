@@ -70,8 +70,8 @@ public static readonly Dictionary<string, PostIssuanceEnvironment> PostIssuanceC
     internal Dictionary<string, Environment> Environments { get; set; }
 
     /// <summary>
-    /// Matching is on host only, ignoring path and protocol. Because ZD3 and ZD5 share a host, as
-    /// do ZD4 and ZD6, the code returned depends on the dictionary's enumeration order.
+    /// Matching is on host and protocol, ignoring the path. ZD3 and ZD5 share a host, as do ZD4
+    /// and ZD6; the protocol ServerUri selects (as for ZD0) tells them apart.
     /// </summary>
     internal string EnvironmentCode
     {
@@ -84,7 +84,7 @@ public static readonly Dictionary<string, PostIssuanceEnvironment> PostIssuanceC
                 string host = new Uri(ServerUri).Host.ToLower().Trim();
                 string check = new Uri(environment.Url).Host.ToLower().Trim();
                 // ZD0 is skipped because its URL is ServerUri itself and would always match.
-                if (host.Equals(check) && environment.Code != "ZD0")
+                if (host.Equals(check) && environment.Protocol == Environments["ZD0"].Protocol && environment.Code != "ZD0")
                 {
                     return environment.Code;
                 }

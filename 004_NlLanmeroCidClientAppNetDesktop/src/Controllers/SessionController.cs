@@ -245,7 +245,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers
                 {
                     // Sessions are always cleared and the SDK instance disposed, whether or not
                     // unsubscribing succeeded, so logout leaves no session behind.
-                    _sessions.Clear();
+                    Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => _sessions.Clear()));
                     _clientInstanceManager?.Dispose();
                 }
             }
@@ -295,9 +295,9 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers
 
         private void _transactionClient_TransactionSubmitted(object sender, TransactionSubmittedEventArgs eventArgs)
         {
-            // Certificates with the DataEncipherment key usage mark non-repudiation requests; they
-            // are parked until the PIN is checked instead of being signed right away.
-            if (eventArgs.SignDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter == Sdk.Options.CertificateKeyUsageFilter.DataEncipherment)
+            // Requests for the NonRepudiation key usage are parked until the PIN is checked
+            // instead of being signed right away.
+            if (eventArgs.SignDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter == Sdk.Options.CertificateKeyUsageFilter.NonRepudiation)
             {
                 if (OpenClientSession(eventArgs.SessionId)?.Status == SessionStatus.Open)
                 {

@@ -109,10 +109,12 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Model
             get => _status;
             set
             {
-                // Not announced: IsBlocked, CanAuthenticate and WarningDisplayText, although all
-                // three read Status or its outcome.
+                // IsBlocked, CanAuthenticate and WarningDisplayText read Status or its outcome.
                 _status = value;
                 NotifyOfPropertyChange(() => Status);
+                NotifyOfPropertyChange(() => IsBlocked);
+                NotifyOfPropertyChange(() => CanAuthenticate);
+                NotifyOfPropertyChange(() => WarningDisplayText);
             }
         }
 

@@ -363,6 +363,10 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       {
         this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
       }
+      catch (TlsException ex)
+      {
+        this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_tls_error, true, this.CyroRoSupportLink);
+      }
     }
 
     /// <summary>
@@ -446,6 +450,10 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       catch (BlueXWorkflowException ex)
       {
         this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
+      }
+      catch (TlsException ex)
+      {
+        this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_tls_error, true, this.CyroRoSupportLink);
       }
     }
 

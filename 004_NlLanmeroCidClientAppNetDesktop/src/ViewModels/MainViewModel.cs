@@ -383,9 +383,11 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
 
             if (sessionToAccept != null)
             {
+                // Removed from the previous session first, so activating a session again, or
+                // another one, does not add a second handler.
+                if (_currentSession != null)
+                    _currentSession.PropertyChanged -= _currentSession_PropertyChanged;
                 _currentSession = sessionToAccept;
-                // Removed first, so activating the same session again does not add a second handler.
-                _currentSession.PropertyChanged -= _currentSession_PropertyChanged;
                 _currentSession.PropertyChanged += _currentSession_PropertyChanged;
 
                 // A new session screen is created on every call, unlike the other screens.

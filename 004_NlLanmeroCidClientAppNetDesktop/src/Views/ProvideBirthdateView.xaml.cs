@@ -128,9 +128,10 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Views
 
         private void OnPreviewTextInput(Object sender, TextCompositionEventArgs args)
         {
-            // Only digit keys get here, so GetNumericValue yields 0 to 9.
+            // Digit keys get here, but with Shift or another layout their text may be no digit:
+            // GetNumericValue then yields -1 and the text is dropped.
             var number = (Int32)Char.GetNumericValue(args.Text[0]);
-            if (CurrentSelection() != Selection.None)
+            if (number >= 0 && CurrentSelection() != Selection.None)
             {
                 // Before the first digit the field is zeroed; later digits shift it left, e.g. day
                 // 1 then 5 gives 1*10+5 = 15.

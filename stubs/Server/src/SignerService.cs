@@ -27,10 +27,8 @@
 //           until one exists or the seconds pass (then []). Types and data:
 //           TransactionSubmitted  {"sessionId","transactionId","signDataRequestBag":{"profile":"hash-1",
 //                                  "hashAlgorithm":"sha-256"|"sha-1",
-//                                  "certificateKeyUsageFilter":"DigitalSignature"|"DataEncipherment",
+//                                  "certificateKeyUsageFilter":"DigitalSignature"|"NonRepudiation",
 //                                  "signDataRequests":[{"id":guid,"data":"<base64 hash>"}]}}
-//                                  (DataEncipherment marks a non-repudiation request, as
-//                                  SessionController reads it)
 //           TransactionCancelled  {"sessionId","transactionId","reason":"SessionClosed"}
 //           SessionClosed         {"sessionId","reason":"ApplicationRequested"}
 //           SessionOpenCancelled  {"sessionId","reason":"ApplicationRequested"|"SignerCancelled"}
@@ -58,7 +56,7 @@
 //                        "error":"<why not verified>"|null}]}
 //        Each signature is checked (RSA PKCS#1 v1.5 over the hash) against the signer's
 //        certificates; it must verify with one whose key usage has the usage the request asked
-//        for: DigitalSignature, or DataEncipherment for a non-repudiation request.
+//        for: DigitalSignature, or NonRepudiation for a non-repudiation request.
 //   POST {url}/v1/webapp/sessions/{sessionId}/close
 //        -> {"sessionId","status"}: Open -> Closed (TransactionCancelled for unsigned transactions,
 //           then SessionClosed); Pending/Retrieved -> OpenCancelled (SessionOpenCancelled)
@@ -356,7 +354,7 @@ namespace Stubs.Server
                         {
                             profile = "hash-1",
                             hashAlgorithm,
-                            certificateKeyUsageFilter = transaction.NonRepudiation ? "DataEncipherment" : "DigitalSignature",
+                            certificateKeyUsageFilter = transaction.NonRepudiation ? "NonRepudiation" : "DigitalSignature",
                             signDataRequests = transaction.Requests.Select(r => new { id = r.Id, data = Convert.ToBase64String(r.Hash) }).ToArray()
                         }
                     });
@@ -416,7 +414,7 @@ namespace Stubs.Server
             }
 
             var hashName = transaction.HashAlgorithm == "sha-1" ? HashAlgorithmName.SHA1 : HashAlgorithmName.SHA256;
-            var requiredUsage = transaction.NonRepudiation ? X509KeyUsageFlags.DataEncipherment : X509KeyUsageFlags.DigitalSignature;
+            var requiredUsage = transaction.NonRepudiation ? X509KeyUsageFlags.NonRepudiation : X509KeyUsageFlags.DigitalSignature;
             transaction.Results.Clear();
             foreach (var request in transaction.Requests)
             {

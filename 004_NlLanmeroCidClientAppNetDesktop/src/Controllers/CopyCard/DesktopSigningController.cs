@@ -62,6 +62,8 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers.CopyCard
             // The subscription is never removed, so the Authentication instance keeps this
             // controller alive.
             _authentication.PropertyChanged += OnAuthenticationPropertyChanged;
+            // A controller created after sign-in takes the manager at once.
+            OnAuthenticationPropertyChanged(this, new PropertyChangedEventArgs("Status"));
         }
 
         /// <summary>
@@ -78,9 +80,11 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers.CopyCard
             signDataRequestBag.Add(signDataRequest);
 
             // The null-forgiving operator assumes Authenticated was seen first; otherwise this
-            // throws NullReferenceException. The handlers are attached before Sign so a quick
+            // throws NullReferenceException. The handlers are attached once, before Sign so a quick
             // completion is still caught.
-            _transactionManager!.TransactionActionFinished += OnTransactionActionFinished;
+            _transactionManager!.TransactionActionFinished -= OnTransactionActionFinished;
+            _transactionManager.TransactionActionCancelled -= OnTransactionActionCancelled;
+            _transactionManager.TransactionActionFinished += OnTransactionActionFinished;
             _transactionManager.TransactionActionCancelled += OnTransactionActionCancelled;
 
             _logger.LogInformation("Initiating signing transaction");
@@ -96,10 +100,13 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers.CopyCard
         {
             _logger.LogInformation("Signing finished successfully");
 
-            // Both handlers are removed on either outcome, so each SignData call receives at most
-            // one result.
-            _transactionManager!.TransactionActionFinished -= OnTransactionActionFinished;
-            _transactionManager!.TransactionActionCancelled -= OnTransactionActionCancelled;
+            // Both handlers are removed on either outcome of the latest transaction, so each
+            // SignData call receives at most one result.
+            if (args.TransactionId == _transactionId)
+            {
+                _transactionManager!.TransactionActionFinished -= OnTransactionActionFinished;
+                _transactionManager!.TransactionActionCancelled -= OnTransactionActionCancelled;
+            }
 
             var certificateWarnings = args.CertificateWarnings;
             // Only the first entry of the signed bag is read, which fits the single request added
@@ -112,8 +119,11 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers.CopyCard
 
         private void OnTransactionActionCancelled(Object? sender, TransactionCancelledEventArgs args)
         {
-            _transactionManager!.TransactionActionFinished -= OnTransactionActionFinished;
-            _transactionManager!.TransactionActionCancelled -= OnTransactionActionCancelled;
+            if (args.TransactionId == _transactionId)
+            {
+                _transactionManager!.TransactionActionFinished -= OnTransactionActionFinished;
+                _transactionManager!.TransactionActionCancelled -= OnTransactionActionCancelled;
+            }
 
             string reason = args.Reason.ToString();
             _logger.LogError("DataSigning failed: {Reason}", reason);

@@ -33,8 +33,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels.CopyCard
         }
 
         /// <summary>
-        /// Subscribes on every activation and never unsubscribes, so each further activation adds
-        /// another handler.
+        /// Subscribes on every activation; OnDeactivateAsync unsubscribes again.
         /// </summary>
         protected override async Task OnActivateAsync(CancellationToken cancellationToken)
         {
@@ -43,6 +42,15 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels.CopyCard
             var secureElementController = ServiceLocator.Current.GetInstance<ISecureElementController>();
             secureElementController.SecureElementRetrieved += OnSecureElementRetrieved;
             secureElementController.SecureElementRemoved += OnSecureElementRemoved;
+        }
+
+        protected override async Task OnDeactivateAsync(bool close, CancellationToken cancellationToken)
+        {
+            var secureElementController = ServiceLocator.Current.GetInstance<ISecureElementController>();
+            secureElementController.SecureElementRetrieved -= OnSecureElementRetrieved;
+            secureElementController.SecureElementRemoved -= OnSecureElementRemoved;
+
+            await base.OnDeactivateAsync(close, cancellationToken);
         }
 
         public string WarningDisplayText
