@@ -13,7 +13,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers
     {
         private readonly IDiagnoseProvider _desktopDiagnoseProvider;
         private readonly Dictionary<string, object> eventDictionary = new Dictionary<string, object>();
-        private AutoResetEvent _waitHandle;
+        private readonly AutoResetEvent _waitHandle = new AutoResetEvent(false);
         private const string WEB = "Web";
         private const string DESKTOP = "Desktop";
         public event DiagnoseInformationRetrievedEventHandler DiagnoseInformationRetrieved;
@@ -27,10 +27,10 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers
 
         public void ReadDiagnosticInformation()
         {
-            // A new handle for each call keeps a late signal from an earlier read from releasing
-            // this wait.
-            _waitHandle = new AutoResetEvent(false);
-            eventDictionary.Clear();
+            // Resetting the one handle at each call keeps a late signal that an earlier read left
+            // from releasing this wait.
+            _waitHandle.Reset();
+            lock (eventDictionary) eventDictionary.Clear();
             bool successWeb = true;
             IDiagnoseProvider webDiagnoseProvider = null;
             try
@@ -59,21 +59,22 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers
             // A late web reply arriving during this wait could release it before the desktop
             // result lands. The event may then carry an incomplete dictionary.
             _waitHandle.WaitOne(5000);
+            Dictionary<string, object> diagnoseInformation;
+            lock (eventDictionary) diagnoseInformation = new Dictionary<string, object>(eventDictionary);
             var handler = DiagnoseInformationRetrieved;
-            handler ?.Invoke(this, new DiagnoseInformationRetrievedEventArgs(eventDictionary));
+            handler ?.Invoke(this, new DiagnoseInformationRetrievedEventArgs(diagnoseInformation));
         }
 
         void _webDiagnoseProvider_DiagnoseInformationRetrieved(object sender, DiagnoseInformationRetrievedEventArgs eventArgs)
         {
-            // Add throws if a provider reports twice in the same read, because the key already
-            // exists.
-            eventDictionary.Add(WEB, eventArgs);
+            // A provider that reports twice, or late into a later read, overwrites its entry.
+            lock (eventDictionary) eventDictionary[WEB] = eventArgs;
             _waitHandle.Set();
         }
 
         void _desktopDiagnoseProvider_DiagnoseInformationRetrieved(object sender, DiagnoseInformationRetrievedEventArgs eventArgs)
         {
-            eventDictionary.Add(DESKTOP, eventArgs);
+            lock (eventDictionary) eventDictionary[DESKTOP] = eventArgs;
             _waitHandle.Set();
         }
     }

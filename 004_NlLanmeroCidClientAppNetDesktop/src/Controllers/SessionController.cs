@@ -169,7 +169,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers
                     var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2();
                     // The SDK client authenticates with the card's authentication certificate,
                     // which is stored base64-encoded; this throws if no secure element is present,
-                    // and the catch below then leaves the client unopened.
+                    // and the catch below then logs the user out.
                     certificate.Import(Convert.FromBase64String(_modelContainer.Authentication.SecureElement.AuthenticationCertificate.RawValue));
                     var clientConfiguration = new Sdk.Web.Configuration(configuration.ServerUri, certificate, "Nl.Lanmero.Cid.Client.App.Net.Desktop")
                     {
@@ -209,7 +209,9 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers
                 }
                 catch
                 {
-                    // ignored
+                    // The user is logged out, so the UI does not remain authenticated without a
+                    // client.
+                    _authenticationController.Unauthenticate();
                 }
             }
         }
@@ -285,9 +287,8 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers
         {
             if (Sessions != null && Sessions.Any())
             {
-                // If the id is not found, the first session is used as a fallback; null is
-                // returned only when no sessions exist.
-                return Sessions.FirstOrDefault(p => p.Id == sessionId) ?? Sessions.First();
+                // An unknown id gives null, so nothing is signed under another session.
+                return Sessions.FirstOrDefault(p => p.Id == sessionId);
             }
 
             return null;

@@ -49,9 +49,9 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers
                 // path are replaced.
                 string host = new Uri(applicationConfiguration.PublicInfoUri).Host.ToLower().Trim();
                 WebRequest request = WebRequest.Create(string.Format("https://"+host+"/system-rest/v1/info/app-version?s={0}&p={1}", "CyroRoDesktop", "Windows"));
-                WebResponse response = request.GetResponse();
+                using WebResponse response = request.GetResponse();
                 Stream responseDataStream = response.GetResponseStream();
-                StreamReader reader = new StreamReader(responseDataStream);
+                using StreamReader reader = new StreamReader(responseDataStream);
                 var result2 = reader.ReadToEnd();
                 dynamic json = JsonConvert.DeserializeObject(result2);
                 versionInfo.DownloadLink = json.link;

@@ -35,7 +35,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Helpers
         {
             var parsedCertificate = new UziCertificate();
 
-            var cert = new X509Certificate2(certificateContent);
+            using var cert = new X509Certificate2(certificateContent);
 
             parsedCertificate.SubjectCommonName = cert.GetNameInfo(X509NameType.SimpleName, false);
             parsedCertificate.IssuerCommonName = cert.GetNameInfo(X509NameType.SimpleName, true);

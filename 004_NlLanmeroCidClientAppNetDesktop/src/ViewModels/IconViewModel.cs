@@ -90,6 +90,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
 
         public void Close()
         {
+            _timer.Dispose();
             NotifyIcon.Dispose();
         }
 
@@ -105,6 +106,10 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
                     {
                         NotifyIcon.Icon = _defaultIcon;
                         _timer.Stop();
+                        // An activation that cleared the flag meanwhile keeps the animation running.
+                        if (_stopIssued == true)
+                            return;
+                        _timer.Start();
                     }
 
                     _cornerPoints[0].X = 0;

@@ -89,9 +89,9 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
                 if (DateTime.TryParse(_birthdate, DefaultCulture, DefaultStyles, out DateTime birthdate))
                 {
                     // Accepted range is 16 to 80 years old inclusive, measured against the current
-                    // local time on every read. For example, on 1 June 2024 the limits are 1 June
-                    // 1944 and 1 June 2008.
-                    return (birthdate >= DateTime.Now.AddYears(-80)) && (birthdate <= DateTime.Now.AddYears(-16));
+                    // local date on every read. For example, on 1 June 2024 the limits are 2 June
+                    // 1943 and 1 June 2008.
+                    return (birthdate > DateTime.Today.AddYears(-81)) && (birthdate <= DateTime.Today.AddYears(-16));
                 }
 
                 return false;

@@ -70,7 +70,9 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers.CopyCard
         /// </summary>
         public Guid SignData(byte[] data)
         {
-            string hash = Convert.ToBase64String(SHA256.Create().ComputeHash(data));
+            string hash;
+            using (var sha256 = SHA256.Create())
+                hash = Convert.ToBase64String(sha256.ComputeHash(data));
             var signDataRequest = new SignDataRequest(Guid.NewGuid(), hash);
             var signDataRequestBag = new SignDataRequestBag { HashAlgorithm = "sha-256" };
             // The filter picks the non-repudiation key, whose certificate the proof carries in x5c.
@@ -97,9 +99,11 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers.CopyCard
             _logger.LogInformation("Signing finished successfully");
 
             // Both handlers are removed on either outcome, so each SignData call receives at most
-            // one result.
-            _transactionManager!.TransactionActionFinished -= OnTransactionActionFinished;
-            _transactionManager!.TransactionActionCancelled -= OnTransactionActionCancelled;
+            // one result. They are taken off the manager that raised the event, since a logout
+            // may have dropped the field meanwhile.
+            var transactionManager = (ITransactionManager)sender;
+            transactionManager.TransactionActionFinished -= OnTransactionActionFinished;
+            transactionManager.TransactionActionCancelled -= OnTransactionActionCancelled;
 
             var certificateWarnings = args.CertificateWarnings;
             // Only the first entry of the signed bag is read, which fits the single request added
@@ -112,8 +116,9 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers.CopyCard
 
         private void OnTransactionActionCancelled(Object? sender, TransactionCancelledEventArgs args)
         {
-            _transactionManager!.TransactionActionFinished -= OnTransactionActionFinished;
-            _transactionManager!.TransactionActionCancelled -= OnTransactionActionCancelled;
+            var transactionManager = (ITransactionManager)sender!;
+            transactionManager.TransactionActionFinished -= OnTransactionActionFinished;
+            transactionManager.TransactionActionCancelled -= OnTransactionActionCancelled;
 
             string reason = args.Reason.ToString();
             _logger.LogError("DataSigning failed: {Reason}", reason);

@@ -132,11 +132,11 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels.CopyCard
 
         private void OnAuthenticationStatusChanged(object sender, AuthenticationStatusChangedEventArgs args)
         {
-            // Clears the text without raising a change notification, so the view keeps showing the
-            // old warning until another notification arrives.
+            // Clears the warning of an earlier failed attempt once authentication succeeds.
             if (args.Status == AuthenticationStatus.Authenticated)
             {
                 WarningDisplayText = string.Empty;
+                NotifyOfPropertyChange(() => WarningDisplayText);
             }
         }
 
