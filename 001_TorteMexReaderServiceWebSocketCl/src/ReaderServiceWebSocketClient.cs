@@ -22,7 +22,7 @@ namespace TorteMex.ReaderServiceWebSocketClient
         /// <summary>
         /// Returns null when the connection, handshake, correlation check or registration fails, so
         /// callers must check for null before listening. On the failure paths after the socket
-        /// opens, the socket is not disposed.
+        /// opens, the client is disposed first.
         /// </summary>
         public async Task<IReaderServiceWebSocketSession> ConnectAsync(
             Uri serverUri,
@@ -55,6 +55,7 @@ namespace TorteMex.ReaderServiceWebSocketClient
 
             if (reply == null)
             {
+                client.Dispose();
                 return null;
             }
             // The reply must echo the same GUID; a mismatched or unparsable value counts as a
@@ -63,6 +64,7 @@ namespace TorteMex.ReaderServiceWebSocketClient
             {
                 _logger.LogWarning("Unable to parse {TransactionInfo} field as GUID, received: \"{ReceivedTransactionInfo}\"",
                     nameof(reply.TransactionInfo), reply.TransactionInfo);
+                client.Dispose();
                 return null;
             }
             if (!receivedInfo.Equals(info))
@@ -70,6 +72,7 @@ namespace TorteMex.ReaderServiceWebSocketClient
                 _logger.LogWarning(
                     "{TransactionInfo} field of received message, does not match with sent message.\nExpected \"{Expected}\", was \"{Actual}\"",
                     nameof(reply.TransactionInfo), info, receivedInfo);
+                client.Dispose();
                 return null;
             }
 
@@ -82,10 +85,12 @@ namespace TorteMex.ReaderServiceWebSocketClient
                     break;
                 case MessageType.Failure:
                     _logger.LogWarning("Server send error: \"{ErrorMessage}\"", ((FailureMessage)reply).Reason);
+                    client.Dispose();
                     return null;
                 default:
                     _logger.LogWarning("Expected {Connect} or {Error} Message, received {Type}", "success", "failure",
                         reply.Type);
+                    client.Dispose();
                     return null;
             }
 

@@ -31,6 +31,9 @@ namespace TorteMex.ReaderServiceWebSocketClient
             _socket = socket ?? throw new ArgumentNullException(nameof(socket));
         }
 
+        /// <summary>False once the server has closed the socket or the socket has broken.</summary>
+        public bool IsOpen => _socket.State == WebSocketState.Open;
+
         #region Dispose pattern
 
         public void Dispose()
@@ -53,9 +56,16 @@ namespace TorteMex.ReaderServiceWebSocketClient
                     // forever on an unresponsive server.
                     var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(5));
 
-                    // Dispose blocks on async work here. A timeout or cancellation raises
-                    // OperationCanceledException out of Dispose instead of returning false.
-                    if (!this.DisconnectAsync(cancellationTokenSource.Token).GetAwaiter().GetResult())
+                    // Dispose blocks on async work here. A timeout, cancellation or broken socket
+                    // counts as a failed disconnect, so the socket is still disposed.
+                    try
+                    {
+                        if (!this.DisconnectAsync(cancellationTokenSource.Token).GetAwaiter().GetResult())
+                        {
+                            _logger.LogWarning("Clean disconnect failed, continuing...");
+                        }
+                    }
+                    catch (Exception e) when (e is WebSocketException || e is OperationCanceledException)
                     {
                         _logger.LogWarning("Clean disconnect failed, continuing...");
                     }
@@ -82,11 +92,12 @@ namespace TorteMex.ReaderServiceWebSocketClient
             logger.LogInformation("Setting up WebSocket connection...");
 
             var socket = new ClientWebSocket();
+            var previousCertValidationCb = ServicePointManager.ServerCertificateValidationCallback;
 
             if (remoteCertValidationCb != null)
             {
-                // This sets a process-wide static, so it affects every ServicePointManager-based
-                // TLS connection in the process, not only this socket.
+                // ClientWebSocket on net48 has no callback of its own, so the process-wide static
+                // is set for the handshake only and restored once the connect ends.
                 ServicePointManager.ServerCertificateValidationCallback = remoteCertValidationCb;
             }
 
@@ -99,12 +110,21 @@ namespace TorteMex.ReaderServiceWebSocketClient
                 // Only WebSocketException is caught; cancellation and invalid URIs propagate to
                 // the caller.
                 logger.LogWarning("WebSocket connection failed: {ErrorMessage}", e.Message);
+                socket.Dispose();
                 return null;
+            }
+            finally
+            {
+                if (remoteCertValidationCb != null)
+                {
+                    ServicePointManager.ServerCertificateValidationCallback = previousCertValidationCb;
+                }
             }
 
             if (socket.State != WebSocketState.Open)
             {
                 logger.LogWarning("WebSocket connection failed, state: {State}", socket.State);
+                socket.Dispose();
                 return null;
             }
 
@@ -212,11 +232,12 @@ namespace TorteMex.ReaderServiceWebSocketClient
                         return null;
                     }
 
-                    // An empty, non-final frame is skipped. An empty frame with EndOfMessage set
-                    // is also skipped, so the loop then waits for the next message.
+                    // An empty frame is skipped. An empty final frame still ends a message that
+                    // has data; a wholly empty message is skipped, so the loop waits for the next.
                     if (result.Count == 0)
                     {
                         _logger.LogWarning("Received empty WebSocket message");
+                        endOfMessage = result.EndOfMessage && messageBuffer.Count > 0;
                         continue;
                     }
 

@@ -65,8 +65,8 @@ namespace TorteMex.ReaderServiceWebSocketClient
         #region ReaderServiceWebSocket impl
 
         /// <summary>
-        /// Runs until the server sends ServerError or Success, and then always returns true.
-        /// Cancellation and socket exceptions surface as exceptions, not as false.
+        /// Runs until the server sends ServerError or Success, and then returns true; returns
+        /// false when the socket is closed or broken first. Cancellation surfaces as an exception.
         /// </summary>
         public async Task<bool> ListenAsync(CancellationToken cancellationToken)
         {
@@ -84,10 +84,15 @@ namespace TorteMex.ReaderServiceWebSocketClient
                 var message = await _client.ReceiveAsync(cancellationToken);
 
                 // A null message covers decode failures, non-binary frames, socket errors and a
-                // server close. None of them ends the loop, so after a close every receive keeps
-                // returning null and the loop keeps spinning.
+                // server close. A bad frame on an open socket is skipped; once the socket is
+                // closed or broken, listening ends.
                 if (message == null)
                 {
+                    if (!_client.IsOpen)
+                    {
+                        return false;
+                    }
+
                     _logger.LogError("Error receiving message, ignoring and continuing listening");
                     continue;
                 }

@@ -105,7 +105,11 @@ namespace TorteMex.ReaderServiceWebSocketClient.Tests
 
             private async Task<int> ReadByteAsync() => (await ReadAsync(1))[0];
 
-            public void Dispose() => _listener.Stop();
+            public void Dispose()
+            {
+                _stream?.Dispose();
+                _listener.Stop();
+            }
 
             /// <summary>Connects a client, checks its init and answers it with the given reply.</summary>
             public async Task<IReaderServiceWebSocketSession> ConnectAsync(ICard card, Func<string, Message> reply)
@@ -146,7 +150,26 @@ namespace TorteMex.ReaderServiceWebSocketClient.Tests
             using (var server = new ReaderService())
             {
                 Assert.Null(await server.ConnectAsync(new EchoCard(), info => new FailureMessage(info, "onbekende lezer")));
+                // The refused client is released: it says goodbye instead of keeping the socket open.
+                var goodbye = server.ReceiveAsync();
+                Assert.Same(goodbye, await Task.WhenAny(goodbye, Task.Delay(5000)));
+                Assert.IsType<ReporterDisconnectMessage>(await goodbye);
                 Assert.Null(await server.ConnectAsync(new EchoCard(), info => new SuccessMessage(Guid.NewGuid().ToString())));
+            }
+        }
+
+        [Fact]
+        public async Task Dropped_connection_ends_listening_and_dispose_does_not_throw()
+        {
+            using (var server = new ReaderService())
+            {
+                var session = await server.ConnectAsync(new EchoCard(), info => new SuccessMessage(info));
+                var listening = session.ListenAsync(CancellationToken.None);
+                server.Dispose();
+
+                Assert.Same(listening, await Task.WhenAny(listening, Task.Delay(5000)));
+                Assert.False(await listening);
+                ((IDisposable)session).Dispose();
             }
         }
 
