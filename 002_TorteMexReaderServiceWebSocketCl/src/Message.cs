@@ -252,6 +252,12 @@ namespace TorteMex.ReaderServiceWebSocketClient.Messaging
                 .EncodeToBytes();
         }
 
+        public override bool Equals(object obj)
+        {
+            CommandResponseMessage other = obj as CommandResponseMessage;
+            return other != null && base.Equals(other) && Response == other.Response;
+        }
+
         public new static class FieldName
         {
             public const string Response = "response";

@@ -23,6 +23,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway
         {
             // A fresh id per call lets the handler tell this ping's echo from others.
             _pingId = Guid.NewGuid();
+            _pingReceived = false;
 
             var subscription = _hubProxy.On<Guid>("Ping", _hubProxy_Ping);
 

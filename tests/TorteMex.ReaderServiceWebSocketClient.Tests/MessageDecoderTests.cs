@@ -13,6 +13,7 @@ namespace TorteMex.ReaderServiceWebSocketClient.Tests
             var sent = new InitMessage(Guid.NewGuid().ToString(), "lezer 1", "geheim");
 
             Assert.Equal(sent, MessageDecoder.Decode(sent.CborEncode()));
+            Assert.NotEqual(new CommandResponseMessage("t", "OK;9000"), new CommandResponseMessage("t", "ERROR;kaart weg"));
         }
 
         [Fact]
