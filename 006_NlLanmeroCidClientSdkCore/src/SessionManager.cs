@@ -394,12 +394,12 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 
             try
             {
-                // A failure here covers bad base64, a missing certificate or key, and failed
-                // signing.
+                // A failure here covers bad base64, a missing certificate or key, failed signing
+                // and a session no longer in the store.
                 var signedNonce = SignNonce(command.Nonce, command.ServerDateTime);
 
-                // Submit the signed nonce.
-                _serviceProxy.SubmitSignedNonce(command.SessionId, Guid.NewGuid(), signedNonce, command.Nonce);
+                // Submit the signed nonce through the proxy that holds the session.
+                _sessionStore.Fetch(command.SessionId).ServiceProxy.SubmitSignedNonce(command.SessionId, Guid.NewGuid(), signedNonce, command.Nonce);
             }
             catch (Exception)
             {
@@ -602,15 +602,15 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
                         role.Properties.Add("UziRoleCode", roleCode ?? string.Empty);
                         roles.Add(role);
 
-                        // Each matching attribute overwrites the flag, so only the last
-                        // CareProvider1 attribute decides whether it duplicates the certificate's
-                        // role. The comparison is ordinal and counts null as equal to null.
-                        addStoreRole = (roleUziNumber == uziFromCertificate) && (careProviderNumber == storedUzi) && (roleCode == storedRole);
+                        // Any CareProvider1 attribute that matches the certificate's role sets
+                        // the flag, so that role is not added twice. The comparison is ordinal
+                        // and counts null as equal to null.
+                        addStoreRole |= (roleUziNumber == uziFromCertificate) && (careProviderNumber == storedUzi) && (roleCode == storedRole);
                     }
                 }
 
-                // The certificate's own role is added only when it has a role code and the last
-                // attribute did not already match it.
+                // The certificate's own role is added only when it has a role code and no
+                // attribute already matched it.
                 if (!addStoreRole && !string.IsNullOrEmpty(storedRole))
                 {
                     var role = new IdentityRole("UziRole");

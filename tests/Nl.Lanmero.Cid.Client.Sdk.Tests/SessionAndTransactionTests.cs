@@ -14,6 +14,7 @@ using Nl.Lanmero.Cid.Client.Sdk.Core.Parsers;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Store;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Validators;
 using Nl.Lanmero.Cid.Client.Sdk.Options;
+using VirtualSmartCardReader;
 using Xunit;
 using Types = Nl.Lanmero.Cid.Client.Sdk.Core.Types;
 
@@ -52,7 +53,8 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Tests
             var validator = new CertificateValidator(new[] { ca.Certificate }, new ChainCache(), RevocationValidationType.None, true);
             _transactionManager = new TransactionManager(invocationService, sessionStore, logger, true);
             _transactionManager.InitializeEvents(proxy);
-            _sessionManager = new SessionManager(proxy, invocationService, sessionStore, new CertificateParser(), validator, null, _transactionManager, logger);
+            var clientCertificate = new X509Certificate2(CertificateBuilder.ToPfx(_card, _key), CardKey.PfxPassword);
+            _sessionManager = new SessionManager(proxy, invocationService, sessionStore, new CertificateParser(), validator, clientCertificate, proxy, _transactionManager, logger);
         }
 
         private SessionOpenedEventArgs OpenSession(out Guid sessionId)
@@ -78,6 +80,20 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Tests
             Assert.Equal("90000123", opened.SecureElement.Identity.Properties["Ura"]);
             var role = Assert.Single(opened.SecureElement.Identity.Roles);
             Assert.Equal("01.015", role.Properties["UziRoleCode"]);
+        }
+
+        [Fact]
+        public void Certificate_open_submits_the_signed_nonce_to_its_own_proxy()
+        {
+            SessionInitializedEventArgs initialized = null;
+            var done = new ManualResetEventSlim();
+            _sessionManager.SessionInitialized += (sender, args) => { initialized = args; done.Set(); };
+            _sessionManager.SessionOpenCancelled += (sender, args) => done.Set();
+
+            var sessionId = _sessionManager.OpenAttached(_card);
+
+            Assert.True(done.Wait(10000));
+            Assert.Equal(sessionId, initialized?.SessionId);
         }
 
         [Theory]

@@ -10,13 +10,15 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Tests
 {
     /// <summary>
     /// A proxy for the tests: opens a session with the card it is given and signs each request's
-    /// hash with the card key.
+    /// hash with the card key. A certificate open asks for a nonce signature, which only the proxy
+    /// that holds that session accepts; as its own factory it makes such proxies.
     /// </summary>
-    internal class TestServiceProxy : IServiceProxy
+    internal class TestServiceProxy : IServiceProxy, IServiceProxyFactory
     {
         private readonly Types.SecureElement _secureElement;
         private readonly Dictionary<string, string> _identityData;
         private readonly RSA _key;
+        private Guid _certificateSessionId;
 
         public TestServiceProxy(Types.SecureElement secureElement, Dictionary<string, string> identityData, RSA key)
         {
@@ -55,10 +57,23 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Tests
             TransactionFinished?.Invoke(this, new Types.TransactionFinishedEventArgs(sessionId, invocationId, transactionId, signedDataBag));
         }
 
+        public void OpenAttachedSession(Guid sessionId, Guid invocationId, X509Certificate2 certificate)
+        {
+            _certificateSessionId = sessionId;
+            SessionInitialized?.Invoke(this, new Types.SessionInitializedEventArgs(sessionId, invocationId, "bm9uY2U=", DateTime.UtcNow));
+        }
+
+        public void SubmitSignedNonce(Guid sessionId, Guid invocationId, string signature, string nonce)
+        {
+            if (sessionId != _certificateSessionId)
+                throw new InvalidOperationException("Unknown session.");
+            SessionSigned?.Invoke(this, new Types.SessionSignedEventArgs(sessionId, invocationId, nonce, DateTime.UtcNow));
+        }
+
+        public IServiceProxy Construct() => new TestServiceProxy(_secureElement, _identityData, _key);
+
         public void OpenDetachedSession(Guid sessionId, Guid invocationId, string ura) => throw new NotImplementedException();
-        public void OpenAttachedSession(Guid sessionId, Guid invocationId, X509Certificate2 certificate) => throw new NotImplementedException();
         public void CloseSession(Guid sessionId, Guid invocationId, Types.SessionClosedReason reason) => throw new NotImplementedException();
         public void CheckPin(Guid sessionId, Guid invocationId, SecureString pin) => throw new NotImplementedException();
-        public void SubmitSignedNonce(Guid sessionId, Guid invocationId, string signature, string nonce) => throw new NotImplementedException();
     }
 }

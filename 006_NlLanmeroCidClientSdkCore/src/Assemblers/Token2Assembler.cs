@@ -86,7 +86,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
         private void CalculateHash(SignDataRequest signDataRequest, byte[] certificateData, string hashAlgorithmKey)
         {
             var assemblerState = new Token2AssemblerState();
-            var certificate = new X509Certificate2(certificateData);
+            using var certificate = new X509Certificate2(certificateData);
 
             XmlNamespaceManager namespaceManager;
             var doc = Open(signDataRequest.Data, out namespaceManager);
@@ -185,7 +185,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
             // Uses exclusive canonicalization without comments. The given prefix, or none when the
             // string is empty, is kept inclusive.
             var transform = new XmlDsigExcC14NTransform(false, inclusiveNamespacePrefix);
-            transform.Algorithm = "SignedXml.XmlDsigExcC14NTransformUrl";
+            transform.Algorithm = SignedXml.XmlDsigExcC14NTransformUrl;
             transform.LoadInput(nodeStream);
             var outputStream = (MemoryStream)transform.GetOutput(typeof(MemoryStream));
             // The digest covers the canonical output stream, not the raw OuterXml.

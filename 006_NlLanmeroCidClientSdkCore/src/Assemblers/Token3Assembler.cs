@@ -118,7 +118,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
         {
             var assemblerState = new Token3AssemblerState();
 
-            var certificate = new X509Certificate2(certificateData);
+            using var certificate = new X509Certificate2(certificateData);
 
             XmlNamespaceManager namespaceManager;
             var doc = Open(signDataRequest.Data, out namespaceManager);
@@ -233,7 +233,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
 
             var nodeStream = node.OuterXml.ConvertToStream();
             var transform = new XmlDsigExcC14NTransform(false, inclusiveNamespacePrefix);
-            transform.Algorithm = "SignedXml.XmlDsigExcC14NTransformUrl";
+            transform.Algorithm = SignedXml.XmlDsigExcC14NTransformUrl;
             transform.LoadInput(nodeStream);
             var outputStream = (MemoryStream)transform.GetOutput(typeof(MemoryStream));
             var signedInfoHash = hashAlgorithm.Hash(outputStream);
