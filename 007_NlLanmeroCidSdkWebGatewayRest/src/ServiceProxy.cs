@@ -291,10 +291,10 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
                     foreach (var signedDataBagItem in transactionResponse.SignedDataBag)
                     {
                         var signedDataContent = signedDataBagItem.Value;
-                        // A null entry aborts the whole event with no callback. The transaction is
-                        // neither reported as finished nor removed from the local map.
+                        // A null entry is skipped; the transaction is still reported as finished
+                        // with the other entries.
                         if (signedDataContent == null) 
-                            return;
+                            continue;
                         signedDataBag.Add(
                             new SignedData(
                                 signedDataContent.Id, 
@@ -804,7 +804,8 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
             var dataEntries = new Dictionary<Guid, DateTime>();
             // The root must be a JSON array, and each element must have "id" and "instant"
             // properties. Otherwise parsing throws instead of returning.
-            var jsonResult = JsonDocument.Parse(dataEntriesContent).RootElement;
+            using var jsonDocument = JsonDocument.Parse(dataEntriesContent);
+            var jsonResult = jsonDocument.RootElement;
             foreach (var element in jsonResult.EnumerateArray())
             {
                 var dataEntryId = element.GetProperty("id").GetGuid();
