@@ -38,7 +38,7 @@ if [ "${1:-}" = "--stop" ]; then
 fi
 
 # The host names: every https/wss host in the app's environment tables and App.config.
-app="$repo/004_NlLanmeroCidClientAppNetDesktop/src"
+app="$repo/Nl.Lanmero.Cid.Client.App.Net.Desktop/src"
 hosts="$(grep -ohE '(https|wss)://[A-Za-z0-9.-]+' "$app/Configuration/ApplicationConfiguration.cs" "$app/App.config" 2>/dev/null \
     | sed -E 's#^[a-z]+://##' | tr 'A-Z' 'a-z'; echo localhost)"
 hosts="$(echo "$hosts" | sort -u | tr '\n' ' ' | sed 's/ $//')"
