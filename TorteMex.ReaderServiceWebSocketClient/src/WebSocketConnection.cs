@@ -341,8 +341,7 @@ namespace TorteMex.ReaderServiceWebSocketClient
             switch (result.Status)
             {
                 case ReplyStatus.OK:
-                    byte[] atrBytes = result.Data;
-                    resultString = "OK;" + Util.ConvertToHexString(atrBytes);
+                    resultString = "OK;" + Util.ConvertToHexString(result.Data);
                     break;
                 case ReplyStatus.ERROR:
                     resultString = "ERROR;" + result.ErrorMessage;
