@@ -156,22 +156,22 @@ namespace TorteMex.ReaderServiceWebSocketClient
                 throw new ObjectDisposedException(this.GetType().FullName);
             }
 
-            var command = requestMessage.Command.Split(';');
+            var commandParts = requestMessage.Command.Split(';');
 
             // Split never returns an empty array (an empty string gives [""]), so an empty command
             // falls through to the unknown-command case.
-            if (command.Length == 0)
+            if (commandParts.Length == 0)
             {
                 _logger.LogWarning("Unable to parse command: \"{}\"", requestMessage.Command);
                 return false;
             }
 
-            var commandStr = command[0];
+            var commandName = commandParts[0];
             // Offset 1 with count Length-1 is valid even for a single element, giving an empty
             // segment.
-            var args = new ArraySegment<string>(command, 1, command.Length - 1);
+            var args = new ArraySegment<string>(commandParts, 1, commandParts.Length - 1);
 
-            switch (commandStr)
+            switch (commandName)
             {
                 case "ResetICC":
                     _logger.LogInformation("Received ResetICC Command");
@@ -186,7 +186,7 @@ namespace TorteMex.ReaderServiceWebSocketClient
                     return await HandleTransmitAsync(requestMessage.TransactionInfo, args, cancellationToken);
 
                 default:
-                    _logger.LogWarning("Received Unknown Command: {Command}", commandStr);
+                    _logger.LogWarning("Received Unknown Command: {Command}", commandName);
                     return false;
             }
         }
