@@ -234,8 +234,7 @@ namespace TorteMex.ReaderServiceWebSocketClient
                     break;
             }
 
-            var response = new CommandResponseMessage(transactionInfo, resultString);
-            await _client.SendAsync(response, cancellationToken);
+            await _client.SendAsync(new CommandResponseMessage(transactionInfo, resultString), cancellationToken);
 
             return true;
         }
@@ -300,8 +299,7 @@ namespace TorteMex.ReaderServiceWebSocketClient
                     break;
             }
 
-            var response = new CommandResponseMessage(transactionInfo, resultString);
-            await _client.SendAsync(response, cancellationToken);
+            await _client.SendAsync(new CommandResponseMessage(transactionInfo, resultString), cancellationToken);
 
             return true;
         }
@@ -348,8 +346,7 @@ namespace TorteMex.ReaderServiceWebSocketClient
                     break;
             }
 
-            var response = new CommandResponseMessage(transactionInfo, resultString);
-            await _client.SendAsync(response, cancellationToken);
+            await _client.SendAsync(new CommandResponseMessage(transactionInfo, resultString), cancellationToken);
 
             return true;
         }
