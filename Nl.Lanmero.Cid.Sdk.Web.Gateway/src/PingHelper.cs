@@ -25,7 +25,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway
             _pingId = Guid.NewGuid();
             _pingReceived = false;
 
-            var subscription = _hubProxy.On<Guid>("Ping", _hubProxy_Ping);
+            var subscription = _hubProxy.On<Guid>("Ping", OnPing);
 
             try
             {
@@ -53,7 +53,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway
             }
         }
 
-        internal void _hubProxy_Ping(Guid id)
+        internal void OnPing(Guid id)
         {
             if (id == _pingId)
             {
