@@ -43,7 +43,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
         /// </summary>
         /// <param name="restUrl">the address for the rest service</param>
         /// <param name="clientCertificate">the used client certificate</param>
-        /// <param name="loggerInterface">the logger object to use</param>
+        /// <param name="logger">the logger object to use</param>
         /// <param name="applicationName">the client name to use for communication</param>
         /// <param name="enableCsp">enable certificate smartcard support</param>
         /// <param name="certificateValidator">object containing the certificate validation implementation</param>
@@ -53,7 +53,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
         public ServiceProxy(
             string restUrl, 
             X509Certificate2 clientCertificate, 
-            ILogger loggerInterface, 
+            ILogger logger, 
             string applicationName, 
             bool enableCsp,
             ICertificateValidator certificateValidator,
@@ -63,7 +63,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
             : base(
                   restUrl, 
                   clientCertificate, 
-                  loggerInterface, 
+                  logger, 
                   applicationName, 
                   enableCsp,
                   certificateValidator,
