@@ -469,7 +469,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
         /// <inheritdoc />
         public override void OpenDetachedSession(Guid sessionId, Guid invocationId, string ura)
         {
-            var initializeClass = new
+            var initializeRequest = new
             {
                 Application = this._applicationName,
                 Description = "",
@@ -478,7 +478,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
 
             // With WhenWritingNull, a null ura is left out of the JSON instead of being sent as
             // null. The default naming keeps the PascalCase property names.
-            var data = JsonSerializer.Serialize(initializeClass, new JsonSerializerOptions()
+            var data = JsonSerializer.Serialize(initializeRequest, new JsonSerializerOptions()
             {
                 DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
             });
