@@ -115,10 +115,10 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
                             Type = signerAttribute.CertificateType
                         };
 
-                        foreach (var v in signerAttribute.Values)
+                        foreach (var attributeValue in signerAttribute.Values)
                         {
                             // Values.Add throws on a duplicate key within one attribute's values.
-                            attribute.Values.Add(v.Key, v.Value);
+                            attribute.Values.Add(attributeValue.Key, attributeValue.Value);
                         }
 
                         attributes.Add(attribute);
@@ -429,9 +429,9 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
                     Type = signerAttribute.CertificateType
                 };
 
-                foreach (var v in signerAttribute.Values)
+                foreach (var attributeValue in signerAttribute.Values)
                 {
-                    attribute.Values.Add(v.Key, v.Value);
+                    attribute.Values.Add(attributeValue.Key, attributeValue.Value);
                 }
 
                 attributes.Add(attribute);
@@ -715,9 +715,9 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
                     Type = signerAttribute.CertificateType
                 };
 
-                foreach (var v in signerAttribute.Values)
+                foreach (var attributeValue in signerAttribute.Values)
                 {
-                    attribute.Values.Add(v.Key, v.Value);
+                    attribute.Values.Add(attributeValue.Key, attributeValue.Value);
                 }
 
                 attributes.Add(attribute);
