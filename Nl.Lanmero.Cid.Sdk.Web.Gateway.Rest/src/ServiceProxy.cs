@@ -270,7 +270,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
                     if (this._localTransactions.ContainsKey(transactionId))
                     {
                         this.HandleInternalTransactionCancelled(sessionId, Guid.NewGuid(), transactionId, transactionCancelledReason);
-                        this._localTransactions.TryRemove(transactionId, out var oldValue);
+                        this._localTransactions.TryRemove(transactionId, out _);
                     }
                     else
                     {
@@ -310,7 +310,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
                     if (this._localTransactions.ContainsKey(transactionId))
                     {
                         HandleInternalTransactionFinished(sessionId, Guid.NewGuid(), transactionId, signedDataBag);
-                        this._localTransactions.TryRemove(transactionId, out var oldValue);
+                        this._localTransactions.TryRemove(transactionId, out _);
                     }
                     else
                     {
