@@ -805,8 +805,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
             // The root must be a JSON array, and each element must have "id" and "instant"
             // properties. Otherwise parsing throws instead of returning.
             using var jsonDocument = JsonDocument.Parse(dataEntriesContent);
-            var jsonResult = jsonDocument.RootElement;
-            foreach (var element in jsonResult.EnumerateArray())
+            foreach (var element in jsonDocument.RootElement.EnumerateArray())
             {
                 var dataEntryId = element.GetProperty("id").GetGuid();
                 var instant = element.GetProperty("instant").GetDateTime();
