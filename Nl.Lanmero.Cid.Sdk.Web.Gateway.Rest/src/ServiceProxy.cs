@@ -43,7 +43,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
         /// </summary>
         /// <param name="restUrl">the address for the rest service</param>
         /// <param name="clientCertificate">the used client certificate</param>
-        /// <param name="loggerInterface">the logger object to use</param>
+        /// <param name="logger">the logger object to use</param>
         /// <param name="applicationName">the client name to use for communication</param>
         /// <param name="enableCsp">enable certificate smartcard support</param>
         /// <param name="certificateValidator">object containing the certificate validation implementation</param>
@@ -53,7 +53,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
         public ServiceProxy(
             string restUrl, 
             X509Certificate2 clientCertificate, 
-            ILogger loggerInterface, 
+            ILogger logger, 
             string applicationName, 
             bool enableCsp,
             ICertificateValidator certificateValidator,
@@ -63,7 +63,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
             : base(
                   restUrl, 
                   clientCertificate, 
-                  loggerInterface, 
+                  logger, 
                   applicationName, 
                   enableCsp,
                   certificateValidator,
@@ -115,10 +115,10 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
                             Type = signerAttribute.CertificateType
                         };
 
-                        foreach (var v in signerAttribute.Values)
+                        foreach (var attributeValue in signerAttribute.Values)
                         {
                             // Values.Add throws on a duplicate key within one attribute's values.
-                            attribute.Values.Add(v.Key, v.Value);
+                            attribute.Values.Add(attributeValue.Key, attributeValue.Value);
                         }
 
                         attributes.Add(attribute);
@@ -270,7 +270,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
                     if (this._localTransactions.ContainsKey(transactionId))
                     {
                         this.HandleInternalTransactionCancelled(sessionId, Guid.NewGuid(), transactionId, transactionCancelledReason);
-                        this._localTransactions.TryRemove(transactionId, out var oldValue);
+                        this._localTransactions.TryRemove(transactionId, out _);
                     }
                     else
                     {
@@ -310,7 +310,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
                     if (this._localTransactions.ContainsKey(transactionId))
                     {
                         HandleInternalTransactionFinished(sessionId, Guid.NewGuid(), transactionId, signedDataBag);
-                        this._localTransactions.TryRemove(transactionId, out var oldValue);
+                        this._localTransactions.TryRemove(transactionId, out _);
                     }
                     else
                     {
@@ -429,9 +429,9 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
                     Type = signerAttribute.CertificateType
                 };
 
-                foreach (var v in signerAttribute.Values)
+                foreach (var attributeValue in signerAttribute.Values)
                 {
-                    attribute.Values.Add(v.Key, v.Value);
+                    attribute.Values.Add(attributeValue.Key, attributeValue.Value);
                 }
 
                 attributes.Add(attribute);
@@ -469,7 +469,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
         /// <inheritdoc />
         public override void OpenDetachedSession(Guid sessionId, Guid invocationId, string ura)
         {
-            var initializeClass = new
+            var initializeRequest = new
             {
                 Application = this._applicationName,
                 Description = "",
@@ -478,7 +478,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
 
             // With WhenWritingNull, a null ura is left out of the JSON instead of being sent as
             // null. The default naming keeps the PascalCase property names.
-            var data = JsonSerializer.Serialize(initializeClass, new JsonSerializerOptions()
+            var data = JsonSerializer.Serialize(initializeRequest, new JsonSerializerOptions()
             {
                 DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
             });
@@ -715,9 +715,9 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
                     Type = signerAttribute.CertificateType
                 };
 
-                foreach (var v in signerAttribute.Values)
+                foreach (var attributeValue in signerAttribute.Values)
                 {
-                    attribute.Values.Add(v.Key, v.Value);
+                    attribute.Values.Add(attributeValue.Key, attributeValue.Value);
                 }
 
                 attributes.Add(attribute);
@@ -805,8 +805,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
             // The root must be a JSON array, and each element must have "id" and "instant"
             // properties. Otherwise parsing throws instead of returning.
             using var jsonDocument = JsonDocument.Parse(dataEntriesContent);
-            var jsonResult = jsonDocument.RootElement;
-            foreach (var element in jsonResult.EnumerateArray())
+            foreach (var element in jsonDocument.RootElement.EnumerateArray())
             {
                 var dataEntryId = element.GetProperty("id").GetGuid();
                 var instant = element.GetProperty("instant").GetDateTime();
