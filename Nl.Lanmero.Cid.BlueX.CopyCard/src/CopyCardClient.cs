@@ -160,12 +160,12 @@ namespace Nl.Lanmero.Cid.BlueX.CopyCard
     {
         public static StartCopyResponse ParseStartCopyResponse(string responseXml)
         {
-            var xElement = XElement.Parse(responseXml);
+            var root = XElement.Parse(responseXml);
 
             // A missing Version attribute gives 0, but a non-numeric one makes int.Parse throw.
-            var version = int.Parse(xElement.Attribute(Fields.Version)?.Value ?? "0");
-            var statement = xElement.Element(Fields.Statement)?.Value;
-            var xError = xElement.Element("Error");
+            var version = int.Parse(root.Attribute(Fields.Version)?.Value ?? "0");
+            var statement = root.Element(Fields.Statement)?.Value;
+            var xError = root.Element("Error");
             if (xError != null)
             {
                 // Missing ErrorCode or Description gets placeholder text, so Error fields are
@@ -175,10 +175,10 @@ namespace Nl.Lanmero.Cid.BlueX.CopyCard
                 return new StartCopyResponse(version, statement, new Error(errorCode, errorDescription));
             }
             
-            var userId = xElement.Element(Fields.UserID)?.Value;
-            var sessionId = xElement.Element(Fields.SessionID)?.Value;
-            var uid = xElement.Element(Fields.UniqueID)?.Value;
-            var iat = xElement.Element(Fields.IssuedAt)?.Value;
+            var userId = root.Element(Fields.UserID)?.Value;
+            var sessionId = root.Element(Fields.SessionID)?.Value;
+            var uid = root.Element(Fields.UniqueID)?.Value;
+            var iat = root.Element(Fields.IssuedAt)?.Value;
 
             if (string.IsNullOrEmpty(uid))
             {
@@ -200,11 +200,11 @@ namespace Nl.Lanmero.Cid.BlueX.CopyCard
         
         public static ContinueCopyResponse ParseContinueCopyResponse(string responseXml)
         {
-            var xElement = XElement.Parse(responseXml);
+            var root = XElement.Parse(responseXml);
 
-            var version = int.Parse(xElement.Attribute(Fields.Version)?.Value ?? "0");
-            var statement = xElement.Element(Fields.Statement)?.Value;
-            var xError = xElement.Element("Error");
+            var version = int.Parse(root.Attribute(Fields.Version)?.Value ?? "0");
+            var statement = root.Element(Fields.Statement)?.Value;
+            var xError = root.Element("Error");
             if (xError != null)
             {
                 var errorCode = xError.Element("ErrorCode")?.Value ?? "[[Empty error code]]";
@@ -213,19 +213,19 @@ namespace Nl.Lanmero.Cid.BlueX.CopyCard
             }
             
             // UserID and SessionID are optional here and may be null in the response.
-            var userId = xElement.Element(Fields.UserID)?.Value;
-            var sessionId = xElement.Element(Fields.SessionID)?.Value;
+            var userId = root.Element(Fields.UserID)?.Value;
+            var sessionId = root.Element(Fields.SessionID)?.Value;
             
             return new ContinueCopyResponse(version, statement, sessionId, userId);
         }
         
         public static GenerateResponse ParseGenerateResponse(string responseXml)
         {
-            var xElement = XElement.Parse(responseXml);
+            var root = XElement.Parse(responseXml);
 
-            var version = int.Parse(xElement.Attribute(Fields.Version)?.Value ?? "0");
-            var statement = xElement.Element(Fields.Statement)?.Value;
-            var xError = xElement.Element("Error");
+            var version = int.Parse(root.Attribute(Fields.Version)?.Value ?? "0");
+            var statement = root.Element(Fields.Statement)?.Value;
+            var xError = root.Element("Error");
             if (xError != null)
             {
                 var errorCode = xError.Element("ErrorCode")?.Value ?? "[[Empty error code]]";
@@ -233,11 +233,11 @@ namespace Nl.Lanmero.Cid.BlueX.CopyCard
                 return new GenerateResponse(version, statement, new Error(errorCode, errorDescription));
             }
             
-            var userId = xElement.Element(Fields.UserID)?.Value;
-            var sessionId = xElement.Element(Fields.SessionID)?.Value;
-            var puk = xElement.Element(Fields.PUK)?.Value;
-            var readerName = xElement.Element(Fields.ReaderName)?.Value;
-            var secret = xElement.Element(Fields.Secret)?.Value;
+            var userId = root.Element(Fields.UserID)?.Value;
+            var sessionId = root.Element(Fields.SessionID)?.Value;
+            var puk = root.Element(Fields.PUK)?.Value;
+            var readerName = root.Element(Fields.ReaderName)?.Value;
+            var secret = root.Element(Fields.Secret)?.Value;
 
             if (string.IsNullOrEmpty(puk))
             {
@@ -257,11 +257,11 @@ namespace Nl.Lanmero.Cid.BlueX.CopyCard
 
         public static StartPersonalisationResponse ParseStartPersonalisationResponse(string responseXml)
         {
-            var xElement = XElement.Parse(responseXml);
+            var root = XElement.Parse(responseXml);
 
-            var version = int.Parse(xElement.Attribute(Fields.Version)?.Value ?? "0");
-            var statement = xElement.Element(Fields.Statement)?.Value;
-            var xError = xElement.Element("Error");
+            var version = int.Parse(root.Attribute(Fields.Version)?.Value ?? "0");
+            var statement = root.Element(Fields.Statement)?.Value;
+            var xError = root.Element("Error");
             if (xError != null)
             {
                 var errorCode = xError.Element("ErrorCode")?.Value ?? "[[Empty error code]]";
