@@ -5,9 +5,6 @@ using System.IO;
 
 namespace Nl.Lanmero.Cid.Client.Sdk.Core
 {
-    /// <summary>
-    /// The misspelled class name is left as is because callers refer to it.
-    /// </summary>
     internal static class StringExtenstions
     {
         public static SecureString ConvertToSecureString(this string password)
