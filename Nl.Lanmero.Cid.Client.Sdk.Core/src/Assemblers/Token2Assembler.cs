@@ -31,14 +31,14 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
             XmlNamespaceManager namespaceManager;
             var doc = Open(signedData, out namespaceManager);
 
-            var singedDataXmlNode = doc.SelectSingleNode("//saml:Assertion", namespaceManager);
+            var assertion = doc.SelectSingleNode("//saml:Assertion", namespaceManager);
             // The signature must be removed before the assertion is digested, because the
             // reference digest covers the assertion without its own signature block.
-            singedDataXmlNode.RemoveChild(singedDataXmlNode.SelectSingleNode("//ds:Signature", namespaceManager));
-            var signedDataId = singedDataXmlNode.Attributes.GetNamedItem("ID").Value;
+            assertion.RemoveChild(assertion.SelectSingleNode("//ds:Signature", namespaceManager));
+            var signedDataId = assertion.Attributes.GetNamedItem("ID").Value;
             // The "saml" prefix is passed as an inclusive namespace, so the saml namespace
             // declaration is kept in the canonical form.
-            var signedDataHash = CalculateHash(singedDataXmlNode, "saml", hashAlgorithmKey);
+            var signedDataHash = CalculateHash(assertion, "saml", hashAlgorithmKey);
 
             // The signature template takes the signed info at {0} and the key info at {2}. The {1}
             // placeholder is left untouched.
@@ -91,11 +91,11 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
             XmlNamespaceManager namespaceManager;
             var doc = Open(signDataRequest.Data, out namespaceManager);
 
-            var singedDataXmlNode = doc.SelectSingleNode("//saml:Assertion", namespaceManager);
+            var assertion = doc.SelectSingleNode("//saml:Assertion", namespaceManager);
             // The assertion must carry an ID attribute. If it does not, GetNamedItem returns null
             // and this throws.
-            var signedDataId = singedDataXmlNode.Attributes.GetNamedItem("ID").Value;
-            var signedDataHash = CalculateHash(singedDataXmlNode, "saml", hashAlgorithmKey);
+            var signedDataId = assertion.Attributes.GetNamedItem("ID").Value;
+            var signedDataHash = CalculateHash(assertion, "saml", hashAlgorithmKey);
 
             // The SignedInfo is digested inside the full header document, so it sees the same
             // namespace context that it will have in the final token.
@@ -105,13 +105,11 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
             var signedInfoNode = headerDoc.DocumentElement.FirstChild;
             var signedInfoHash = CalculateHash(signedInfoNode, string.Empty, hashAlgorithmKey);
 
-            HashAlgorithms.TryGetValue(hashAlgorithmKey, out var hashAlgorithm);
-
-            var header2 = doc.ImportNode(headerDoc.FirstChild, true);
+            var signatureNode = doc.ImportNode(headerDoc.FirstChild, true);
             var issuerNode = doc.SelectSingleNode("//saml:Issuer", namespaceManager);
             // The signature goes directly after Issuer. If no Issuer is found, InsertAfter with a
             // null reference puts the block first.
-            singedDataXmlNode.InsertAfter(header2, issuerNode);
+            assertion.InsertAfter(signatureNode, issuerNode);
 
             // Save for later...
             assemblerState.SemiFinishedSignedToken = doc.OuterXml;
@@ -120,10 +118,10 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
             signDataRequest.AssemblerState = assemblerState;
         }
 
-        private static string ConstructHeader(string signedInfo, string keyInfoTemplate)
+        private static string ConstructHeader(string signedInfo, string keyInfo)
         {
             return Token2SignatureTemplate.Value.Replace("{0}", signedInfo)
-                .Replace("{2}", keyInfoTemplate);
+                .Replace("{2}", keyInfo);
         }
 
         /// <summary>
@@ -189,10 +187,10 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
             transform.LoadInput(nodeStream);
             var outputStream = (MemoryStream)transform.GetOutput(typeof(MemoryStream));
             // The digest covers the canonical output stream, not the raw OuterXml.
-            var signedInfoHash = hashAlgorithm.Hash(outputStream);
+            var hash = hashAlgorithm.Hash(outputStream);
             nodeStream.Position = 0;
 
-            return Convert.ToBase64String(signedInfoHash);
+            return Convert.ToBase64String(hash);
         }
 
         protected override SignedDataBag AssembleEntries(
@@ -214,13 +212,13 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
 
         private void AssembleEntry(SignedData signedData, SignDataRequest signDataRequest, byte[] certificate)
         {
-            var semifinishedsignedtoken = (signDataRequest.AssemblerState as Token2AssemblerState)
+            var semiFinishedSignedToken = (signDataRequest.AssemblerState as Token2AssemblerState)
                 .SemiFinishedSignedToken;
-            var signedInfoHash = signedData.Data;
+            var signatureValue = signedData.Data;
 
             // Every {1} in the saved token is replaced. The template text is relied on to leave
             // only the SignatureValue slot as {1}.
-            var signedToken = semifinishedsignedtoken.Replace("{1}", signedInfoHash);
+            var signedToken = semiFinishedSignedToken.Replace("{1}", signatureValue);
 
             signedData.Data = signedToken;
         }

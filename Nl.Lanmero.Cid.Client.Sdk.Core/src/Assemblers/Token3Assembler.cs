@@ -59,11 +59,11 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
         {
             // The cast requires state that was stored by this assembler's Prepare step. Any other
             // state gives null and throws.
-            var mustSignAssertionText =
+            var semiFinishedSignedToken =
                 (signDataRequest.AssemblerState as Token3AssemblerState).SemiFinishedSignedToken;
-            var signedInfoHash = signedData.Data;
+            var signatureValue = signedData.Data;
 
-            var signedToken = mustSignAssertionText.Replace("{1}", signedInfoHash);
+            var signedToken = semiFinishedSignedToken.Replace("{1}", signatureValue);
 
             signedData.Data = signedToken;
 
@@ -150,11 +150,11 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
             if (subjectConfirmationNode.AppendChild(subjectConfirmationNode.OwnerDocument.ImportNode(appendedNode, true))==null)
                 throw new InvocationException("the appended Node is failed, the xml data is invalid");
 
-            var singedDataXmlNode = doc.SelectSingleNode("//saml:Assertion", namespaceManager);
-            var signedDataId = singedDataXmlNode.Attributes.GetNamedItem("ID").Value;
+            var assertion = doc.SelectSingleNode("//saml:Assertion", namespaceManager);
+            var signedDataId = assertion.Attributes.GetNamedItem("ID").Value;
             // The assertion is hashed after the append. Moving the append later would produce a
             // digest that differs from the final token.
-            var signedDataHash = CalculateHash(singedDataXmlNode, "saml", hashAlgorithmKey);
+            var signedDataHash = CalculateHash(assertion, "saml", hashAlgorithmKey);
 
             // The same key info appears both in the subject confirmation and in the signature
             // header.
@@ -164,11 +164,9 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
             var signedInfoNode = headerDoc.DocumentElement.FirstChild;
             var signedInfoHash = CalculateHash(signedInfoNode, string.Empty, hashAlgorithmKey);
 
-            HashAlgorithms.TryGetValue(hashAlgorithmKey, out var hashAlgorithm);
-
-            var header2 = doc.ImportNode(headerDoc.FirstChild, true);
+            var signatureNode = doc.ImportNode(headerDoc.FirstChild, true);
             var issuerNode = doc.SelectSingleNode("//saml:Issuer", namespaceManager);
-            singedDataXmlNode.InsertAfter(header2, issuerNode);
+            assertion.InsertAfter(signatureNode, issuerNode);
 
             // Save for later...
             assemblerState.SemiFinishedSignedToken = doc.OuterXml;
@@ -177,10 +175,10 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
             signDataRequest.AssemblerState = assemblerState;
         }
 
-        private static string ConstructHeader(string signedInfo, string keyInfoTemplate)
+        private static string ConstructHeader(string signedInfo, string keyInfo)
         {
             return Token3SignatureTemplate.Value.Replace("{0}", signedInfo)
-                .Replace("{2}", keyInfoTemplate);
+                .Replace("{2}", keyInfo);
         }
 
         private static string ConstructKeyInfo(X509Certificate2 certificate)
@@ -236,10 +234,10 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
             transform.Algorithm = SignedXml.XmlDsigExcC14NTransformUrl;
             transform.LoadInput(nodeStream);
             var outputStream = (MemoryStream)transform.GetOutput(typeof(MemoryStream));
-            var signedInfoHash = hashAlgorithm.Hash(outputStream);
+            var hash = hashAlgorithm.Hash(outputStream);
             nodeStream.Position = 0;
 
-            return Convert.ToBase64String(signedInfoHash);
+            return Convert.ToBase64String(hash);
         }
     }
 
