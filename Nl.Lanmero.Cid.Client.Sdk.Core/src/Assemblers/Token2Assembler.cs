@@ -230,21 +230,21 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
 
             var fields = ParseField(issuerName);
 
-            var reOrderedFields = new List<Tuple<string, string>>();
+            var convertedFields = new List<Tuple<string, string>>();
             foreach (var fieldTuple in fields)
             {
-                var newFiledTuple = fieldTuple;
+                var newFieldTuple = fieldTuple;
 
-                if (IsOrganizationName(fieldTuple))
+                if (IsOrganizationIdentifier(fieldTuple))
                 {
-                    newFiledTuple = ConvertOrganizationName(fieldTuple);
+                    newFieldTuple = ConvertOrganizationIdentifier(fieldTuple);
                 }
 
-                reOrderedFields.Add(newFiledTuple);
+                convertedFields.Add(newFieldTuple);
             }
 
             var result = String.Empty;
-            foreach (var fieldTuple in reOrderedFields)
+            foreach (var fieldTuple in convertedFields)
             {
                 if (fieldTuple != null)
                     result += fieldTuple.Item1.Trim() + "=" + fieldTuple.Item2.Trim() + ", ";
@@ -277,7 +277,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
             return new Tuple<string, string>(kvp[0], kvp[1]);
         }
 
-        private static bool IsOrganizationName(Tuple<string, string> fieldTuple)
+        private static bool IsOrganizationIdentifier(Tuple<string, string> fieldTuple)
         {
             if (fieldTuple == null)
                 return false;
@@ -285,7 +285,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
             return fieldTuple.Item1.Contains("2.5.4.97");
         }
 
-        private static Tuple<string, string> ConvertOrganizationName(Tuple<string, string> organizationTuple)
+        private static Tuple<string, string> ConvertOrganizationIdentifier(Tuple<string, string> organizationTuple)
         {
             var key = organizationTuple.Item1.Replace("OID.", String.Empty);
             var bytes = System.Text.Encoding.UTF8.GetBytes(organizationTuple.Item2);
