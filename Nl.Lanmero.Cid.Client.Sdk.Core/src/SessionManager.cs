@@ -535,14 +535,14 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
                 var idData = command.IdentityData;
                 var certAuth = secureElement.AuthenticationCertificate;
                 idData.TryGetValue("CyroRoId", out var cyroRo);
-                idData.TryGetValue("UziNumber", out var uziFromQhtd);
-                idData.TryGetValue("Ura", out var uraFromQhtd);
+                idData.TryGetValue("UziNumber", out var uziFromIdentityData);
+                idData.TryGetValue("Ura", out var uraFromIdentityData);
 
                 // The "UziRegisterSubscriberNumber" field is the fallback source for the Ura
-                // value, and the storedUzi name follows that use.
+                // value.
                 certAuth.ParsedFields.TryGetValue("UziNumber", out var uziFromCertificate);
-                certAuth.ParsedFields.TryGetValue("UziRegisterSubscriberNumber", out var storedUzi);
-                certAuth.ParsedFields.TryGetValue("RoleCode", out var storedRole);
+                certAuth.ParsedFields.TryGetValue("UziRegisterSubscriberNumber", out var uraFromCertificate);
+                certAuth.ParsedFields.TryGetValue("RoleCode", out var roleCodeFromCertificate);
 
                 // Absent identity values are stored as empty strings and never as null.
                 identity.Properties.Add("CyroRoId", cyroRo ?? string.Empty);
@@ -550,9 +550,9 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
                 // Precedence for UziNumber: identity data, then the certificate, then CyroRoId,
                 // then empty. For example, with no identity-data number, certificate "123" and
                 // cyroRo "Z9", the result is "123".
-                if (!string.IsNullOrEmpty(uziFromQhtd))
+                if (!string.IsNullOrEmpty(uziFromIdentityData))
                 {
-                    identity.Properties.Add("UziNumber", uziFromQhtd);
+                    identity.Properties.Add("UziNumber", uziFromIdentityData);
                 }
                 else if (!string.IsNullOrEmpty(uziFromCertificate))
                 {
@@ -569,13 +569,13 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 
                 // Precedence for Ura: identity data, then the certificate subscriber number, then
                 // empty.
-                if (!string.IsNullOrEmpty(uraFromQhtd))
+                if (!string.IsNullOrEmpty(uraFromIdentityData))
                 {
-                    identity.Properties.Add("Ura", uraFromQhtd);
+                    identity.Properties.Add("Ura", uraFromIdentityData);
                 }
-                else if (!string.IsNullOrEmpty(storedUzi))
+                else if (!string.IsNullOrEmpty(uraFromCertificate))
                 {
-                    identity.Properties.Add("Ura", storedUzi);
+                    identity.Properties.Add("Ura", uraFromCertificate);
                 }
                 else
                 {
@@ -585,7 +585,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
                 var roles = new List<IdentityRole>();
                 identity.Roles = roles;
 
-                var addStoreRole = false;
+                var certificateRoleMatched = false;
                 foreach (var attribute in secureElement.Attributes)
                 {
                     // Only attributes typed "CareProvider1" produce roles. Each one adds a role,
@@ -605,18 +605,18 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
                         // Any CareProvider1 attribute that matches the certificate's role sets
                         // the flag, so that role is not added twice. The comparison is ordinal
                         // and counts null as equal to null.
-                        addStoreRole |= (roleUziNumber == uziFromCertificate) && (careProviderNumber == storedUzi) && (roleCode == storedRole);
+                        certificateRoleMatched |= (roleUziNumber == uziFromCertificate) && (careProviderNumber == uraFromCertificate) && (roleCode == roleCodeFromCertificate);
                     }
                 }
 
                 // The certificate's own role is added only when it has a role code and no
                 // attribute already matched it.
-                if (!addStoreRole && !string.IsNullOrEmpty(storedRole))
+                if (!certificateRoleMatched && !string.IsNullOrEmpty(roleCodeFromCertificate))
                 {
                     var role = new IdentityRole("UziRole");
-                    role.Properties.Add("Ura", storedUzi ?? string.Empty);
+                    role.Properties.Add("Ura", uraFromCertificate ?? string.Empty);
                     role.Properties.Add("UziNumber", uziFromCertificate ?? string.Empty);
-                    role.Properties.Add("UziRoleCode", storedRole ?? string.Empty);
+                    role.Properties.Add("UziRoleCode", roleCodeFromCertificate ?? string.Empty);
                     roles.Add(role);
                 }
                 // With no roles found, a fallback role with code "00.000" is built from the
