@@ -55,10 +55,10 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Parsers
 
         private static void AddNameField(Dictionary<string, string> fields, X500DistinguishedName name, string oid, string key)
         {
-            var set = new AsnReader(name.RawData, AsnEncodingRules.DER).ReadSequence();
-            while (set.HasData)
+            var relativeNames = new AsnReader(name.RawData, AsnEncodingRules.DER).ReadSequence();
+            while (relativeNames.HasData)
             {
-                var relativeName = set.ReadSetOf();
+                var relativeName = relativeNames.ReadSetOf();
                 while (relativeName.HasData)
                 {
                     var pair = relativeName.ReadSequence();
