@@ -162,7 +162,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web.Rest
             }
             catch (Exception ex)
             {
-                error = (ex.GetBaseException()).Message;
+                error = ex.GetBaseException().Message;
             }
             return null;
         }
