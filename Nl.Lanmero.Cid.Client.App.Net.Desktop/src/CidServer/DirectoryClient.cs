@@ -63,12 +63,12 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.CidServer
 
             // The model container must also be registered before construction, and its
             // Authentication and CopyCardData must be set, or the next lines throw.
-            var modelRepository = CommonServiceLocator.ServiceLocator.Current.GetInstance<IModelContainer>();
-            _authentication = modelRepository.Authentication;
+            var modelContainer = CommonServiceLocator.ServiceLocator.Current.GetInstance<IModelContainer>();
+            _authentication = modelContainer.Authentication;
 
             // Endpoints are fixed once here from the environment code at construction time; a
             // later change of environment does not reach this instance.
-            SetEndpointUrls(modelRepository.CopyCardData.EnvironmentCode);
+            SetEndpointUrls(modelContainer.CopyCardData.EnvironmentCode);
 
             // The HttpClient only comes into being through this handler, so every request method
             // stays unusable until authentication changes status after this subscription.
@@ -92,7 +92,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.CidServer
                     // The card certificate is attached as the TLS client certificate, which is how
                     // the directory service identifies the user; it is read once, when status
                     // turns Authenticated.
-                    httpClientHandler.ClientCertificates.Add((X509Certificate)CspBinding.Certificate);
+                    httpClientHandler.ClientCertificates.Add(CspBinding.Certificate);
                     // A fresh client replaces any earlier one on each Authenticated transition;
                     // the previous instance is not disposed here.
                     _httpClient = new HttpClient(httpClientHandler);
@@ -308,16 +308,16 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.CidServer
             {
                 // For any status other than Pending the query ends as "?status=" with an empty
                 // value.
-                var uriParas = "?status=";
+                var query = "?status=";
 
                 if (status == RegistrationStatus.Pending)
                 {
                     // The enum name in lowercase gives "?status=pending".
-                    uriParas += nameof(RegistrationStatus.Pending).ToLower();
+                    query += nameof(RegistrationStatus.Pending).ToLower();
                 }
 
                 var response = await _httpClient.GetAsync(
-                    _retrieveCurrentUserRegistrationsEndpoint + uriParas);
+                    _retrieveCurrentUserRegistrationsEndpoint + query);
 
                 var content = await response.Content.ReadAsStringAsync();
                 // An error response is parsed as the wrapper object carrying ErrorCode, while a
