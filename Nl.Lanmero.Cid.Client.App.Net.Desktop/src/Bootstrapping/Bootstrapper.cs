@@ -14,6 +14,7 @@ using CommonServiceLocator;
 using Microsoft.Extensions.Logging;
 
 using Nl.Lanmero.Cid.Client.App.Net.Desktop.Arguments;
+using Nl.Lanmero.Cid.Client.App.Net.Desktop.Assets;
 using Nl.Lanmero.Cid.Client.App.Net.Desktop.CidServer;
 using Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers;
 using Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers.CopyCard;
@@ -24,8 +25,8 @@ using Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels;
 using Nl.Lanmero.Cid.Client.Sdk;
 using Nl.Lanmero.Cid.Client.Sdk.Desktop;
 
-using WarningSdkLogLevel = Nl.Lanmero.Cid.Client.Sdk.LogLevel;
-using WarningSdkLogTarget = Nl.Lanmero.Cid.Client.Sdk.LogTarget;
+using SdkLogLevel = Nl.Lanmero.Cid.Client.Sdk.LogLevel;
+using SdkLogTarget = Nl.Lanmero.Cid.Client.Sdk.LogTarget;
 
 namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Bootstrapping;
 
@@ -56,7 +57,7 @@ public class Bootstrapper : BootstrapperBase, IBootstrapper, IDisposable
     private ITransactionManager _transactionManager;
     private ISecureElementStore _secureElementStore;
     private IProcessController _processController;
-    private IDiagnoseProvider _desktopDiagnoseInformation;
+    private IDiagnoseProvider _diagnoseProvider;
     private IInstanceManager _sdkInstanceManagerDesktop;
     private IApplicationArgumentsHandler _applicationArgumentsHandler;
     private ISettingsStore _settingsStore;
@@ -137,18 +138,18 @@ public class Bootstrapper : BootstrapperBase, IBootstrapper, IDisposable
     {
         _logger.LogInformation(string.Join(" ", arguments.Args));
 
-        var arguments2 = arguments.Args;
+        var commandLine = arguments.Args;
 
         // Same rule as at startup: a command line with more than one argument after the executable
         // is ignored.
-        if (arguments2.Length > 2)
+        if (commandLine.Length > 2)
         {
             return;
         }
 
-        _logger.LogInformation("Argument 0: {S}, argument 1: {S1}", arguments2[0], arguments2[1]);
+        _logger.LogInformation("Argument 0: {S}, argument 1: {S1}", commandLine[0], commandLine[1]);
 
-        _applicationArgumentsHandler.Handle(arguments2[1]);
+        _applicationArgumentsHandler.Handle(commandLine[1]);
     }
 
     /// <summary>
@@ -250,16 +251,16 @@ public class Bootstrapper : BootstrapperBase, IBootstrapper, IDisposable
         // SDK settings: debug-level file logging into the same AppData folder with the service
         // prefix, CSP enabled, and both certificate and signature validation switched on.
         var configuration = new Sdk.Desktop.Configuration(
-            WarningSdkLogLevel.Debug, WarningSdkLogTarget.File, ApplicationDataFolderPath, ServiceLogPrefix, null)
+            SdkLogLevel.Debug, SdkLogTarget.File, ApplicationDataFolderPath, ServiceLogPrefix, null)
         {
             EnableCsp = true,
             SignatureValidationOptions = { ValidateCertificates = true, ValidateSignatures = true }
         };
 
-        // Two root certificates given inline as base64-encoded DER. They are added to the SDK
+        // The production and test G3 root certificates, base64-encoded DER. They are added to the SDK
         // configuration's trusted list below, alongside the certificate validation enabled above.
-        var firstTrustedCertificate = new X509Certificate2(Convert.FromBase64String("MIIFdDCCA1ygAwIBAgIEAJiiOTANBgkqhkiG9w0BAQsFADBaMQswCQYDVQQGEwJOTDEeMBwGA1UECgwVU3RhYXQgZGVyIE5lZGVybGFuZGVuMSswKQYDVQQDDCJTdGFhdCBkZXIgTmVkZXJsYW5kZW4gUm9vdCBDQSAtIEczMB4XDTEzMTExNDExMjg0MloXDTI4MTExMzIzMDAwMFowWjELMAkGA1UEBhMCTkwxHjAcBgNVBAoMFVN0YWF0IGRlciBOZWRlcmxhbmRlbjErMCkGA1UEAwwiU3RhYXQgZGVyIE5lZGVybGFuZGVuIFJvb3QgQ0EgLSBHMzCCAiIwDQYJKoZIhvcNAQEBBQADggIPADCCAgoCggIBAL4yolQPcPssXFnrbMSkUeiFKrPMSjTysF/zDsccPVMeiAho2G89rcKezIJnByeHaHE6n3WWIkYFsO2tx1ueKt6c/DrGlaf1F2cY5y9JCAxcz+bMNO14+1Cx3Gsy8KL+tjzk7FqXxz8ecAgwoNzFs21v0IJyEavSgWhZghe3eJJg+szeP4TrjTgzkApyI/o1zCZxMdFyKJLZWyNtZrVtB0LrpjPOktvA9mxjeM3KTj215VKb8b475lRgsGYeCasH/lSJEULR9yS6YHgamPfJEf0WwTUaVHXvQ9Plrk7O53vDxk5hUUurmkVLoR9BvUhTFXFkC4az5S6+zqQbwSmEorXLCCN2QyIkHxcE1G6cxvx/K2Ya7Irl1s9N9WMJtxU51nus6+N86U78dULI7ViVDAZCopz35HCz33JvWjdAidiFpNfxC95DGdRKWCyMijmev4SH8RY7Ngzp07TKbBlBUgmhHbBqv4LvcFEhMtwFdozL92TkA1CvjJFnq8Xy7ljY3r735zHPbMk7ccHViLVlvMDoFxcHErVc0qsgk7TmgoNwNsXNo42ti+yjwUOH5kPiNL6VizXtBznaqB16nzaeErAMZRKQFWDZJkBE41ZgpRDUajz9QdwOWke275dhdU/Z/seyHdTtXUmzqWrLZoQT1Vyg3N9udwbRcXXIV2+vD3dbAgMBAAGjQjBAMA8GA1UdEwEB/wQFMAMBAf8wDgYDVR0PAQH/BAQDAgEGMB0GA1UdDgQWBBRUrfrHkleuyjWcLhL75LpdINyUVzANBgkqhkiG9w0BAQsFAAOCAgEAMJmdBTLIXg47mAE6iqTnB/d6+Oea31BDU5cqPco8R5gu4RV78ZLzYdqQJRZlwJ9UXQ4DO1t3ApyEtg2YXzTdO2PCwyiBwpwpLiniyMMB8jPqKqrMCQj3ZWfGzd/TtiunvczRDnBfuCPRy5FOCvTIeuXZYzbB1N/8Ipf3YF3qKS9Ysr1YvY2WTxB1v0h7PVGHoTx0IsL8B3+A3MSs/mrBcDCw6Y5p4ixpgZQJut3+TcCDjJRYwEYgr5wfAvg1VUkvRtTA8KCWAg8zxXHzniN9lLf9OtMJgwYh/WA9rjLA0u6NpvDntIJ8CsxwyXmA+P5M9zWEGYox+wrZ13+b8KKaa8MFSu1BYBQw0aoRQm7TIwIEC8Zl3d1Sd9qBa7Ko+gE4uZbqKmxnl4mUnrzhVNXkanjvSr0rmj1AfsbAddJu+2gw7OyLnflJNZoaLNmzlTnVHpL3prllL+U9bTpITAjc5CgSKL59NVzq4BZ+Extq1z7XnvwtdbLBFNUjA9tbbws+eC8N3jONFrdI54OagQ97wUNNVQQXOEpR1VmiiXTTn74eS9fGbbeIJG9gkaSChVtWQbzQRKtqE77RLFi3EjNYsjdj3BP1lB0/QFH1T/U67cjF68IeHRaVesd+QnGTbksVtzDfqu1XhUisHWrdOWnk4Xl4vs4Fv6EM94B7IWcnMFk="));
-        var secondTrustedCertificate = new X509Certificate2(Convert.FromBase64String("MIIFQjCCAyqgAwIBAgIIL7Vdjrbl7DAwDQYJKoZIhvcNAQELBQAwPzELMAkGA1UEBhMCTkwxDTALBgNVBAoMBENJQkcxITAfBgNVBAMMGFRFU1QgWm9yZyBDU1AgUm9vdCBDQSBHMzAeFw0xNzAzMTYwOTUzMjdaFw0yODExMTQwMDAwMDBaMD8xCzAJBgNVBAYTAk5MMQ0wCwYDVQQKDARDSUJHMSEwHwYDVQQDDBhURVNUIFpvcmcgQ1NQIFJvb3QgQ0EgRzMwggIiMA0GCSqGSIb3DQEBAQUAA4ICDwAwggIKAoICAQDj3eRb1E9GmehdE9zIsxup3CJlWw711ejbP8HlPpLvLviD02JS3bDcPK5cxBtsYcRwmyq2cpXrqlcW/KlRt5jNvNIuufc2/XkqW0B9JVnlokrtQcAkHzkGwpzU3muyizPLeMH3YTzLc3yFHDSh2zPIIdY6HBMSXbjwCOYgqg2DNXh+hvgfLpfP5hs9MoMdQkABYlesdqs6TIuR9hZFiG2ZnCsVELD3Jx5USUa9cjgudxvQ2A/l2SqrHTVcBTn1J7I9COrK981Voa4h1v+oG0oaYKTinKx72mbQbqgSZIRGPqol2B/1glTlEnmZKtUNQ3YRpRbdZyPDKf09t3yknz4RWDkW8TpsWcv1MYMiD46og27qT4UB5qQXTKcXmFavCApv+ybl9eWjA/cDruhuOIIZS8qNh8p6OoouwVbYvsIfUjh/zIpI7u1b+TmEkqABSIQl7IWgCAa1nRbDYeUQPGeURjqt3EUYyvPoprOgwjnNR1jsp0Oueds9yazHEcolCJZ3sa12WyiG6T7Iq3ul19PKOezEIUI2qdE30s0P/LX9q/DW4mjLaooSIwq1SYegKVUmiIlM0Z1YjL6d/sRjtEHkrD4AlwWNeLmJeYmISBIlSneQGknRE5bxKDePtGiS+ZnH65be/fDpRdjHFgRHWH5qnR6wXeVOz+2m84omyd0y3QIDAQABo0IwQDAdBgNVHQ4EFgQUMjUCkgmkYbochhXk4jyLp2JKZc0wDwYDVR0TAQH/BAUwAwEB/zAOBgNVHQ8BAf8EBAMCAQYwDQYJKoZIhvcNAQELBQADggIBAMp1Q1hGdW9DOeAjBDOmNQRmfRO7IPXI0KqzaKII6enkM2uJmLZBWRfH5qYgcH3fUXiZcijxnZxbDbKlC0DcgWwtgsxM/9uqkKoDGTbpox2zU1mF6qt0xfuh+wqEyGnyb3SCaRr5a7CRzxnUeggvugYW3JfCbYc6vGYkoTNU69Lq/LiVJMaV5GhJ/DN5AMSyFGEvVt5tG5etthwXzABXW6lwd6Et6hx+uUJCYbjZXVqxYrsJY85wyvy1+vvWo1XQ4RYMWl8tvfZtCku/er11ZPPg26Yo2OO8GoHijb4mGemB3RDvStZcviKCoQIkLPTyfKI8IX6w6fiL9BE1U90R85eNjmoSZMR2Hte+5ZdGvx8goXkrIEMYY3QWySEy39ddMjP0BYSrWFSjq39gGTnnQGoz+9jQzzEtyJPPjGYoSQxIHy4ZoeyXJPhMDcYmmsqz0eL22394HKLsi3Vgu7lRzePxsL0I5Im8wnEBjqGiDtB2trmMpK96lokVBxAG3VUITwKy+ehsxaetfK9VP1gQ0L0sP8tBSvnMwh96M/wbDxv/IS8FSEXqH/x/7+uoDzmhGbptoJhCmLIAjixmwTLJJGLHHEE5S6NMOIgBEzOdxwx2vko/A4QKvpul9C5E+weclLz5nmEhfO7ME52zttVu/oYZKHoGO4nQRfHns2y3Wh3g"));
+        var firstTrustedCertificate = new X509Certificate2(Convert.FromBase64String(Trusted.G3_Prod));
+        var secondTrustedCertificate = new X509Certificate2(Convert.FromBase64String(Trusted.G3_Test));
 
         configuration.TrustedCertificates.Add(firstTrustedCertificate);
         configuration.TrustedCertificates.Add(secondTrustedCertificate);
@@ -271,7 +272,7 @@ public class Bootstrapper : BootstrapperBase, IBootstrapper, IDisposable
         _sessionManager = _sdkInstanceManagerDesktop.SessionManager;
         _transactionManager = _sdkInstanceManagerDesktop.TransactionManager;
         _secureElementStore = _sdkInstanceManagerDesktop.SecureElementStore;
-        _desktopDiagnoseInformation = _sdkInstanceManagerDesktop.DiagnoseProvider;
+        _diagnoseProvider = _sdkInstanceManagerDesktop.DiagnoseProvider;
         // Taken only when the instance also implements IInternalInstanceManager; otherwise this is
         // null.
         _winscardProvider = (_sdkInstanceManagerDesktop as IInternalInstanceManager)?.WinscardProvider;
@@ -284,7 +285,7 @@ public class Bootstrapper : BootstrapperBase, IBootstrapper, IDisposable
         _ = builder.RegisterInstance(_secureElementStore);
         _ = builder.RegisterInstance(_sessionManager);
         _ = builder.RegisterInstance(_transactionManager);
-        _ = builder.RegisterInstance(_desktopDiagnoseInformation);
+        _ = builder.RegisterInstance(_diagnoseProvider);
         _ = builder.RegisterInstance(_applicationArgumentsHandler);
         _ = builder.RegisterInstance(_winscardProvider);
         _ = builder.RegisterInstance(_loggerFactory).As<ILoggerFactory>();
@@ -306,8 +307,8 @@ public class Bootstrapper : BootstrapperBase, IBootstrapper, IDisposable
         _ = builder.RegisterType<DesktopSigningController>().SingleInstance();
         _ = builder.RegisterType<DirectoryClient>().SingleInstance();
 
-        var lContainer = builder.Build();
-        var commonServiceLocator = new AutofacServiceLocator(lContainer);
+        var container = builder.Build();
+        var commonServiceLocator = new AutofacServiceLocator(container);
         // Replaces the global locator every time BuildContainer runs. The lambda keeps this
         // build's locator.
         ServiceLocator.SetLocatorProvider(() => commonServiceLocator);
@@ -337,7 +338,7 @@ public class Bootstrapper : BootstrapperBase, IBootstrapper, IDisposable
             if (_applicationMode == Model.ApplicationMode.Session)
             {
                 ServiceLocator.Current.GetInstance<IAuthenticationController>().Unauthenticate();
-                ((IDisposable)InstanceManager.Instance()).Dispose();
+                InstanceManager.Instance().Dispose();
                 BuildContainer();
             }
 
@@ -380,7 +381,7 @@ public class Bootstrapper : BootstrapperBase, IBootstrapper, IDisposable
 
         try
         {
-            (_sdkInstanceManagerDesktop as IDisposable)?.Dispose();
+            _sdkInstanceManagerDesktop?.Dispose();
         }
         catch
         {
