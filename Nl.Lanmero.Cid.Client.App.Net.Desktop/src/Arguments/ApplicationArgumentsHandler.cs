@@ -123,10 +123,10 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Arguments
 
             _logger.LogInformation("Normalized: {NormalizedArguments}", normalizedArguments);
 
-            Uri u;
+            Uri uri;
             try
             {
-                u = new Uri(normalizedArguments);
+                uri = new Uri(normalizedArguments);
             }
             catch (ArgumentNullException ex)
             {
@@ -139,10 +139,10 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Arguments
                 return;
             }
 
-            var path = u.AbsolutePath;
+            var path = uri.AbsolutePath;
             // Removes every slash, so "/c/" and "c" both select the copy-card flow.
             var cleanPath = path.Replace("/", "");
-            var query = u.Query;
+            var query = uri.Query;
 
             _logger.LogInformation($"Path: {{Path}}, query: {{Query}}", path, query);
 
