@@ -82,9 +82,9 @@ public static readonly Dictionary<string, PostIssuanceEnvironment> PostIssuanceC
             foreach (Environment environment in Environments.Values)
             {
                 string host = new Uri(ServerUri).Host.ToLower().Trim();
-                string check = new Uri(environment.Url).Host.ToLower().Trim();
+                string environmentHost = new Uri(environment.Url).Host.ToLower().Trim();
                 // ZD0 is skipped because its URL is ServerUri itself and would always match.
-                if (host.Equals(check) && environment.Protocol == Environments["ZD0"].Protocol && environment.Code != "ZD0")
+                if (host.Equals(environmentHost) && environment.Protocol == Environments["ZD0"].Protocol && environment.Code != "ZD0")
                 {
                     return environment.Code;
                 }
