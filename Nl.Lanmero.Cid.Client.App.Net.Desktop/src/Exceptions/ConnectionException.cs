@@ -3,7 +3,7 @@ using System;
 namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Exceptions
 {
     /// <summary>
-    /// Represents the exception in case the connection with the Ui fails.
+    /// Represents the exception in case the connection with a server fails.
     /// </summary>
     class ConnectionException : Exception
     {
