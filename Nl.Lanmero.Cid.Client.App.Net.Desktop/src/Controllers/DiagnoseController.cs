@@ -61,8 +61,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers
             _waitHandle.WaitOne(5000);
             Dictionary<string, object> diagnoseInformation;
             lock (eventDictionary) diagnoseInformation = new Dictionary<string, object>(eventDictionary);
-            var handler = DiagnoseInformationRetrieved;
-            handler ?.Invoke(this, new DiagnoseInformationRetrievedEventArgs(diagnoseInformation));
+            DiagnoseInformationRetrieved?.Invoke(this, new DiagnoseInformationRetrievedEventArgs(diagnoseInformation));
         }
 
         void _webDiagnoseProvider_DiagnoseInformationRetrieved(object sender, DiagnoseInformationRetrievedEventArgs eventArgs)

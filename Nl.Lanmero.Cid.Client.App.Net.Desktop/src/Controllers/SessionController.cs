@@ -56,7 +56,6 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers
             CommonServiceLocator.ServiceLocator.Current.GetInstance<ISessionManager>().PinCheckVerified += SessionManager_PinCheckVerified;
             _authenticationController = CommonServiceLocator.ServiceLocator.Current.GetInstance<IAuthenticationController>();
 
-            var authenticationController = CommonServiceLocator.ServiceLocator.Current.GetInstance<IAuthenticationController>();
             _sessions = _modelContainer.Sessions;
             _authentication = _modelContainer.Authentication;
             _transactions = _modelContainer.Transactions;
@@ -64,7 +63,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers
 
             _transactionManager.TransactionActionFinished += _transactionManager_TransactionActionFinished;
             _transactionManager.TransactionActionCancelled += _transactionManager_TransactionActionCancelled;
-            authenticationController.AuthenticationStatusChanged += AuthenticationControllerAuthenticationStatusChanged;
+            _authenticationController.AuthenticationStatusChanged += AuthenticationControllerAuthenticationStatusChanged;
             _applicationController.SessionInfoReceived += OnSessionArgumentsReceived;
         }
 
@@ -83,7 +82,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers
                 // Signing happens only after the PIN was verified; the entry is kept until the
                 // signed transaction is registered, and then removed.
                 var signedTransactionRequestId = _transactionManager.Sign(sessionId, submittedTransaction.SignDataRequestBag);
-                var session = OpenClientSession(submittedTransaction.SessionId);
+                var session = FindSession(submittedTransaction.SessionId);
                 _transactions.AddTransaction(signedTransactionRequestId, session.Id, submittedTransaction.TransactionId);
 
                 _submittedTransactions.Remove(sessionId);
@@ -175,7 +174,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers
                     {
                         LogLevel = LogLevel.Debug,
                         LogPath = Bootstrapping.Bootstrapper.ApplicationDataFolderPath,
-                        LogFilePrefix = "ZORG-ID_SDK_Client_",
+                        LogFilePrefix = Bootstrapping.Bootstrapper.ClientLogPrefix,
                         EnableCsp = true
 
                     };
@@ -203,7 +202,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers
                         // reentrant, so it does not deadlock.
                         lock (_lock)
                         {
-                            RetrieveNonceInformationAsync(environmentCodeNonce.Item1, environmentCodeNonce.Item2);
+                            RetrieveNonceInformation(environmentCodeNonce.Item1, environmentCodeNonce.Item2);
                         }
                     }
                 }
@@ -283,7 +282,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers
             TransactionFinished?.Invoke(this, eventArgs);
         }
 
-        private Session OpenClientSession(Guid sessionId)
+        private Session FindSession(Guid sessionId)
         {
             if (Sessions != null && Sessions.Any())
             {
@@ -300,7 +299,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers
             // instead of being signed right away.
             if (eventArgs.SignDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter == Sdk.Options.CertificateKeyUsageFilter.NonRepudiation)
             {
-                if (OpenClientSession(eventArgs.SessionId)?.Status == SessionStatus.Open)
+                if (FindSession(eventArgs.SessionId)?.Status == SessionStatus.Open)
                 {
                     // Non-repudiation
                     _submittedTransactions[_modelContainer.Authentication.SessionId] = eventArgs;
@@ -312,7 +311,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers
             }
             else
             {
-                var session = OpenClientSession(eventArgs.SessionId);
+                var session = FindSession(eventArgs.SessionId);
                 if (session?.Status == SessionStatus.Open)
                 {
                     // Signing uses the card's authentication session id, not the SDK session id;
@@ -341,7 +340,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers
             {
                 lock (_lock)
                 {
-                    RetrieveNonceInformationAsync(eventArgs.EnvironmentCode, eventArgs.Nonce);
+                    RetrieveNonceInformation(eventArgs.EnvironmentCode, eventArgs.Nonce);
                 }
             }
         }
@@ -404,7 +403,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers
             }
         }
 
-        private void RetrieveNonceInformationAsync(string environmentCode, string nonce)
+        private void RetrieveNonceInformation(string environmentCode, string nonce)
         {
             // Without a secure element the nonce is dropped silently; it is not re-queued.
             if (_modelContainer.Authentication.SecureElement != null)
