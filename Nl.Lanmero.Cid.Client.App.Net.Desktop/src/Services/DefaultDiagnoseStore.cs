@@ -14,7 +14,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Services
     {
         private const string DiagnoseFileName = "diagnose.txt";
         private const string DateTimeFormat = "yyyyMMddTHHmmssZ";
-        private static readonly string _logFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ZORG-ID");
+        private static readonly string _logFolderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ZORG-ID");
 
         /// <summary>
         /// The timestamp is fixed when the instance is created, so a second Store call on the same
@@ -24,26 +24,26 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Services
 
         public string Store(Dictionary<string, object> diagnoseInformation)
         {
-            using (var outputStream = ZipFile.Open(archivePath, ZipArchiveMode.Create))
+            using (var archive = ZipFile.Open(archivePath, ZipArchiveMode.Create))
             {
-                using (var sw = new StreamWriter(outputStream.CreateEntry(DiagnoseFileName).Open()))
+                using (var writer = new StreamWriter(archive.CreateEntry(DiagnoseFileName).Open()))
                 {
-                    sw.WriteLine(diagnoseInformation.ToJson());
+                    writer.WriteLine(diagnoseInformation.ToJson());
                 }
 
                 // Throws if the log folder does not exist; only top-level *.log files are
                 // included.
-                foreach (var file in Directory.EnumerateFiles(_logFilePath, "*.log"))
+                foreach (var file in Directory.EnumerateFiles(_logFolderPath, "*.log"))
                 {
                     var fileInfo = new FileInfo(file);
 
-                    using (var sw = new StreamWriter(outputStream.CreateEntry(fileInfo.Name).Open()))
+                    using (var writer = new StreamWriter(archive.CreateEntry(fileInfo.Name).Open()))
                     {
                         // FileShare.ReadWrite lets the log be read while the logger still holds it
                         // open for writing.
-                        using (var fs = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                        using (var logReader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                         {
-                            sw.WriteLine(fs.ReadToEnd());
+                            writer.WriteLine(logReader.ReadToEnd());
                         }
                     }
                 }
