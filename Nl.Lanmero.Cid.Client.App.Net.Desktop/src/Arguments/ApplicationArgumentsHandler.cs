@@ -102,7 +102,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Arguments
 
             if (!string.IsNullOrWhiteSpace(nonce))
             {
-                _logger.LogInformation("Setting Nonce to [[{UserId}]]", nonce);
+                _logger.LogInformation("Setting Nonce to [[{Nonce}]]", nonce);
                 CommonServiceLocator.ServiceLocator.Current.GetInstance<IModelContainer>().CopyCardData.Nonce =
                     nonce;
             }

@@ -147,7 +147,7 @@ public class Bootstrapper : BootstrapperBase, IBootstrapper, IDisposable
             return;
         }
 
-        _logger.LogInformation("Argument 0: {S}, argument 1: {S1}", commandLine[0], commandLine[1]);
+        _logger.LogInformation("Argument 0: {Executable}, argument 1: {Argument}", commandLine[0], commandLine[1]);
 
         _applicationArgumentsHandler.Handle(commandLine[1]);
     }
