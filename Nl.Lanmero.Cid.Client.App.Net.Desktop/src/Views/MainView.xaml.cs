@@ -154,8 +154,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Views
         {
             // Requires a "Culture" app setting; if it is missing, the CultureInfo constructor
             // throws.
-            var c = new CultureInfo(ConfigurationManager.AppSettings["Culture"]);
-            StringResources.Culture = c;
+            StringResources.Culture = new CultureInfo(ConfigurationManager.AppSettings["Culture"]);
         }
         
         private static void BringToFront(string title)

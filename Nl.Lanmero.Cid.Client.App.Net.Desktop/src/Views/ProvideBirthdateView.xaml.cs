@@ -190,18 +190,18 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Views
             switch (selection)
             {
                 case Selection.Day:
-                    birthdateInput.SelectionStart = 0;
-                    birthdateInput.SelectionLength = 2;
+                    birthdateInput.SelectionStart = DayIndex;
+                    birthdateInput.SelectionLength = DayLength;
                     break;
 
                 case Selection.Month:
-                    birthdateInput.SelectionStart = 3;
-                    birthdateInput.SelectionLength = 2;
+                    birthdateInput.SelectionStart = MonthIndex;
+                    birthdateInput.SelectionLength = MonthLength;
                     break;
 
                 case Selection.Year:
-                    birthdateInput.SelectionStart = 6;
-                    birthdateInput.SelectionLength = 4;
+                    birthdateInput.SelectionStart = YearIndex;
+                    birthdateInput.SelectionLength = YearLength;
                     break;
 
                 case Selection.None:
@@ -274,20 +274,20 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Views
 
                     // A first day digit above 3 cannot start a valid two-digit day, so the caret
                     // moves to the month at once; same for a month digit above 1.
-                    if (_day > 3 | _numbersEntered >= 2)
+                    if (_day > 3 | _numbersEntered >= DayLength)
                         Select(Selection.Month);
 
                     break;
                 case Selection.Month:
 
-                    if (_month > 1 | _numbersEntered >= 2)
+                    if (_month > 1 | _numbersEntered >= MonthLength)
                         Select(Selection.Year);
 
                     break;
                 case Selection.Year:
 
                     // Year takes four digits before focus goes to the Next button.
-                    if (_numbersEntered >= 4)
+                    if (_numbersEntered >= YearLength)
                         Select(Selection.None);
 
                     break;
