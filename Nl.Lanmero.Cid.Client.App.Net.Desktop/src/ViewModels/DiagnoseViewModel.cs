@@ -73,14 +73,14 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
 
             // Sessions with an empty Guid are left out of the tree but still included when the
             // information is saved.
-            var _availableSessions = _modelContainer.Sessions.Where(x => x.Id != Guid.Empty).ToList();
+            var availableSessions = _modelContainer.Sessions.Where(x => x.Id != Guid.Empty).ToList();
 
-            if (_availableSessions.Count == 0)
+            if (availableSessions.Count == 0)
             {
 
                 SessionIDsTreeViewItem.Items.Add(new TreeViewItem() { Header = "None", IsExpanded = true });
             }
-            foreach (Session session in _availableSessions)
+            foreach (Session session in availableSessions)
             {
                 SessionIDsTreeViewItem.Items.Add(new TreeViewItem() { Header = (session.Id.ToString() + " " + session.Status.ToString()), IsExpanded = true });
             }
@@ -107,9 +107,9 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
                 {
                     TreeViewItem childRoot = new TreeViewItem() { Header = resourceManager.GetString(kv.Key) };
 
-                    foreach (var i in (List<string>)kv.Value)
+                    foreach (var entry in (List<string>)kv.Value)
                     {
-                        childRoot.Items.Add(new TreeViewItem() { Header = i, IsExpanded = false });
+                        childRoot.Items.Add(new TreeViewItem() { Header = entry, IsExpanded = false });
                     }
 
                     root.Items.Add(childRoot);
@@ -118,15 +118,15 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
                 {
                     TreeViewItem childRoot = new TreeViewItem() { Header = resourceManager.GetString(kv.Key), IsExpanded = isExpanded };
 
-                    foreach (var i in ((List<Dictionary<string, object>>)kv.Value))
+                    foreach (var entry in ((List<Dictionary<string, object>>)kv.Value))
                     {
                         // Each dictionary in the list is labelled by its first entry's value. An
                         // empty dictionary makes First() throw.
-                        TreeViewItem childRoot2 = new TreeViewItem() { Header = (i.First()).Value, IsExpanded = false };
+                        TreeViewItem entryItem = new TreeViewItem() { Header = (entry.First()).Value, IsExpanded = false };
 
-                        CreateTreeView(childRoot2, i, false);
+                        CreateTreeView(entryItem, entry, false);
 
-                        childRoot.Items.Add(childRoot2);
+                        childRoot.Items.Add(entryItem);
                     }
 
                     root.Items.Add(childRoot);
@@ -160,9 +160,9 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
                         childRoot.Items.Add(new TreeViewItem() { Header = "None", IsExpanded = isExpanded });
                     }
 
-                    foreach (var i in certificateWarnings)
+                    foreach (var warning in certificateWarnings)
                     {
-                        childRoot.Items.Add(new TreeViewItem() { Header = i.ToString(), IsExpanded = false });
+                        childRoot.Items.Add(new TreeViewItem() { Header = warning.ToString(), IsExpanded = false });
                     }
 
                     root.Items.Add(childRoot);
@@ -178,9 +178,9 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
                         childRoot.Items.Add(new TreeViewItem() { Header = "None", IsExpanded = isExpanded });
                     }
 
-                    foreach (var i in ipAddresses)
+                    foreach (var ipAddress in ipAddresses)
                     {
-                        childRoot.Items.Add(new TreeViewItem() { Header = i.ToString(), IsExpanded = false });
+                        childRoot.Items.Add(new TreeViewItem() { Header = ipAddress.ToString(), IsExpanded = false });
                     }
 
                     root.Items.Add(childRoot);
@@ -196,11 +196,11 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
                         childRoot.Items.Add(new TreeViewItem() { Header = "None", IsExpanded = isExpanded });
                     }
 
-                    foreach (var i in lastDiagnoseErrors)
+                    foreach (var error in lastDiagnoseErrors)
                     {
                         // Timestamps use the round-trip "o" format so that entries sort and
                         // compare exactly.
-                        childRoot.Items.Add(new TreeViewItem() { Header = $@"{ i.Item1.ToString("o") } | { i.Item2 }", IsExpanded = false });
+                        childRoot.Items.Add(new TreeViewItem() { Header = $@"{ error.Item1.ToString("o") } | { error.Item2 }", IsExpanded = false });
                     }
 
                     root.Items.Add(childRoot);

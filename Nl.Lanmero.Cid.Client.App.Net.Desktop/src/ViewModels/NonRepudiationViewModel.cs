@@ -30,8 +30,8 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
 
             NonRepudiationPinVerify = new DelegateCommand<string>
             (
-                action => CheckPin(),
-                predicate => AuthenticateEnabledState
+                _ => CheckPin(),
+                _ => AuthenticateEnabledState
             );
         }
 
