@@ -100,12 +100,11 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels.CopyCard
         }
 
         /// <summary>
-        /// The log line carries the user id under a placeholder named ArgsPuk; the PUK itself is
-        /// not passed to the logger.
+        /// The log line carries the user id; the PUK itself is not passed to the logger.
         /// </summary>
         private void OnGenerateSucceeded(object sender, GenerateSucceededEventArgs args)
         {
-            _logger.LogInformation("ShowPukViewModel::OnGenerateSucceeded: UserName: [[{ArgsPuk}]]", args.UserId);
+            _logger.LogInformation("ShowPukViewModel::OnGenerateSucceeded: UserName: [[{ArgsUserId}]]", args.UserId);
 
             UserName = args.UserId;
             Puk = args.Puk;
