@@ -233,10 +233,10 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
     {
       // A non-empty nonce in CopyCardData means the device was preregistered. That path completes
       // the preregistration and skips the user lookup and the pending-registration search below.
-      string text1 = CommonServiceLocator.ServiceLocator.Current.GetInstance<IModelContainer>().CopyCardData.Nonce;
-      if (!string.IsNullOrEmpty(text1))
+      string nonce = CommonServiceLocator.ServiceLocator.Current.GetInstance<IModelContainer>().CopyCardData.Nonce;
+      if (!string.IsNullOrEmpty(nonce))
       {
-        await this.CompleteDevicePreregistration(text1);
+        await this.CompleteDevicePreregistration(nonce);
       }
       else
       {
@@ -247,16 +247,16 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
           // That path needs a birthdate, so the birthdate step is shown first.
           if (currentUserResponseBody.IsSuccess)
           {
-            RetrieveCurrentUserRegistrationsResponse registrationsAsync = await this._directoryClient.RetrieveCurrentUserRegistrations(RegistrationStatus.Pending);
-            if (!registrationsAsync.IsSuccess)
+            RetrieveCurrentUserRegistrationsResponse registrationsResponse = await this._directoryClient.RetrieveCurrentUserRegistrations(RegistrationStatus.Pending);
+            if (!registrationsResponse.IsSuccess)
             {
-              this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, (object) registrationsAsync.ErrorCode), true, this.CyroRoSupportLink);
+              this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, (object) registrationsResponse.ErrorCode), true, this.CyroRoSupportLink);
               return;
             }
             // A pending smart-card registration that was copied from UZI is resumed, and only the
             // first one found is used. This comes before the already-enrolled check, so an
             // unfinished copy is never reported as enrolled.
-            foreach (Nl.Lanmero.Cid.Client.App.Net.Desktop.CidServer.Registration registration in registrationsAsync.Registrations)
+            foreach (Nl.Lanmero.Cid.Client.App.Net.Desktop.CidServer.Registration registration in registrationsResponse.Registrations)
             {
               if (registration.StorageType == StorageType.SmartCard && registration.Origin == Origin.CopiedUzi)
               {
@@ -558,8 +558,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       // start a new proof of ownership rather than being treated as a duplicate.
       this._signingRequestId = Guid.Empty;
       Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "Proof hash signed!", Array.Empty<object>());
-      byte[] signature = args.Signature;
-      this._proof.SetSignature(signature);
+      this._proof.SetSignature(args.Signature);
       string compactSerialization = this._proof.SerializeCompact();
       Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "Proof of Ownership Compact Serialization: {CompactSerialization}", new object[1]
       {
@@ -698,7 +697,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       this.HideBusyIndicator();
     }
 
-    private void OnAttachPersonalizationSuccess(object send)
+    private void OnAttachPersonalizationSuccess(object sender)
     {
       Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action) (async () =>
       {
@@ -738,10 +737,9 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       // failure of personalisation.
       this._postIssuanceController.EndTransactionAsync();
       this.HideBusyIndicator();
-      bool? hasDomainGroupMembership = this._hasDomainGroupMembership;
       // The missing-organisation notice is shown only when membership is known to be false. When
       // it is true or was never set, the flow goes straight to the PUK.
-      if (hasDomainGroupMembership.HasValue && !hasDomainGroupMembership.GetValueOrDefault())
+      if (this._hasDomainGroupMembership == false)
         this.ActivateItemAsync((Object) this._notifyMissingOrganizationViewModel);
       else
         this.ActivateItemAsync((Object) this._showPukViewModel);
@@ -791,13 +789,9 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       // confirmation prompts or start more than one shutdown.
       if (this._exited)
         return;
-      string text1 = Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.lbl_stop_copy_card;
-      string text2 = Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.cpt_stop_copy_card;
-      MessageBoxButton buttons = MessageBoxButton.YesNo;
-      MessageBoxImage icon = MessageBoxImage.Question;
       // When a confirmation is asked for, answering anything but Yes leaves the wizard running and
       // does not mark it as exited.
-      if (confirm && MessageBox.Show(text1, text2, buttons, icon, MessageBoxResult.Yes) != MessageBoxResult.Yes)
+      if (confirm && MessageBox.Show(StringResources.lbl_stop_copy_card, StringResources.cpt_stop_copy_card, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) != MessageBoxResult.Yes)
         return;
       this._exited = true;
       try
