@@ -273,10 +273,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
             {
               if (certificateInfo.StorageType == StorageType.SmartCard)
               {
-                Microsoft.Extensions.Logging.LoggerExtensions.LogError((ILogger) this._logger, "User exists and is already enrolled. User: {User}", new object[1]
-                {
-                  (object) currentUserResponseBody.Username
-                });
+                this._logger.LogError("User exists and is already enrolled. User: {User}", currentUserResponseBody.Username);
                 this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_already_enrolled, true, this.CyroRoSupportLink);
                 return;
               }
@@ -306,10 +303,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
 
     private async void OnBirthdateConfirmed(object sender, DateTime birthdate)
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "OnBirthdateConfirmed | birthdate: [[{DateTime}]]", new object[1]
-      {
-        (object) birthdate
-      });
+      this._logger.LogInformation("OnBirthdateConfirmed | birthdate: [[{DateTime}]]", birthdate);
       this.ShowBusyIndicator(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_busy_registering);
       await this.RegisterUserWithUzi(birthdate);
     }
@@ -332,21 +326,14 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         }
         if (response.IsSuccess)
         {
-          Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "RegisterUserWithUzi succeeded, Username: [[{ResponseUsername}]]", new object[1]
-          {
-            (object) response.Username
-          });
+          this._logger.LogInformation("RegisterUserWithUzi succeeded, Username: [[{ResponseUsername}]]", response.Username);
           this._username = response.Username;
           this._hasDomainGroupMembership = new bool?(response.HasDomainGroupMembership);
           await this._copyCardWorkflowController.StartCopyAsync(response.Username, response.RegistrationCode);
         }
         else
         {
-          Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "RegisterUserWithUzi failed, SubmissionId: [[{ResponseSubmissionId}]], ErrorCode: [[{ResponseErrorCode}]]", new object[2]
-          {
-            (object) response.SubmissionId,
-            (object) response.ErrorCode
-          });
+          this._logger.LogInformation("RegisterUserWithUzi failed, SubmissionId: [[{ResponseSubmissionId}]], ErrorCode: [[{ResponseErrorCode}]]", response.SubmissionId, response.ErrorCode);
           // Error code 5005 gets its own domain-not-found message. Every other code is shown in
           // the generic enrolment error.
           if (response.ErrorCode == 5005)
@@ -385,21 +372,14 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         }
         if (response.IsSuccess)
         {
-          Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "RegisterCertificate succeeded, Username: [[{ResponseUsername}]]", new object[1]
-          {
-            (object) response.Username
-          });
+          this._logger.LogInformation("RegisterCertificate succeeded, Username: [[{ResponseUsername}]]", response.Username);
           this._username = response.Username;
           this._hasDomainGroupMembership = new bool?(response.HasDomainGroupMembership);
           await this._copyCardWorkflowController.StartCopyAsync(response.Username, response.RegistrationCode);
         }
         else
         {
-          Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "RegisterCertificate failed, SubmissionId: [[{ResponseSubmissionId}]], ErrorCode: [[{ResponseErrorCode}]]", new object[2]
-          {
-            (object) response.SubmissionId,
-            (object) response.ErrorCode
-          });
+          this._logger.LogInformation("RegisterCertificate failed, SubmissionId: [[{ResponseSubmissionId}]], ErrorCode: [[{ResponseErrorCode}]]", response.SubmissionId, response.ErrorCode);
           this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, (object) response.ErrorCode), true, this.CyroRoSupportLink);
         }
       }
@@ -427,19 +407,12 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         {
           this._username = response.Username;
           this._hasDomainGroupMembership = new bool?(response.HasDomainGroupMembership);
-          Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "CompleteDevicePreregistration succeeded, Username: [[{ResponseUsername}]]", new object[1]
-          {
-            (object) response.Username
-          });
+          this._logger.LogInformation("CompleteDevicePreregistration succeeded, Username: [[{ResponseUsername}]]", response.Username);
           await this._copyCardWorkflowController.StartCopyAsync(response.Username, response.RegistrationCode);
         }
         else
         {
-          Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "CompleteDevicePreregistration failed, SubmissionId: [[{ResponseSubmissionId}]], ErrorCode: [[{ResponseErrorCode}]]", new object[2]
-          {
-            (object) response.SubmissionId,
-            (object) response.ErrorCode
-          });
+          this._logger.LogInformation("CompleteDevicePreregistration failed, SubmissionId: [[{ResponseSubmissionId}]], ErrorCode: [[{ResponseErrorCode}]]", response.SubmissionId, response.ErrorCode);
           this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, (object) response.ErrorCode), true, this.CyroRoSupportLink);
         }
       }
@@ -461,10 +434,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       object sender,
       StartCopySucceededEventArgs args)
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "OnStartCopySucceeded: [[{Serialize}]]", new object[1]
-      {
-        (object) JsonSerializer.Serialize<StartCopySucceededEventArgs>(args, (JsonSerializerOptions) null)
-      });
+      this._logger.LogInformation("OnStartCopySucceeded: [[{Serialize}]]", JsonSerializer.Serialize(args));
       // The session id is stored before the early return below, so ContinueCopy, Generate and
       // StartPersonalisation always use the session from the most recent StartCopySucceeded.
       this._workflowSessionId = args.SessionId;
@@ -473,17 +443,17 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       // does not ask the card to sign a second time.
       if (this._signingRequestId != Guid.Empty)
       {
-        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "Already working on a proof of ownership, returning early!", Array.Empty<object>());
+        this._logger.LogInformation("Already working on a proof of ownership, returning early!");
       }
       else
       {
-        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "Starting creation of proof of ownership", Array.Empty<object>());
+        this._logger.LogInformation("Starting creation of proof of ownership");
         UziCertificate uziCertificate = this._authentication.UziCertificate;
         // A proof is built only when Ura, Uzi and RoleCode are all non-empty. If one is missing,
         // the error is logged and the wizard stays where it is, with no dialog shown.
         if (string.IsNullOrEmpty(uziCertificate.Ura) || string.IsNullOrEmpty(uziCertificate.Uzi) || string.IsNullOrEmpty(uziCertificate.RoleCode))
         {
-          Microsoft.Extensions.Logging.LoggerExtensions.LogError((ILogger) this._logger, "UziCertificate missed any of Ura, Uzi, or RoleCode", Array.Empty<object>());
+          this._logger.LogError("UziCertificate missed any of Ura, Uzi, or RoleCode");
         }
         else
         {
@@ -492,26 +462,16 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
           Nl.Lanmero.Cid.Client.Sdk.Certificate certificate = this._authentication.SecureElement.SelectCertificate(CertificateKeyUsageFilter.NonRepudiation);
           if (certificate == null)
           {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogError((ILogger) this._logger, "No non-repudiation certificate found on card. A named UZI card is expected.", Array.Empty<object>());
+            this._logger.LogError("No non-repudiation certificate found on card. A named UZI card is expected.");
           }
           else
           {
             string base64EncodedCertificate = certificate.RawValue;
-            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "Non-repudiation certificate RawValue base64: {CertificateBase64}", new object[1]
-            {
-              (object) base64EncodedCertificate
-            });
+            this._logger.LogInformation("Non-repudiation certificate RawValue base64: {CertificateBase64}", base64EncodedCertificate);
             string ura = uziCertificate.Ura;
             string uzi = uziCertificate.Uzi;
             string roleCode = uziCertificate.RoleCode;
-            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "Creating Proof of Ownership with iat [[{ProofIssuedAt}]] jti [[{ProofUniqueId}]] URA [[{Ura}]] UZI [[{Uzi}]] RoleCode [[{RoleCode}]]", new object[5]
-            {
-              (object) args.IssuedAt,
-              (object) args.UniqueId,
-              (object) ura,
-              (object) uzi,
-              (object) roleCode
-            });
+            this._logger.LogInformation("Creating Proof of Ownership with iat [[{ProofIssuedAt}]] jti [[{ProofUniqueId}]] URA [[{Ura}]] UZI [[{Uzi}]] RoleCode [[{RoleCode}]]", args.IssuedAt, args.UniqueId, ura, uzi, roleCode);
             this._proof = new ProofOfOwnership(base64EncodedCertificate, args.IssuedAt, args.UniqueId, ura, uzi, roleCode);
             byte[] inputBytes = this._proof.GetSigningInputBytes();
             // The signing handlers are attached before SignData is called, so a result that
@@ -532,10 +492,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       object sender,
       BlueXWorkflowErrorEventArgs args)
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogError((ILogger) this._logger, "OnStartCopyFailed: Error: {Error}", new object[1]
-      {
-        (object) args.Error
-      });
+      this._logger.LogError("OnStartCopyFailed: Error: {Error}", args.Error);
       // Controller failures only log the error and hide the indicator. The current view stays in
       // place, and the wizard neither exits nor resets.
       this.HideBusyIndicator();
@@ -543,12 +500,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
 
     private void OnDataSigned(object sender, DataSignedEventArgs args)
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "_signingRequestId: {SigningRequestId} TransactionId: {ArgsTransactionId}, signature base64: {ToBase64String}", new object[3]
-      {
-        (object) this._signingRequestId,
-        (object) args.TransactionId,
-        (object) Convert.ToBase64String(args.Signature)
-      });
+      this._logger.LogInformation("_signingRequestId: {SigningRequestId} TransactionId: {ArgsTransactionId}, signature base64: {ToBase64String}", this._signingRequestId, args.TransactionId, Convert.ToBase64String(args.Signature));
       // Signing completions are matched by transaction id, so a late result from an earlier or
       // unrelated signing request is ignored here and cannot overwrite the proof that is in
       // flight.
@@ -557,13 +509,10 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       // The id is cleared before the workflow continues, so a later StartCopySucceeded is free to
       // start a new proof of ownership rather than being treated as a duplicate.
       this._signingRequestId = Guid.Empty;
-      Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "Proof hash signed!", Array.Empty<object>());
+      this._logger.LogInformation("Proof hash signed!");
       this._proof.SetSignature(args.Signature);
       string compactSerialization = this._proof.SerializeCompact();
-      Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "Proof of Ownership Compact Serialization: {CompactSerialization}", new object[1]
-      {
-        (object) compactSerialization
-      });
+      this._logger.LogInformation("Proof of Ownership Compact Serialization: {CompactSerialization}", compactSerialization);
       // The continue call is queued on the WPF dispatcher at Background priority, so the async
       // work and any error dialog run on the UI thread rather than on the thread that raised the
       // signing event.
@@ -588,11 +537,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       object sender,
       DataSigningFailedEventArgs args)
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogError((ILogger) this._logger, "Failed to sign data. TransactionId: [[{ArgsTransactionId}]] Reason: [[{ArgsReason}]]", new object[2]
-      {
-        (object) args.TransactionId,
-        (object) args.Reason
-      });
+      this._logger.LogError("Failed to sign data. TransactionId: [[{ArgsTransactionId}]] Reason: [[{ArgsReason}]]", args.TransactionId, args.Reason);
       // Clearing the id after a failed signature lets the next StartCopySucceeded try to build the
       // proof again.
       this._signingRequestId = Guid.Empty;
@@ -602,14 +547,8 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       object sender,
       ContinueCopySucceededEventArgs args)
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "OnContinueCopySucceeded: [[{Serialize}]]", new object[1]
-      {
-        (object) JsonSerializer.Serialize<ContinueCopySucceededEventArgs>(args, (JsonSerializerOptions) null)
-      });
-      Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "Showing {InsertCyroRoCardViewModelName}", new object[1]
-      {
-        (object) "_insertCyroRoCardViewModel"
-      });
+      this._logger.LogInformation("OnContinueCopySucceeded: [[{Serialize}]]", JsonSerializer.Serialize(args));
+      this._logger.LogInformation("Showing {InsertCyroRoCardViewModelName}", "_insertCyroRoCardViewModel");
       this.HideBusyIndicator();
       this.ActivateItemAsync((Object) this._insertCyroRoCardViewModel);
       // The state changes to Writing only after the new-card view is activated. From this point
@@ -621,11 +560,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       object sender,
       BlueXWorkflowErrorEventArgs args)
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogError((ILogger) this._logger, "OnContinueCopyFailed: ErrorCode: [[{ArgsError}]], Error: {Error}", new object[2]
-      {
-        (object) args.Code,
-        (object) args.Error
-      });
+      this._logger.LogError("OnContinueCopyFailed: ErrorCode: [[{ArgsCode}]], Error: {Error}", args.Code, args.Error);
       this.HideBusyIndicator();
     }
 
@@ -666,10 +601,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       object sender,
       GenerateSucceededEventArgs args)
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "OnGenerateSucceeded: ReaderName: [[{ArgsReaderName}]] ", new object[1]
-      {
-        (object) args.ReaderName
-      });
+      this._logger.LogInformation("OnGenerateSucceeded: ReaderName: [[{ArgsReaderName}]] ", args.ReaderName);
       Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action) (async () =>
       {
         try
@@ -690,10 +622,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       object sender,
       BlueXWorkflowErrorEventArgs args)
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogError((ILogger) this._logger, "OnGenerateFailed: Error: {Error}", new object[1]
-      {
-        (object) args.Error
-      });
+      this._logger.LogError("OnGenerateFailed: Error: {Error}", args.Error);
       this.HideBusyIndicator();
     }
 
@@ -724,7 +653,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
 
     private void OnAttachPersonalizationFailed(Object sender)
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogError((ILogger) this._logger, "OnAttachPersonalizationFailed", Array.Empty<object>());
+      this._logger.LogError("OnAttachPersonalizationFailed");
       this.HideBusyIndicator();
     }
     
@@ -732,7 +661,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       object sender,
       StartPersonalisationSucceededEventArgs args)
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "OnStartPersonalisationSucceeded", Array.Empty<object>());
+      this._logger.LogInformation("OnStartPersonalisationSucceeded");
       // The transaction opened in OnAttachPersonalizationSuccess is closed on both success and
       // failure of personalisation.
       this._postIssuanceController.EndTransactionAsync();
@@ -749,11 +678,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       object sender,
       BlueXWorkflowErrorEventArgs args)
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogError((ILogger) this._logger, "OnStartPersonalisationFailed: ErrorCode: [[{ArgsError}]], Error: {Error}", new object[2]
-      {
-        (object) args.Code,
-        (object) args.Error
-      });
+      this._logger.LogError("OnStartPersonalisationFailed: ErrorCode: [[{ArgsCode}]], Error: {Error}", args.Code, args.Error);
       this._postIssuanceController.EndTransactionAsync();
       this.HideBusyIndicator();
     }
