@@ -110,8 +110,8 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       set
       {
         this._busyIndicatorVisibility = value;
-        this.NotifyOfPropertyChange((Expression<Func<Visibility>>) (() => this.BusyIndicatorVisibility));
-        this.NotifyOfPropertyChange((Expression<Func<string>>) (() => this.BusyIndicatorMessage));
+        this.NotifyOfPropertyChange(() => this.BusyIndicatorVisibility);
+        this.NotifyOfPropertyChange(() => this.BusyIndicatorMessage);
       }
     }
 
@@ -179,7 +179,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       this._notifyMissingOrganizationViewModel.Confirmed += new NotificationConfirmedEventHandler(this.OnConfirmed);
       this._notifyMissingOrganizationViewModel.Closed += new ClosedEventHandler(this.OnClosed);
       this.HideBusyIndicator();
-      this.ActivateItemAsync((Object) this._insertUziCardViewModel);
+      this.ActivateItemAsync(this._insertUziCardViewModel);
     }
 
     private void OnInsertUziCardSupportedCardInserted(Object sender)
@@ -188,7 +188,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       // during Writing, so inserting a card in the wrong phase does nothing.
       if (this._state != State.Reading)
         return;
-      this.ActivateItemAsync((Object) this._enterPinViewModel);
+      this.ActivateItemAsync(this._enterPinViewModel);
     }
 
     private void OnAuthenticationPropertyChanged(object sender, PropertyChangedEventArgs args)
@@ -206,7 +206,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       if (this._state == State.Reading)
       {
         this.HideBusyIndicator();
-        this.ActivateItemAsync((Object) this._insertUziCardViewModel);
+        this.ActivateItemAsync(this._insertUziCardViewModel);
       }
       else
       {
@@ -250,7 +250,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
             RetrieveCurrentUserRegistrationsResponse registrationsResponse = await this._directoryClient.RetrieveCurrentUserRegistrations(RegistrationStatus.Pending);
             if (!registrationsResponse.IsSuccess)
             {
-              this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, (object) registrationsResponse.ErrorCode), true, this.CyroRoSupportLink);
+              this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, registrationsResponse.ErrorCode), true, this.CyroRoSupportLink);
               return;
             }
             // A pending smart-card registration that was copied from UZI is resumed, and only the
@@ -261,7 +261,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
               if (registration.StorageType == StorageType.SmartCard && registration.Origin == Origin.CopiedUzi)
               {
                 this._username = registration.Credentials.Username;
-                this._hasDomainGroupMembership = new bool?(registration.HasDomainGroupMembership);
+                this._hasDomainGroupMembership = registration.HasDomainGroupMembership;
                 await this._copyCardWorkflowController.StartCopyAsync(registration.Credentials.Username, registration.Credentials.RegistrationCode);
                 return;
               }
@@ -283,7 +283,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
           else
           {
             this.HideBusyIndicator();
-            await this.ActivateItemAsync((Object) this._provideBirthdateViewModel);
+            await this.ActivateItemAsync(this._provideBirthdateViewModel);
           }
         }
         catch (ConnectionException ex)
@@ -321,14 +321,14 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         {
           // A null response is shown as enrolment error code 0 and the wizard exits. The same
           // applies to RegisterCertificate and CompleteDevicePreregistration.
-          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, (object) 0), true, this.CyroRoSupportLink);
+          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, 0), true, this.CyroRoSupportLink);
           return;
         }
         if (response.IsSuccess)
         {
           this._logger.LogInformation("RegisterUserWithUzi succeeded, Username: [[{ResponseUsername}]]", response.Username);
           this._username = response.Username;
-          this._hasDomainGroupMembership = new bool?(response.HasDomainGroupMembership);
+          this._hasDomainGroupMembership = response.HasDomainGroupMembership;
           await this._copyCardWorkflowController.StartCopyAsync(response.Username, response.RegistrationCode);
         }
         else
@@ -339,7 +339,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
           if (response.ErrorCode == 5005)
             this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_domain_not_found, true, this.CyroRoSupportLink);
           else
-            this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, (object) response.ErrorCode), true, this.CyroRoSupportLink);
+            this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, response.ErrorCode), true, this.CyroRoSupportLink);
         }
       }
       catch (ConnectionException ex)
@@ -367,20 +367,20 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         RegisterCertificateResponse response = await this._directoryClient.RegisterCertificate(targetUserId);
         if (response == null)
         {
-          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, (object) 0), true, this.CyroRoSupportLink);
+          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, 0), true, this.CyroRoSupportLink);
           return;
         }
         if (response.IsSuccess)
         {
           this._logger.LogInformation("RegisterCertificate succeeded, Username: [[{ResponseUsername}]]", response.Username);
           this._username = response.Username;
-          this._hasDomainGroupMembership = new bool?(response.HasDomainGroupMembership);
+          this._hasDomainGroupMembership = response.HasDomainGroupMembership;
           await this._copyCardWorkflowController.StartCopyAsync(response.Username, response.RegistrationCode);
         }
         else
         {
           this._logger.LogInformation("RegisterCertificate failed, SubmissionId: [[{ResponseSubmissionId}]], ErrorCode: [[{ResponseErrorCode}]]", response.SubmissionId, response.ErrorCode);
-          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, (object) response.ErrorCode), true, this.CyroRoSupportLink);
+          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, response.ErrorCode), true, this.CyroRoSupportLink);
         }
       }
       catch (ConnectionException ex)
@@ -400,20 +400,20 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         CompleteDevicePreregistrationResponse response = await this._directoryClient.CompleteDevicePreregistration(nonce);
         if (response == null)
         {
-          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, (object) 0), true, this.CyroRoSupportLink);
+          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, 0), true, this.CyroRoSupportLink);
           return;
         }
         if (response.IsSuccess)
         {
           this._username = response.Username;
-          this._hasDomainGroupMembership = new bool?(response.HasDomainGroupMembership);
+          this._hasDomainGroupMembership = response.HasDomainGroupMembership;
           this._logger.LogInformation("CompleteDevicePreregistration succeeded, Username: [[{ResponseUsername}]]", response.Username);
           await this._copyCardWorkflowController.StartCopyAsync(response.Username, response.RegistrationCode);
         }
         else
         {
           this._logger.LogInformation("CompleteDevicePreregistration failed, SubmissionId: [[{ResponseSubmissionId}]], ErrorCode: [[{ResponseErrorCode}]]", response.SubmissionId, response.ErrorCode);
-          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, (object) response.ErrorCode), true, this.CyroRoSupportLink);
+          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, response.ErrorCode), true, this.CyroRoSupportLink);
         }
       }
       catch (ConnectionException ex)
@@ -550,7 +550,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       this._logger.LogInformation("OnContinueCopySucceeded: [[{Serialize}]]", JsonSerializer.Serialize(args));
       this._logger.LogInformation("Showing {InsertCyroRoCardViewModelName}", "_insertCyroRoCardViewModel");
       this.HideBusyIndicator();
-      this.ActivateItemAsync((Object) this._insertCyroRoCardViewModel);
+      this.ActivateItemAsync(this._insertCyroRoCardViewModel);
       // The state changes to Writing only after the new-card view is activated. From this point
       // removing a card no longer sends the user back to the UZI card insert step.
       this._state = State.Writing;
@@ -571,7 +571,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       // Once the new card is in, card removal becomes fatal, because personalisation is now under
       // way on that card.
       this._removeCardIsFatal = true;
-      this.ActivateItemAsync((Object) this._requestNewPinViewModel);
+      this.ActivateItemAsync(this._requestNewPinViewModel);
     }
 
     private void OnPinChosen(Object sender, string pin)
@@ -669,9 +669,9 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       // The missing-organisation notice is shown only when membership is known to be false. When
       // it is true or was never set, the flow goes straight to the PUK.
       if (this._hasDomainGroupMembership == false)
-        this.ActivateItemAsync((Object) this._notifyMissingOrganizationViewModel);
+        this.ActivateItemAsync(this._notifyMissingOrganizationViewModel);
       else
-        this.ActivateItemAsync((Object) this._showPukViewModel);
+        this.ActivateItemAsync(this._showPukViewModel);
     }
 
     private void OnStartPersonalisationFailed(
@@ -685,12 +685,12 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
 
     private void OnConfirmed(Object sender)
     {
-      this.ActivateItemAsync((Object) this._showPukViewModel);
+      this.ActivateItemAsync(this._showPukViewModel);
     }
 
     private void OnFinished(Object sender)
     {
-      this.ActivateItemAsync((Object) this._finishedViewModel);
+      this.ActivateItemAsync(this._finishedViewModel);
     }
 
     public void ShowError(string message, bool fatal = false, string helpUrl = "")
