@@ -137,47 +137,47 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       this._logger = CommonServiceLocator.ServiceLocator.Current.GetInstance<ILoggerFactory>().CreateLogger<CopyCardBaseViewModel>();
       // The removal handler is attached for the lifetime of this view model. What it does depends
       // on _state and _removeCardIsFatal.
-      CommonServiceLocator.ServiceLocator.Current.GetInstance<ISecureElementController>().SecureElementRemoved += new SecureElementRemovedEventHandler(this.OnSecureElementRemoved);
+      CommonServiceLocator.ServiceLocator.Current.GetInstance<ISecureElementController>().SecureElementRemoved += this.OnSecureElementRemoved;
       this._authentication = CommonServiceLocator.ServiceLocator.Current.GetInstance<IModelContainer>().Authentication;
-      this._authentication.PropertyChanged += new PropertyChangedEventHandler(this.OnAuthenticationPropertyChanged);
+      this._authentication.PropertyChanged += this.OnAuthenticationPropertyChanged;
       this._directoryClient = CommonServiceLocator.ServiceLocator.Current.GetInstance<DirectoryClient>();
-      this._directoryClient.DirectoryClientReady += new DirectoryClientReadyEventHandler(this.OnDirectoryClientReady);
+      this._directoryClient.DirectoryClientReady += this.OnDirectoryClientReady;
       this._desktopSigningController = CommonServiceLocator.ServiceLocator.Current.GetInstance<DesktopSigningController>();
       this._copyCardWorkflowController = CommonServiceLocator.ServiceLocator.Current.GetInstance<ICopyCardWorkflowController>();
-      this._copyCardWorkflowController.StartCopySucceeded += new StartCopySucceededEventHandler(this.OnStartCopySucceeded);
-      this._copyCardWorkflowController.StartCopyFailed += new StartCopyFailedEventHandler(this.OnStartCopyFailed);
-      this._copyCardWorkflowController.ContinueCopySucceeded += new ContinueCopySucceededEventHandler(this.OnContinueCopySucceeded);
-      this._copyCardWorkflowController.ContinueCopyFailed += new ContinueCopyFailedEventHandler(this.OnContinueCopyFailed);
-      this._copyCardWorkflowController.GenerateSucceeded += new GenerateSucceededEventHandler(this.OnGenerateSucceeded);
-      this._copyCardWorkflowController.GenerateFailed += new GenerateFailedEventHandler(this.OnGenerateFailed);
-      this._copyCardWorkflowController.StartPersonalisationSucceeded += new StartPersonalisationSucceededEventHandler(this.OnStartPersonalisationSucceeded);
-      this._copyCardWorkflowController.StartPersonalisationFailed += new StartPersonalisationFailedEventHandler(this.OnStartPersonalisationFailed);
+      this._copyCardWorkflowController.StartCopySucceeded += this.OnStartCopySucceeded;
+      this._copyCardWorkflowController.StartCopyFailed += this.OnStartCopyFailed;
+      this._copyCardWorkflowController.ContinueCopySucceeded += this.OnContinueCopySucceeded;
+      this._copyCardWorkflowController.ContinueCopyFailed += this.OnContinueCopyFailed;
+      this._copyCardWorkflowController.GenerateSucceeded += this.OnGenerateSucceeded;
+      this._copyCardWorkflowController.GenerateFailed += this.OnGenerateFailed;
+      this._copyCardWorkflowController.StartPersonalisationSucceeded += this.OnStartPersonalisationSucceeded;
+      this._copyCardWorkflowController.StartPersonalisationFailed += this.OnStartPersonalisationFailed;
       this._postIssuanceController = CommonServiceLocator.ServiceLocator.Current.GetInstance<IPostIssuanceController>();
-      this._postIssuanceController.Attached += new PersonalizationAttachedEventHandler(this.OnAttachPersonalizationSuccess);
-      this._postIssuanceController.AttachFailed += new PersonalizationAttachFailedEventHandler(this.OnAttachPersonalizationFailed);
+      this._postIssuanceController.Attached += this.OnAttachPersonalizationSuccess;
+      this._postIssuanceController.AttachFailed += this.OnAttachPersonalizationFailed;
       this._insertUziCardViewModel = new InsertUziCardViewModel();
-      this._insertUziCardViewModel.SupportedCardInserted += new InsertUziCardViewModel.SupportedCardInsertedEventHandler(this.OnInsertUziCardSupportedCardInserted);
-      this._insertUziCardViewModel.Closed += new ClosedEventHandler(this.OnClosed);
+      this._insertUziCardViewModel.SupportedCardInserted += this.OnInsertUziCardSupportedCardInserted;
+      this._insertUziCardViewModel.Closed += this.OnClosed;
       this._enterPinViewModel = new EnterPinViewModel();
-      this._enterPinViewModel.PinEntered += new PinEnteredEventHandler(this.OnPinEntered);
-      this._enterPinViewModel.IncorrectPin += new IncorrectPinEventHandler(this.OnIncorrectPin);
-      this._enterPinViewModel.Closed += new ClosedEventHandler(this.OnClosed);
+      this._enterPinViewModel.PinEntered += this.OnPinEntered;
+      this._enterPinViewModel.IncorrectPin += this.OnIncorrectPin;
+      this._enterPinViewModel.Closed += this.OnClosed;
       this._provideBirthdateViewModel = new ProvideBirthdateViewModel();
-      this._provideBirthdateViewModel.BirthdateConfirmed += new BirthdateConfirmedEventHandler(this.OnBirthdateConfirmed);
-      this._provideBirthdateViewModel.Closed += new ClosedEventHandler(this.OnClosed);
+      this._provideBirthdateViewModel.BirthdateConfirmed += this.OnBirthdateConfirmed;
+      this._provideBirthdateViewModel.Closed += this.OnClosed;
       this._insertCyroRoCardViewModel = new InsertCyroRoCardViewModel();
-      this._insertCyroRoCardViewModel.SupportedCardInserted += new InsertCyroRoCardViewModel.SupportedCardInsertedEventHandler(this.OnInsertCyroRoCardSupportedCardInserted);
-      this._insertCyroRoCardViewModel.Closed += new ClosedEventHandler(this.OnClosed);
+      this._insertCyroRoCardViewModel.SupportedCardInserted += this.OnInsertCyroRoCardSupportedCardInserted;
+      this._insertCyroRoCardViewModel.Closed += this.OnClosed;
       this._requestNewPinViewModel = new RequestNewPinViewModel();
-      this._requestNewPinViewModel.PinChosen += new PinChosenEventHandler(this.OnPinChosen);
-      this._requestNewPinViewModel.Closed += new ClosedEventHandler(this.OnClosed);
+      this._requestNewPinViewModel.PinChosen += this.OnPinChosen;
+      this._requestNewPinViewModel.Closed += this.OnClosed;
       this._showPukViewModel = new ShowPukViewModel();
-      this._showPukViewModel.Finished += new FinishedEventHandler(this.OnFinished);
+      this._showPukViewModel.Finished += this.OnFinished;
       this._finishedViewModel = new FinishedViewModel();
-      this._finishedViewModel.Closed += new ClosedEventHandler(this.OnClosed);
+      this._finishedViewModel.Closed += this.OnClosed;
       this._notifyMissingOrganizationViewModel = new NotifyMissingOrganizationViewModel();
-      this._notifyMissingOrganizationViewModel.Confirmed += new NotificationConfirmedEventHandler(this.OnConfirmed);
-      this._notifyMissingOrganizationViewModel.Closed += new ClosedEventHandler(this.OnClosed);
+      this._notifyMissingOrganizationViewModel.Confirmed += this.OnConfirmed;
+      this._notifyMissingOrganizationViewModel.Closed += this.OnClosed;
       this.HideBusyIndicator();
       this.ActivateItemAsync(this._insertUziCardViewModel);
     }
@@ -286,15 +286,15 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
             await this.ActivateItemAsync(this._provideBirthdateViewModel);
           }
         }
-        catch (ConnectionException ex)
+        catch (ConnectionException)
         {
           this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_no_internet, true);
         }
-        catch (BlueXWorkflowException ex)
+        catch (BlueXWorkflowException)
         {
           this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
         }
-        catch (TlsException ex)
+        catch (TlsException)
         {
           this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_tls_error, true, this.CyroRoSupportLink);
         }
@@ -342,15 +342,15 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
             this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, response.ErrorCode), true, this.CyroRoSupportLink);
         }
       }
-      catch (ConnectionException ex)
+      catch (ConnectionException)
       {
         this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_no_internet, true);
       }
-      catch (BlueXWorkflowException ex)
+      catch (BlueXWorkflowException)
       {
         this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
       }
-      catch (TlsException ex)
+      catch (TlsException)
       {
         this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_tls_error, true, this.CyroRoSupportLink);
       }
@@ -383,11 +383,11 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
           this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, response.ErrorCode), true, this.CyroRoSupportLink);
         }
       }
-      catch (ConnectionException ex)
+      catch (ConnectionException)
       {
         this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_no_internet, true);
       }
-      catch (BlueXWorkflowException ex)
+      catch (BlueXWorkflowException)
       {
         this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
       }
@@ -416,15 +416,15 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
           this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, response.ErrorCode), true, this.CyroRoSupportLink);
         }
       }
-      catch (ConnectionException ex)
+      catch (ConnectionException)
       {
         this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_no_internet, true);
       }
-      catch (BlueXWorkflowException ex)
+      catch (BlueXWorkflowException)
       {
         this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
       }
-      catch (TlsException ex)
+      catch (TlsException)
       {
         this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_tls_error, true, this.CyroRoSupportLink);
       }
@@ -476,10 +476,10 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
             byte[] inputBytes = this._proof.GetSigningInputBytes();
             // The signing handlers are attached before SignData is called, so a result that
             // arrives straight away is not lost. An earlier proof's attachment is removed first.
-            this._desktopSigningController.DataSigned -= new DataSigned(this.OnDataSigned);
-            this._desktopSigningController.DataSigningFailed -= new DataSigningFailed(this.OnDataSigningFailed);
-            this._desktopSigningController.DataSigned += new DataSigned(this.OnDataSigned);
-            this._desktopSigningController.DataSigningFailed += new DataSigningFailed(this.OnDataSigningFailed);
+            this._desktopSigningController.DataSigned -= this.OnDataSigned;
+            this._desktopSigningController.DataSigningFailed -= this.OnDataSigningFailed;
+            this._desktopSigningController.DataSigned += this.OnDataSigned;
+            this._desktopSigningController.DataSigningFailed += this.OnDataSigningFailed;
             // SignData returns the transaction id that OnDataSigned later compares against. Until
             // then the field stays non-empty and blocks a second proof.
             this._signingRequestId = this._desktopSigningController.SignData(inputBytes);
@@ -522,11 +522,11 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         {
           await this._copyCardWorkflowController.ContinueCopyAsync(this._username, this._workflowSessionId, compactSerialization);
         }
-        catch (ConnectionException ex)
+        catch (ConnectionException)
         {
           this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_no_internet, true);
         }
-        catch (BlueXWorkflowException ex)
+        catch (BlueXWorkflowException)
         {
           this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
         }
@@ -582,11 +582,11 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         {
           await this._copyCardWorkflowController.GenerateAsync(this._username, this._workflowSessionId, pin);
         }
-        catch (ConnectionException ex)
+        catch (ConnectionException)
         {
           this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_no_internet, true);
         }
-        catch (BlueXWorkflowException ex)
+        catch (BlueXWorkflowException)
         {
           this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
         }
@@ -611,7 +611,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
           // error dialog here.
           await this._postIssuanceController.AttachPersonalizationAsync(args.ReaderName, Encoding.UTF8.GetString(Convert.FromBase64String(args.Secret)));
         }
-        catch (ArgumentNullException ex)
+        catch (ArgumentNullException)
         {
           this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
         }
@@ -638,12 +638,12 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
           await this._postIssuanceController.BeginTransactionAsync();
           await this._copyCardWorkflowController.StartPersonalisationAsync(this._username, this._workflowSessionId);
         }
-        catch (ConnectionException ex)
+        catch (ConnectionException)
         {
           await this._postIssuanceController.EndTransactionAsync();
           this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_no_internet, true);
         }
-        catch (BlueXWorkflowException ex)
+        catch (BlueXWorkflowException)
         {
           await this._postIssuanceController.EndTransactionAsync();
           this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
