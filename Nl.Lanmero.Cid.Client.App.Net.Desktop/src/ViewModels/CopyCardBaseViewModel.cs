@@ -110,8 +110,8 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       set
       {
         this._busyIndicatorVisibility = value;
-        this.NotifyOfPropertyChange((Expression<Func<Visibility>>) (() => this.BusyIndicatorVisibility));
-        this.NotifyOfPropertyChange((Expression<Func<string>>) (() => this.BusyIndicatorMessage));
+        this.NotifyOfPropertyChange(() => this.BusyIndicatorVisibility);
+        this.NotifyOfPropertyChange(() => this.BusyIndicatorMessage);
       }
     }
 
@@ -137,49 +137,49 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       this._logger = CommonServiceLocator.ServiceLocator.Current.GetInstance<ILoggerFactory>().CreateLogger<CopyCardBaseViewModel>();
       // The removal handler is attached for the lifetime of this view model. What it does depends
       // on _state and _removeCardIsFatal.
-      CommonServiceLocator.ServiceLocator.Current.GetInstance<ISecureElementController>().SecureElementRemoved += new SecureElementRemovedEventHandler(this.OnSecureElementRemoved);
+      CommonServiceLocator.ServiceLocator.Current.GetInstance<ISecureElementController>().SecureElementRemoved += this.OnSecureElementRemoved;
       this._authentication = CommonServiceLocator.ServiceLocator.Current.GetInstance<IModelContainer>().Authentication;
-      this._authentication.PropertyChanged += new PropertyChangedEventHandler(this.OnAuthenticationPropertyChanged);
+      this._authentication.PropertyChanged += this.OnAuthenticationPropertyChanged;
       this._directoryClient = CommonServiceLocator.ServiceLocator.Current.GetInstance<DirectoryClient>();
-      this._directoryClient.DirectoryClientReady += new DirectoryClientReadyEventHandler(this.OnDirectoryClientReady);
+      this._directoryClient.DirectoryClientReady += this.OnDirectoryClientReady;
       this._desktopSigningController = CommonServiceLocator.ServiceLocator.Current.GetInstance<DesktopSigningController>();
       this._copyCardWorkflowController = CommonServiceLocator.ServiceLocator.Current.GetInstance<ICopyCardWorkflowController>();
-      this._copyCardWorkflowController.StartCopySucceeded += new StartCopySucceededEventHandler(this.OnStartCopySucceeded);
-      this._copyCardWorkflowController.StartCopyFailed += new StartCopyFailedEventHandler(this.OnStartCopyFailed);
-      this._copyCardWorkflowController.ContinueCopySucceeded += new ContinueCopySucceededEventHandler(this.OnContinueCopySucceeded);
-      this._copyCardWorkflowController.ContinueCopyFailed += new ContinueCopyFailedEventHandler(this.OnContinueCopyFailed);
-      this._copyCardWorkflowController.GenerateSucceeded += new GenerateSucceededEventHandler(this.OnGenerateSucceeded);
-      this._copyCardWorkflowController.GenerateFailed += new GenerateFailedEventHandler(this.OnGenerateFailed);
-      this._copyCardWorkflowController.StartPersonalisationSucceeded += new StartPersonalisationSucceededEventHandler(this.OnStartPersonalisationSucceeded);
-      this._copyCardWorkflowController.StartPersonalisationFailed += new StartPersonalisationFailedEventHandler(this.OnStartPersonalisationFailed);
+      this._copyCardWorkflowController.StartCopySucceeded += this.OnStartCopySucceeded;
+      this._copyCardWorkflowController.StartCopyFailed += this.OnStartCopyFailed;
+      this._copyCardWorkflowController.ContinueCopySucceeded += this.OnContinueCopySucceeded;
+      this._copyCardWorkflowController.ContinueCopyFailed += this.OnContinueCopyFailed;
+      this._copyCardWorkflowController.GenerateSucceeded += this.OnGenerateSucceeded;
+      this._copyCardWorkflowController.GenerateFailed += this.OnGenerateFailed;
+      this._copyCardWorkflowController.StartPersonalisationSucceeded += this.OnStartPersonalisationSucceeded;
+      this._copyCardWorkflowController.StartPersonalisationFailed += this.OnStartPersonalisationFailed;
       this._postIssuanceController = CommonServiceLocator.ServiceLocator.Current.GetInstance<IPostIssuanceController>();
-      this._postIssuanceController.Attached += new PersonalizationAttachedEventHandler(this.OnAttachPersonalizationSuccess);
-      this._postIssuanceController.AttachFailed += new PersonalizationAttachFailedEventHandler(this.OnAttachPersonalizationFailed);
+      this._postIssuanceController.Attached += this.OnAttachPersonalizationSuccess;
+      this._postIssuanceController.AttachFailed += this.OnAttachPersonalizationFailed;
       this._insertUziCardViewModel = new InsertUziCardViewModel();
-      this._insertUziCardViewModel.SupportedCardInserted += new InsertUziCardViewModel.SupportedCardInsertedEventHandler(this.OnInsertUziCardSupportedCardInserted);
-      this._insertUziCardViewModel.Closed += new ClosedEventHandler(this.OnClosed);
+      this._insertUziCardViewModel.SupportedCardInserted += this.OnInsertUziCardSupportedCardInserted;
+      this._insertUziCardViewModel.Closed += this.OnClosed;
       this._enterPinViewModel = new EnterPinViewModel();
-      this._enterPinViewModel.PinEntered += new PinEnteredEventHandler(this.OnPinEntered);
-      this._enterPinViewModel.IncorrectPin += new IncorrectPinEventHandler(this.OnIncorrectPin);
-      this._enterPinViewModel.Closed += new ClosedEventHandler(this.OnClosed);
+      this._enterPinViewModel.PinEntered += this.OnPinEntered;
+      this._enterPinViewModel.IncorrectPin += this.OnIncorrectPin;
+      this._enterPinViewModel.Closed += this.OnClosed;
       this._provideBirthdateViewModel = new ProvideBirthdateViewModel();
-      this._provideBirthdateViewModel.BirthdateConfirmed += new BirthdateConfirmedEventHandler(this.OnBirthdateConfirmed);
-      this._provideBirthdateViewModel.Closed += new ClosedEventHandler(this.OnClosed);
+      this._provideBirthdateViewModel.BirthdateConfirmed += this.OnBirthdateConfirmed;
+      this._provideBirthdateViewModel.Closed += this.OnClosed;
       this._insertCyroRoCardViewModel = new InsertCyroRoCardViewModel();
-      this._insertCyroRoCardViewModel.SupportedCardInserted += new InsertCyroRoCardViewModel.SupportedCardInsertedEventHandler(this.OnInsertCyroRoCardSupportedCardInserted);
-      this._insertCyroRoCardViewModel.Closed += new ClosedEventHandler(this.OnClosed);
+      this._insertCyroRoCardViewModel.SupportedCardInserted += this.OnInsertCyroRoCardSupportedCardInserted;
+      this._insertCyroRoCardViewModel.Closed += this.OnClosed;
       this._requestNewPinViewModel = new RequestNewPinViewModel();
-      this._requestNewPinViewModel.PinChosen += new PinChosenEventHandler(this.OnPinChosen);
-      this._requestNewPinViewModel.Closed += new ClosedEventHandler(this.OnClosed);
+      this._requestNewPinViewModel.PinChosen += this.OnPinChosen;
+      this._requestNewPinViewModel.Closed += this.OnClosed;
       this._showPukViewModel = new ShowPukViewModel();
-      this._showPukViewModel.Finished += new FinishedEventHandler(this.OnFinished);
+      this._showPukViewModel.Finished += this.OnFinished;
       this._finishedViewModel = new FinishedViewModel();
-      this._finishedViewModel.Closed += new ClosedEventHandler(this.OnClosed);
+      this._finishedViewModel.Closed += this.OnClosed;
       this._notifyMissingOrganizationViewModel = new NotifyMissingOrganizationViewModel();
-      this._notifyMissingOrganizationViewModel.Confirmed += new NotificationConfirmedEventHandler(this.OnConfirmed);
-      this._notifyMissingOrganizationViewModel.Closed += new ClosedEventHandler(this.OnClosed);
+      this._notifyMissingOrganizationViewModel.Confirmed += this.OnConfirmed;
+      this._notifyMissingOrganizationViewModel.Closed += this.OnClosed;
       this.HideBusyIndicator();
-      this.ActivateItemAsync((Object) this._insertUziCardViewModel);
+      this.ActivateItemAsync(this._insertUziCardViewModel);
     }
 
     private void OnInsertUziCardSupportedCardInserted(Object sender)
@@ -188,7 +188,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       // during Writing, so inserting a card in the wrong phase does nothing.
       if (this._state != State.Reading)
         return;
-      this.ActivateItemAsync((Object) this._enterPinViewModel);
+      this.ActivateItemAsync(this._enterPinViewModel);
     }
 
     private void OnAuthenticationPropertyChanged(object sender, PropertyChangedEventArgs args)
@@ -206,7 +206,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       if (this._state == State.Reading)
       {
         this.HideBusyIndicator();
-        this.ActivateItemAsync((Object) this._insertUziCardViewModel);
+        this.ActivateItemAsync(this._insertUziCardViewModel);
       }
       else
       {
@@ -233,10 +233,10 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
     {
       // A non-empty nonce in CopyCardData means the device was preregistered. That path completes
       // the preregistration and skips the user lookup and the pending-registration search below.
-      string text1 = CommonServiceLocator.ServiceLocator.Current.GetInstance<IModelContainer>().CopyCardData.Nonce;
-      if (!string.IsNullOrEmpty(text1))
+      string nonce = CommonServiceLocator.ServiceLocator.Current.GetInstance<IModelContainer>().CopyCardData.Nonce;
+      if (!string.IsNullOrEmpty(nonce))
       {
-        await this.CompleteDevicePreregistration(text1);
+        await this.CompleteDevicePreregistration(nonce);
       }
       else
       {
@@ -247,21 +247,21 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
           // That path needs a birthdate, so the birthdate step is shown first.
           if (currentUserResponseBody.IsSuccess)
           {
-            RetrieveCurrentUserRegistrationsResponse registrationsAsync = await this._directoryClient.RetrieveCurrentUserRegistrations(RegistrationStatus.Pending);
-            if (!registrationsAsync.IsSuccess)
+            RetrieveCurrentUserRegistrationsResponse registrationsResponse = await this._directoryClient.RetrieveCurrentUserRegistrations(RegistrationStatus.Pending);
+            if (!registrationsResponse.IsSuccess)
             {
-              this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, (object) registrationsAsync.ErrorCode), true, this.CyroRoSupportLink);
+              this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, registrationsResponse.ErrorCode), true, this.CyroRoSupportLink);
               return;
             }
             // A pending smart-card registration that was copied from UZI is resumed, and only the
             // first one found is used. This comes before the already-enrolled check, so an
             // unfinished copy is never reported as enrolled.
-            foreach (Nl.Lanmero.Cid.Client.App.Net.Desktop.CidServer.Registration registration in registrationsAsync.Registrations)
+            foreach (Nl.Lanmero.Cid.Client.App.Net.Desktop.CidServer.Registration registration in registrationsResponse.Registrations)
             {
               if (registration.StorageType == StorageType.SmartCard && registration.Origin == Origin.CopiedUzi)
               {
                 this._username = registration.Credentials.Username;
-                this._hasDomainGroupMembership = new bool?(registration.HasDomainGroupMembership);
+                this._hasDomainGroupMembership = registration.HasDomainGroupMembership;
                 await this._copyCardWorkflowController.StartCopyAsync(registration.Credentials.Username, registration.Credentials.RegistrationCode);
                 return;
               }
@@ -273,10 +273,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
             {
               if (certificateInfo.StorageType == StorageType.SmartCard)
               {
-                Microsoft.Extensions.Logging.LoggerExtensions.LogError((ILogger) this._logger, "User exists and is already enrolled. User: {User}", new object[1]
-                {
-                  (object) currentUserResponseBody.Username
-                });
+                this._logger.LogError("User exists and is already enrolled. User: {User}", currentUserResponseBody.Username);
                 this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_already_enrolled, true, this.CyroRoSupportLink);
                 return;
               }
@@ -286,18 +283,18 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
           else
           {
             this.HideBusyIndicator();
-            await this.ActivateItemAsync((Object) this._provideBirthdateViewModel);
+            await this.ActivateItemAsync(this._provideBirthdateViewModel);
           }
         }
-        catch (ConnectionException ex)
+        catch (ConnectionException)
         {
           this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_no_internet, true);
         }
-        catch (BlueXWorkflowException ex)
+        catch (BlueXWorkflowException)
         {
           this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
         }
-        catch (TlsException ex)
+        catch (TlsException)
         {
           this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_tls_error, true, this.CyroRoSupportLink);
         }
@@ -306,10 +303,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
 
     private async void OnBirthdateConfirmed(object sender, DateTime birthdate)
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "OnBirthdateConfirmed | birthdate: [[{DateTime}]]", new object[1]
-      {
-        (object) birthdate
-      });
+      this._logger.LogInformation("OnBirthdateConfirmed | birthdate: [[{DateTime}]]", birthdate);
       this.ShowBusyIndicator(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_busy_registering);
       await this.RegisterUserWithUzi(birthdate);
     }
@@ -327,43 +321,36 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         {
           // A null response is shown as enrolment error code 0 and the wizard exits. The same
           // applies to RegisterCertificate and CompleteDevicePreregistration.
-          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, (object) 0), true, this.CyroRoSupportLink);
+          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, 0), true, this.CyroRoSupportLink);
           return;
         }
         if (response.IsSuccess)
         {
-          Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "RegisterUserWithUzi succeeded, Username: [[{ResponseUsername}]]", new object[1]
-          {
-            (object) response.Username
-          });
+          this._logger.LogInformation("RegisterUserWithUzi succeeded, Username: [[{ResponseUsername}]]", response.Username);
           this._username = response.Username;
-          this._hasDomainGroupMembership = new bool?(response.HasDomainGroupMembership);
+          this._hasDomainGroupMembership = response.HasDomainGroupMembership;
           await this._copyCardWorkflowController.StartCopyAsync(response.Username, response.RegistrationCode);
         }
         else
         {
-          Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "RegisterUserWithUzi failed, SubmissionId: [[{ResponseSubmissionId}]], ErrorCode: [[{ResponseErrorCode}]]", new object[2]
-          {
-            (object) response.SubmissionId,
-            (object) response.ErrorCode
-          });
+          this._logger.LogInformation("RegisterUserWithUzi failed, SubmissionId: [[{ResponseSubmissionId}]], ErrorCode: [[{ResponseErrorCode}]]", response.SubmissionId, response.ErrorCode);
           // Error code 5005 gets its own domain-not-found message. Every other code is shown in
           // the generic enrolment error.
           if (response.ErrorCode == 5005)
             this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_domain_not_found, true, this.CyroRoSupportLink);
           else
-            this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, (object) response.ErrorCode), true, this.CyroRoSupportLink);
+            this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, response.ErrorCode), true, this.CyroRoSupportLink);
         }
       }
-      catch (ConnectionException ex)
+      catch (ConnectionException)
       {
         this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_no_internet, true);
       }
-      catch (BlueXWorkflowException ex)
+      catch (BlueXWorkflowException)
       {
         this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
       }
-      catch (TlsException ex)
+      catch (TlsException)
       {
         this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_tls_error, true, this.CyroRoSupportLink);
       }
@@ -380,34 +367,27 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         RegisterCertificateResponse response = await this._directoryClient.RegisterCertificate(targetUserId);
         if (response == null)
         {
-          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, (object) 0), true, this.CyroRoSupportLink);
+          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, 0), true, this.CyroRoSupportLink);
           return;
         }
         if (response.IsSuccess)
         {
-          Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "RegisterCertificate succeeded, Username: [[{ResponseUsername}]]", new object[1]
-          {
-            (object) response.Username
-          });
+          this._logger.LogInformation("RegisterCertificate succeeded, Username: [[{ResponseUsername}]]", response.Username);
           this._username = response.Username;
-          this._hasDomainGroupMembership = new bool?(response.HasDomainGroupMembership);
+          this._hasDomainGroupMembership = response.HasDomainGroupMembership;
           await this._copyCardWorkflowController.StartCopyAsync(response.Username, response.RegistrationCode);
         }
         else
         {
-          Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "RegisterCertificate failed, SubmissionId: [[{ResponseSubmissionId}]], ErrorCode: [[{ResponseErrorCode}]]", new object[2]
-          {
-            (object) response.SubmissionId,
-            (object) response.ErrorCode
-          });
-          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, (object) response.ErrorCode), true, this.CyroRoSupportLink);
+          this._logger.LogInformation("RegisterCertificate failed, SubmissionId: [[{ResponseSubmissionId}]], ErrorCode: [[{ResponseErrorCode}]]", response.SubmissionId, response.ErrorCode);
+          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, response.ErrorCode), true, this.CyroRoSupportLink);
         }
       }
-      catch (ConnectionException ex)
+      catch (ConnectionException)
       {
         this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_no_internet, true);
       }
-      catch (BlueXWorkflowException ex)
+      catch (BlueXWorkflowException)
       {
         this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
       }
@@ -420,38 +400,31 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         CompleteDevicePreregistrationResponse response = await this._directoryClient.CompleteDevicePreregistration(nonce);
         if (response == null)
         {
-          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, (object) 0), true, this.CyroRoSupportLink);
+          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, 0), true, this.CyroRoSupportLink);
           return;
         }
         if (response.IsSuccess)
         {
           this._username = response.Username;
-          this._hasDomainGroupMembership = new bool?(response.HasDomainGroupMembership);
-          Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "CompleteDevicePreregistration succeeded, Username: [[{ResponseUsername}]]", new object[1]
-          {
-            (object) response.Username
-          });
+          this._hasDomainGroupMembership = response.HasDomainGroupMembership;
+          this._logger.LogInformation("CompleteDevicePreregistration succeeded, Username: [[{ResponseUsername}]]", response.Username);
           await this._copyCardWorkflowController.StartCopyAsync(response.Username, response.RegistrationCode);
         }
         else
         {
-          Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "CompleteDevicePreregistration failed, SubmissionId: [[{ResponseSubmissionId}]], ErrorCode: [[{ResponseErrorCode}]]", new object[2]
-          {
-            (object) response.SubmissionId,
-            (object) response.ErrorCode
-          });
-          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, (object) response.ErrorCode), true, this.CyroRoSupportLink);
+          this._logger.LogInformation("CompleteDevicePreregistration failed, SubmissionId: [[{ResponseSubmissionId}]], ErrorCode: [[{ResponseErrorCode}]]", response.SubmissionId, response.ErrorCode);
+          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, response.ErrorCode), true, this.CyroRoSupportLink);
         }
       }
-      catch (ConnectionException ex)
+      catch (ConnectionException)
       {
         this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_no_internet, true);
       }
-      catch (BlueXWorkflowException ex)
+      catch (BlueXWorkflowException)
       {
         this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
       }
-      catch (TlsException ex)
+      catch (TlsException)
       {
         this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_tls_error, true, this.CyroRoSupportLink);
       }
@@ -461,10 +434,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       object sender,
       StartCopySucceededEventArgs args)
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "OnStartCopySucceeded: [[{Serialize}]]", new object[1]
-      {
-        (object) JsonSerializer.Serialize<StartCopySucceededEventArgs>(args, (JsonSerializerOptions) null)
-      });
+      this._logger.LogInformation("OnStartCopySucceeded: [[{Serialize}]]", JsonSerializer.Serialize(args));
       // The session id is stored before the early return below, so ContinueCopy, Generate and
       // StartPersonalisation always use the session from the most recent StartCopySucceeded.
       this._workflowSessionId = args.SessionId;
@@ -473,17 +443,17 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       // does not ask the card to sign a second time.
       if (this._signingRequestId != Guid.Empty)
       {
-        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "Already working on a proof of ownership, returning early!", Array.Empty<object>());
+        this._logger.LogInformation("Already working on a proof of ownership, returning early!");
       }
       else
       {
-        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "Starting creation of proof of ownership", Array.Empty<object>());
+        this._logger.LogInformation("Starting creation of proof of ownership");
         UziCertificate uziCertificate = this._authentication.UziCertificate;
         // A proof is built only when Ura, Uzi and RoleCode are all non-empty. If one is missing,
         // the error is logged and the wizard stays where it is, with no dialog shown.
         if (string.IsNullOrEmpty(uziCertificate.Ura) || string.IsNullOrEmpty(uziCertificate.Uzi) || string.IsNullOrEmpty(uziCertificate.RoleCode))
         {
-          Microsoft.Extensions.Logging.LoggerExtensions.LogError((ILogger) this._logger, "UziCertificate missed any of Ura, Uzi, or RoleCode", Array.Empty<object>());
+          this._logger.LogError("UziCertificate missed any of Ura, Uzi, or RoleCode");
         }
         else
         {
@@ -492,34 +462,24 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
           Nl.Lanmero.Cid.Client.Sdk.Certificate certificate = this._authentication.SecureElement.SelectCertificate(CertificateKeyUsageFilter.NonRepudiation);
           if (certificate == null)
           {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogError((ILogger) this._logger, "No non-repudiation certificate found on card. A named UZI card is expected.", Array.Empty<object>());
+            this._logger.LogError("No non-repudiation certificate found on card. A named UZI card is expected.");
           }
           else
           {
             string base64EncodedCertificate = certificate.RawValue;
-            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "Non-repudiation certificate RawValue base64: {CertificateBase64}", new object[1]
-            {
-              (object) base64EncodedCertificate
-            });
+            this._logger.LogInformation("Non-repudiation certificate RawValue base64: {CertificateBase64}", base64EncodedCertificate);
             string ura = uziCertificate.Ura;
             string uzi = uziCertificate.Uzi;
             string roleCode = uziCertificate.RoleCode;
-            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "Creating Proof of Ownership with iat [[{ProofIssuedAt}]] jti [[{ProofUniqueId}]] URA [[{Ura}]] UZI [[{Uzi}]] RoleCode [[{RoleCode}]]", new object[5]
-            {
-              (object) args.IssuedAt,
-              (object) args.UniqueId,
-              (object) ura,
-              (object) uzi,
-              (object) roleCode
-            });
+            this._logger.LogInformation("Creating Proof of Ownership with iat [[{ProofIssuedAt}]] jti [[{ProofUniqueId}]] URA [[{Ura}]] UZI [[{Uzi}]] RoleCode [[{RoleCode}]]", args.IssuedAt, args.UniqueId, ura, uzi, roleCode);
             this._proof = new ProofOfOwnership(base64EncodedCertificate, args.IssuedAt, args.UniqueId, ura, uzi, roleCode);
             byte[] inputBytes = this._proof.GetSigningInputBytes();
             // The signing handlers are attached before SignData is called, so a result that
             // arrives straight away is not lost. An earlier proof's attachment is removed first.
-            this._desktopSigningController.DataSigned -= new DataSigned(this.OnDataSigned);
-            this._desktopSigningController.DataSigningFailed -= new DataSigningFailed(this.OnDataSigningFailed);
-            this._desktopSigningController.DataSigned += new DataSigned(this.OnDataSigned);
-            this._desktopSigningController.DataSigningFailed += new DataSigningFailed(this.OnDataSigningFailed);
+            this._desktopSigningController.DataSigned -= this.OnDataSigned;
+            this._desktopSigningController.DataSigningFailed -= this.OnDataSigningFailed;
+            this._desktopSigningController.DataSigned += this.OnDataSigned;
+            this._desktopSigningController.DataSigningFailed += this.OnDataSigningFailed;
             // SignData returns the transaction id that OnDataSigned later compares against. Until
             // then the field stays non-empty and blocks a second proof.
             this._signingRequestId = this._desktopSigningController.SignData(inputBytes);
@@ -532,10 +492,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       object sender,
       BlueXWorkflowErrorEventArgs args)
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogError((ILogger) this._logger, "OnStartCopyFailed: Error: {Error}", new object[1]
-      {
-        (object) args.Error
-      });
+      this._logger.LogError("OnStartCopyFailed: Error: {Error}", args.Error);
       // Controller failures only log the error and hide the indicator. The current view stays in
       // place, and the wizard neither exits nor resets.
       this.HideBusyIndicator();
@@ -543,12 +500,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
 
     private void OnDataSigned(object sender, DataSignedEventArgs args)
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "_signingRequestId: {SigningRequestId} TransactionId: {ArgsTransactionId}, signature base64: {ToBase64String}", new object[3]
-      {
-        (object) this._signingRequestId,
-        (object) args.TransactionId,
-        (object) Convert.ToBase64String(args.Signature)
-      });
+      this._logger.LogInformation("_signingRequestId: {SigningRequestId} TransactionId: {ArgsTransactionId}, signature base64: {ToBase64String}", this._signingRequestId, args.TransactionId, Convert.ToBase64String(args.Signature));
       // Signing completions are matched by transaction id, so a late result from an earlier or
       // unrelated signing request is ignored here and cannot overwrite the proof that is in
       // flight.
@@ -557,14 +509,10 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       // The id is cleared before the workflow continues, so a later StartCopySucceeded is free to
       // start a new proof of ownership rather than being treated as a duplicate.
       this._signingRequestId = Guid.Empty;
-      Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "Proof hash signed!", Array.Empty<object>());
-      byte[] signature = args.Signature;
-      this._proof.SetSignature(signature);
+      this._logger.LogInformation("Proof hash signed!");
+      this._proof.SetSignature(args.Signature);
       string compactSerialization = this._proof.SerializeCompact();
-      Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "Proof of Ownership Compact Serialization: {CompactSerialization}", new object[1]
-      {
-        (object) compactSerialization
-      });
+      this._logger.LogInformation("Proof of Ownership Compact Serialization: {CompactSerialization}", compactSerialization);
       // The continue call is queued on the WPF dispatcher at Background priority, so the async
       // work and any error dialog run on the UI thread rather than on the thread that raised the
       // signing event.
@@ -574,11 +522,11 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         {
           await this._copyCardWorkflowController.ContinueCopyAsync(this._username, this._workflowSessionId, compactSerialization);
         }
-        catch (ConnectionException ex)
+        catch (ConnectionException)
         {
           this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_no_internet, true);
         }
-        catch (BlueXWorkflowException ex)
+        catch (BlueXWorkflowException)
         {
           this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
         }
@@ -589,11 +537,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       object sender,
       DataSigningFailedEventArgs args)
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogError((ILogger) this._logger, "Failed to sign data. TransactionId: [[{ArgsTransactionId}]] Reason: [[{ArgsReason}]]", new object[2]
-      {
-        (object) args.TransactionId,
-        (object) args.Reason
-      });
+      this._logger.LogError("Failed to sign data. TransactionId: [[{ArgsTransactionId}]] Reason: [[{ArgsReason}]]", args.TransactionId, args.Reason);
       // Clearing the id after a failed signature lets the next StartCopySucceeded try to build the
       // proof again.
       this._signingRequestId = Guid.Empty;
@@ -603,16 +547,10 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       object sender,
       ContinueCopySucceededEventArgs args)
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "OnContinueCopySucceeded: [[{Serialize}]]", new object[1]
-      {
-        (object) JsonSerializer.Serialize<ContinueCopySucceededEventArgs>(args, (JsonSerializerOptions) null)
-      });
-      Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "Showing {InsertCyroRoCardViewModelName}", new object[1]
-      {
-        (object) "_insertCyroRoCardViewModel"
-      });
+      this._logger.LogInformation("OnContinueCopySucceeded: [[{Serialize}]]", JsonSerializer.Serialize(args));
+      this._logger.LogInformation("Showing {InsertCyroRoCardViewModelName}", "_insertCyroRoCardViewModel");
       this.HideBusyIndicator();
-      this.ActivateItemAsync((Object) this._insertCyroRoCardViewModel);
+      this.ActivateItemAsync(this._insertCyroRoCardViewModel);
       // The state changes to Writing only after the new-card view is activated. From this point
       // removing a card no longer sends the user back to the UZI card insert step.
       this._state = State.Writing;
@@ -622,11 +560,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       object sender,
       BlueXWorkflowErrorEventArgs args)
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogError((ILogger) this._logger, "OnContinueCopyFailed: ErrorCode: [[{ArgsError}]], Error: {Error}", new object[2]
-      {
-        (object) args.Code,
-        (object) args.Error
-      });
+      this._logger.LogError("OnContinueCopyFailed: ErrorCode: [[{ArgsCode}]], Error: {Error}", args.Code, args.Error);
       this.HideBusyIndicator();
     }
 
@@ -637,7 +571,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       // Once the new card is in, card removal becomes fatal, because personalisation is now under
       // way on that card.
       this._removeCardIsFatal = true;
-      this.ActivateItemAsync((Object) this._requestNewPinViewModel);
+      this.ActivateItemAsync(this._requestNewPinViewModel);
     }
 
     private void OnPinChosen(Object sender, string pin)
@@ -648,11 +582,11 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         {
           await this._copyCardWorkflowController.GenerateAsync(this._username, this._workflowSessionId, pin);
         }
-        catch (ConnectionException ex)
+        catch (ConnectionException)
         {
           this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_no_internet, true);
         }
-        catch (BlueXWorkflowException ex)
+        catch (BlueXWorkflowException)
         {
           this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
         }
@@ -667,10 +601,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       object sender,
       GenerateSucceededEventArgs args)
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "OnGenerateSucceeded: ReaderName: [[{ArgsReaderName}]] ", new object[1]
-      {
-        (object) args.ReaderName
-      });
+      this._logger.LogInformation("OnGenerateSucceeded: ReaderName: [[{ArgsReaderName}]] ", args.ReaderName);
       Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action) (async () =>
       {
         try
@@ -680,7 +611,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
           // error dialog here.
           await this._postIssuanceController.AttachPersonalizationAsync(args.ReaderName, Encoding.UTF8.GetString(Convert.FromBase64String(args.Secret)));
         }
-        catch (ArgumentNullException ex)
+        catch (ArgumentNullException)
         {
           this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
         }
@@ -691,14 +622,11 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       object sender,
       BlueXWorkflowErrorEventArgs args)
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogError((ILogger) this._logger, "OnGenerateFailed: Error: {Error}", new object[1]
-      {
-        (object) args.Error
-      });
+      this._logger.LogError("OnGenerateFailed: Error: {Error}", args.Error);
       this.HideBusyIndicator();
     }
 
-    private void OnAttachPersonalizationSuccess(object send)
+    private void OnAttachPersonalizationSuccess(object sender)
     {
       Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action) (async () =>
       {
@@ -710,12 +638,12 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
           await this._postIssuanceController.BeginTransactionAsync();
           await this._copyCardWorkflowController.StartPersonalisationAsync(this._username, this._workflowSessionId);
         }
-        catch (ConnectionException ex)
+        catch (ConnectionException)
         {
           await this._postIssuanceController.EndTransactionAsync();
           this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_no_internet, true);
         }
-        catch (BlueXWorkflowException ex)
+        catch (BlueXWorkflowException)
         {
           await this._postIssuanceController.EndTransactionAsync();
           this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
@@ -725,7 +653,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
 
     private void OnAttachPersonalizationFailed(Object sender)
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogError((ILogger) this._logger, "OnAttachPersonalizationFailed", Array.Empty<object>());
+      this._logger.LogError("OnAttachPersonalizationFailed");
       this.HideBusyIndicator();
     }
     
@@ -733,41 +661,36 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       object sender,
       StartPersonalisationSucceededEventArgs args)
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((ILogger) this._logger, "OnStartPersonalisationSucceeded", Array.Empty<object>());
+      this._logger.LogInformation("OnStartPersonalisationSucceeded");
       // The transaction opened in OnAttachPersonalizationSuccess is closed on both success and
       // failure of personalisation.
       this._postIssuanceController.EndTransactionAsync();
       this.HideBusyIndicator();
-      bool? hasDomainGroupMembership = this._hasDomainGroupMembership;
       // The missing-organisation notice is shown only when membership is known to be false. When
       // it is true or was never set, the flow goes straight to the PUK.
-      if (hasDomainGroupMembership.HasValue && !hasDomainGroupMembership.GetValueOrDefault())
-        this.ActivateItemAsync((Object) this._notifyMissingOrganizationViewModel);
+      if (this._hasDomainGroupMembership == false)
+        this.ActivateItemAsync(this._notifyMissingOrganizationViewModel);
       else
-        this.ActivateItemAsync((Object) this._showPukViewModel);
+        this.ActivateItemAsync(this._showPukViewModel);
     }
 
     private void OnStartPersonalisationFailed(
       object sender,
       BlueXWorkflowErrorEventArgs args)
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogError((ILogger) this._logger, "OnStartPersonalisationFailed: ErrorCode: [[{ArgsError}]], Error: {Error}", new object[2]
-      {
-        (object) args.Code,
-        (object) args.Error
-      });
+      this._logger.LogError("OnStartPersonalisationFailed: ErrorCode: [[{ArgsCode}]], Error: {Error}", args.Code, args.Error);
       this._postIssuanceController.EndTransactionAsync();
       this.HideBusyIndicator();
     }
 
     private void OnConfirmed(Object sender)
     {
-      this.ActivateItemAsync((Object) this._showPukViewModel);
+      this.ActivateItemAsync(this._showPukViewModel);
     }
 
     private void OnFinished(Object sender)
     {
-      this.ActivateItemAsync((Object) this._finishedViewModel);
+      this.ActivateItemAsync(this._finishedViewModel);
     }
 
     public void ShowError(string message, bool fatal = false, string helpUrl = "")
@@ -791,13 +714,9 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       // confirmation prompts or start more than one shutdown.
       if (this._exited)
         return;
-      string text1 = Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.lbl_stop_copy_card;
-      string text2 = Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.cpt_stop_copy_card;
-      MessageBoxButton buttons = MessageBoxButton.YesNo;
-      MessageBoxImage icon = MessageBoxImage.Question;
       // When a confirmation is asked for, answering anything but Yes leaves the wizard running and
       // does not mark it as exited.
-      if (confirm && MessageBox.Show(text1, text2, buttons, icon, MessageBoxResult.Yes) != MessageBoxResult.Yes)
+      if (confirm && MessageBox.Show(StringResources.lbl_stop_copy_card, StringResources.cpt_stop_copy_card, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) != MessageBoxResult.Yes)
         return;
       this._exited = true;
       try
