@@ -52,8 +52,8 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.Controllers
                 using WebResponse response = request.GetResponse();
                 Stream responseDataStream = response.GetResponseStream();
                 using StreamReader reader = new StreamReader(responseDataStream);
-                var result2 = reader.ReadToEnd();
-                dynamic json = JsonConvert.DeserializeObject(result2);
+                var responseText = reader.ReadToEnd();
+                dynamic json = JsonConvert.DeserializeObject(responseText);
                 versionInfo.DownloadLink = json.link;
                 // The published version must have at least three numeric parts, for example
                 // "3.2.10"; a shorter or non-numeric value throws and lands in the catch.

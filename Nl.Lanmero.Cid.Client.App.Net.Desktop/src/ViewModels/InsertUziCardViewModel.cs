@@ -56,7 +56,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
             }
 
             // Only cards whose base64 ATR exactly matches one of these entries count as supported.
-            if (!(new string[] { "O/0YAP+BMf5FQ0lCR1VaSUoyQTA4MVg=", "O9wY/4GR/h/DBgorBgEEAekQBQID0Q==", "O9wY/4GR/h/DBgorBgEEAekQBQIE1g==" }).Contains(atr))
+            if (!(new string[] { Constants.AtrBase64.UziPas2, Constants.AtrBase64.UziPas3, Constants.AtrBase64.UziPas4 }).Contains(atr))
             {
                 DisplayText = Properties.StringResources.lbl_invalid_non_uzi_card;
                 return;

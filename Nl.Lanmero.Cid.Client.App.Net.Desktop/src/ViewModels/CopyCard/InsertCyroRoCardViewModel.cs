@@ -78,7 +78,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels.CopyCard
             }
 
             // Only a card whose ATR, as given in metadata, equals this exact string is accepted.
-            if (atr != "O9wY/4GR/h/DBgorBgEEAekQBQYB1w==")
+            if (atr != Constants.AtrBase64.CyroRoSmartcard)
             {
                 WarningDisplayText = StringResources.lbl_not_a_cyroro_smartcard;
 
