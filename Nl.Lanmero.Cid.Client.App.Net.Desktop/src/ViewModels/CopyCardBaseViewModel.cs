@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.Linq.Expressions;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
@@ -133,7 +132,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
     /// </summary>
     public CopyCardBaseViewModel()
     {
-      this.DisplayName = Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.CopyCardDisplayName;
+      this.DisplayName = StringResources.CopyCardDisplayName;
       this._logger = CommonServiceLocator.ServiceLocator.Current.GetInstance<ILoggerFactory>().CreateLogger<CopyCardBaseViewModel>();
       // The removal handler is attached for the lifetime of this view model. What it does depends
       // on _state and _removeCardIsFatal.
@@ -212,7 +211,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
       {
         if (!this._removeCardIsFatal)
           return;
-        this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_card_removed_error, true);
+        this.ShowError(StringResources.msg_card_removed_error, true);
       }
     }
 
@@ -222,7 +221,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
     /// </summary>
     private void OnPinEntered(Object sender)
     {
-      this.ShowBusyIndicator(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_login);
+      this.ShowBusyIndicator(StringResources.msg_login);
     }
 
     private void OnIncorrectPin(Object sender)
@@ -250,13 +249,13 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
             RetrieveCurrentUserRegistrationsResponse registrationsResponse = await this._directoryClient.RetrieveCurrentUserRegistrations(RegistrationStatus.Pending);
             if (!registrationsResponse.IsSuccess)
             {
-              this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, registrationsResponse.ErrorCode), true, this.CyroRoSupportLink);
+              this.ShowError(string.Format(StringResources.msg_failed_enrolment_error, registrationsResponse.ErrorCode), true, this.CyroRoSupportLink);
               return;
             }
             // A pending smart-card registration that was copied from UZI is resumed, and only the
             // first one found is used. This comes before the already-enrolled check, so an
             // unfinished copy is never reported as enrolled.
-            foreach (Nl.Lanmero.Cid.Client.App.Net.Desktop.CidServer.Registration registration in registrationsResponse.Registrations)
+            foreach (Registration registration in registrationsResponse.Registrations)
             {
               if (registration.StorageType == StorageType.SmartCard && registration.Origin == Origin.CopiedUzi)
               {
@@ -274,7 +273,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
               if (certificateInfo.StorageType == StorageType.SmartCard)
               {
                 this._logger.LogError("User exists and is already enrolled. User: {User}", currentUserResponseBody.Username);
-                this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_already_enrolled, true, this.CyroRoSupportLink);
+                this.ShowError(StringResources.msg_already_enrolled, true, this.CyroRoSupportLink);
                 return;
               }
             }
@@ -288,15 +287,15 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         }
         catch (ConnectionException)
         {
-          this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_no_internet, true);
+          this.ShowError(StringResources.msg_no_internet, true);
         }
         catch (BlueXWorkflowException)
         {
-          this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
+          this.ShowError(StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
         }
         catch (TlsException)
         {
-          this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_tls_error, true, this.CyroRoSupportLink);
+          this.ShowError(StringResources.msg_tls_error, true, this.CyroRoSupportLink);
         }
       }
     }
@@ -304,7 +303,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
     private async void OnBirthdateConfirmed(object sender, DateTime birthdate)
     {
       this._logger.LogInformation("OnBirthdateConfirmed | birthdate: [[{DateTime}]]", birthdate);
-      this.ShowBusyIndicator(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_busy_registering);
+      this.ShowBusyIndicator(StringResources.msg_busy_registering);
       await this.RegisterUserWithUzi(birthdate);
     }
 
@@ -321,7 +320,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         {
           // A null response is shown as enrolment error code 0 and the wizard exits. The same
           // applies to RegisterCertificate and CompleteDevicePreregistration.
-          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, 0), true, this.CyroRoSupportLink);
+          this.ShowError(string.Format(StringResources.msg_failed_enrolment_error, 0), true, this.CyroRoSupportLink);
           return;
         }
         if (response.IsSuccess)
@@ -337,22 +336,22 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
           // Error code 5005 gets its own domain-not-found message. Every other code is shown in
           // the generic enrolment error.
           if (response.ErrorCode == 5005)
-            this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_domain_not_found, true, this.CyroRoSupportLink);
+            this.ShowError(StringResources.msg_domain_not_found, true, this.CyroRoSupportLink);
           else
-            this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, response.ErrorCode), true, this.CyroRoSupportLink);
+            this.ShowError(string.Format(StringResources.msg_failed_enrolment_error, response.ErrorCode), true, this.CyroRoSupportLink);
         }
       }
       catch (ConnectionException)
       {
-        this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_no_internet, true);
+        this.ShowError(StringResources.msg_no_internet, true);
       }
       catch (BlueXWorkflowException)
       {
-        this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
+        this.ShowError(StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
       }
       catch (TlsException)
       {
-        this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_tls_error, true, this.CyroRoSupportLink);
+        this.ShowError(StringResources.msg_tls_error, true, this.CyroRoSupportLink);
       }
     }
 
@@ -367,7 +366,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         RegisterCertificateResponse response = await this._directoryClient.RegisterCertificate(targetUserId);
         if (response == null)
         {
-          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, 0), true, this.CyroRoSupportLink);
+          this.ShowError(string.Format(StringResources.msg_failed_enrolment_error, 0), true, this.CyroRoSupportLink);
           return;
         }
         if (response.IsSuccess)
@@ -380,16 +379,16 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         else
         {
           this._logger.LogInformation("RegisterCertificate failed, SubmissionId: [[{ResponseSubmissionId}]], ErrorCode: [[{ResponseErrorCode}]]", response.SubmissionId, response.ErrorCode);
-          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, response.ErrorCode), true, this.CyroRoSupportLink);
+          this.ShowError(string.Format(StringResources.msg_failed_enrolment_error, response.ErrorCode), true, this.CyroRoSupportLink);
         }
       }
       catch (ConnectionException)
       {
-        this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_no_internet, true);
+        this.ShowError(StringResources.msg_no_internet, true);
       }
       catch (BlueXWorkflowException)
       {
-        this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
+        this.ShowError(StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
       }
     }
 
@@ -400,7 +399,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         CompleteDevicePreregistrationResponse response = await this._directoryClient.CompleteDevicePreregistration(nonce);
         if (response == null)
         {
-          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, 0), true, this.CyroRoSupportLink);
+          this.ShowError(string.Format(StringResources.msg_failed_enrolment_error, 0), true, this.CyroRoSupportLink);
           return;
         }
         if (response.IsSuccess)
@@ -413,20 +412,20 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         else
         {
           this._logger.LogInformation("CompleteDevicePreregistration failed, SubmissionId: [[{ResponseSubmissionId}]], ErrorCode: [[{ResponseErrorCode}]]", response.SubmissionId, response.ErrorCode);
-          this.ShowError(string.Format(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_failed_enrolment_error, response.ErrorCode), true, this.CyroRoSupportLink);
+          this.ShowError(string.Format(StringResources.msg_failed_enrolment_error, response.ErrorCode), true, this.CyroRoSupportLink);
         }
       }
       catch (ConnectionException)
       {
-        this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_no_internet, true);
+        this.ShowError(StringResources.msg_no_internet, true);
       }
       catch (BlueXWorkflowException)
       {
-        this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
+        this.ShowError(StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
       }
       catch (TlsException)
       {
-        this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_tls_error, true, this.CyroRoSupportLink);
+        this.ShowError(StringResources.msg_tls_error, true, this.CyroRoSupportLink);
       }
     }
 
@@ -524,11 +523,11 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         }
         catch (ConnectionException)
         {
-          this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_no_internet, true);
+          this.ShowError(StringResources.msg_no_internet, true);
         }
         catch (BlueXWorkflowException)
         {
-          this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
+          this.ShowError(StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
         }
       }));
     }
@@ -584,17 +583,17 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         }
         catch (ConnectionException)
         {
-          this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_no_internet, true);
+          this.ShowError(StringResources.msg_no_internet, true);
         }
         catch (BlueXWorkflowException)
         {
-          this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
+          this.ShowError(StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
         }
       }));
       // The busy indicator is shown after the generate call has been queued. Because that call
       // runs on the dispatcher at Background priority, the indicator is already visible when it
       // starts.
-      this.ShowBusyIndicator(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_busy_personalizing);
+      this.ShowBusyIndicator(StringResources.msg_busy_personalizing);
     }
 
     private void OnGenerateSucceeded(
@@ -613,7 +612,7 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         }
         catch (ArgumentNullException)
         {
-          this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
+          this.ShowError(StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
         }
       }));
     }
@@ -641,12 +640,12 @@ namespace Nl.Lanmero.Cid.Client.App.Net.Desktop.ViewModels
         catch (ConnectionException)
         {
           await this._postIssuanceController.EndTransactionAsync();
-          this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_no_internet, true);
+          this.ShowError(StringResources.msg_no_internet, true);
         }
         catch (BlueXWorkflowException)
         {
           await this._postIssuanceController.EndTransactionAsync();
-          this.ShowError(Nl.Lanmero.Cid.Client.App.Net.Desktop.Properties.StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
+          this.ShowError(StringResources.msg_bluex_exception, true, this.CyroRoSupportLink);
         }
       }));
     }
